@@ -1,0 +1,9 @@
+namespace TorroZo;
+
+/// <summary>Lifecycle status of a stored entity.</summary>
+public enum EntityStatus
+{
+    Active,
+    Inactive,
+    active = Active
+}
