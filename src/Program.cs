@@ -26,31 +26,50 @@ var app = builder.Build();
 
 // Each IOEliteService is initialized once before the program serves; a hosted one is
 // initialized by its own StartAsync when the host starts it.
-foreach (var service in app.Services.GetServices<IOEliteService>().Where(s => s is not IHostedService))
+foreach (var type in app.Services.GetRequiredService<OEliteServiceTypes>())
 {
-    await service.InitializeAsync();
+    var service = (IOEliteService)app.Services.GetRequiredService(type);
+    if (service is not IHostedService) await service.InitializeAsync();
 }
 
 app.Run();
 
 public partial class Program { }
 
+/// <summary>The IOEliteService types registered, in order, for the start-up loop.</summary>
+internal class OEliteServiceTypes : List<Type> { }
+
+/// <summary>
+/// Hands a singleton to the host as a hosted service. The adapter is not disposable, so the container
+/// disposes the singleton once, through its own registration.
+/// </summary>
+internal class HostedInstance<T>(T service) : IHostedService where T : IHostedService
+{
+    public Task StartAsync(CancellationToken cancellationToken) => service.StartAsync(cancellationToken);
+    public Task StopAsync(CancellationToken cancellationToken) => service.StopAsync(cancellationToken);
+}
+
 internal static class ServiceRegistration
 {
-    /// <summary>A singleton that is also handed out as an IOEliteService for the start-up loop.</summary>
+    /// <summary>A singleton that the start-up loop initializes.</summary>
     public static IServiceCollection AddOEliteService<T>(this IServiceCollection services) where T : class, IOEliteService
     {
-        services.AddSingleton<T>();
-        return services.AddSingleton<IOEliteService>(sp => sp.GetRequiredService<T>());
+        var types = (OEliteServiceTypes?)services.FirstOrDefault(d => d.ServiceType == typeof(OEliteServiceTypes))?.ImplementationInstance;
+        if (types is null) services.AddSingleton(types = new OEliteServiceTypes());
+        types.Add(typeof(T));
+        return services.AddSingleton<T>();
     }
 
     /// <summary>One instance: the singleton others inject and the hosted service the host runs.</summary>
     public static IServiceCollection AddHostedSingleton<T>(this IServiceCollection services) where T : class, IHostedService
     {
         services.AddSingleton<T>();
-        return services.AddHostedService(sp => sp.GetRequiredService<T>());
+        return services.AddHostedService(sp => new HostedInstance<T>(sp.GetRequiredService<T>()));
     }
 
     public static IServiceCollection AddHostedOEliteService<T>(this IServiceCollection services) where T : class, IOEliteService, IHostedService
-        => services.AddOEliteService<T>().AddHostedService(sp => sp.GetRequiredService<T>());
+    {
+        services.AddOEliteService<T>();
+        return services.AddHostedService(sp => new HostedInstance<T>(sp.GetRequiredService<T>()));
+    }
 }
