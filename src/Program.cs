@@ -3,6 +3,9 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using TorroZo.Services;
 using TorroZo.Services.Kortex.Metrics;
 using TorroZo.Services.Kortex.Performance;
+using TorroZo.Common.Kortex.Configuration;
+using TorroZo.Data.Repositories.Kortex.Configuration;
+using TorroZo.Services.Kortex.Configuration;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -22,6 +25,17 @@ services.AddOEliteService<ObjectPoolingService>();
 services.AddOEliteService<ContentOptimizationService>();
 services.AddHostedSingleton<UnifiedBackgroundTaskService>();
 
+// Configuration
+services.AddSingleton<ConfigurationRepository>();
+services.AddSingleton<ConfigurationManagementRepository>();
+services.AddSingleton<NeuronApplicationRepository>();
+services.AddOEliteService<ConfigurationService>();
+services.AddSingleton<ConfigurationManagementService>();
+services.AddHttpClient<ConfigurationClientService>();
+services.AddHttpClient(nameof(AuthenticatedConfigurationClientService));
+services.AddSingleton(sp => ActivatorUtilities.CreateInstance<AuthenticatedConfigurationClientService>(sp,
+    sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(AuthenticatedConfigurationClientService))));
+
 var app = builder.Build();
 
 // Each IOEliteService is initialized once before the program serves; a hosted one is
@@ -31,6 +45,11 @@ foreach (var type in app.Services.GetRequiredService<OEliteServiceTypes>())
     var service = (IOEliteService)app.Services.GetRequiredService(type);
     if (service is not IHostedService) await service.InitializeAsync();
 }
+
+// Configuration: the default neurons, and the endpoint ConfigurationClientService posts to
+await app.Services.GetRequiredService<ConfigurationManagementService>().InitializeDefaultNeuronsAsync();
+app.MapPost("/api/configuration/get", (ConfigurationRequest request, ConfigurationManagementService management)
+    => management.GetConfigurationAsync(request));
 
 app.Run();
 

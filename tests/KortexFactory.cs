@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Services.Kortex.Configuration;
 
 namespace TorroZo.Services.Kortex.Tests;
 
@@ -18,11 +19,15 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["ConnectionStrings:Database"] = $"Data Source={Path.Combine(DataFolder, "store.db")}",
         ["TorroZo:Kortex:ConnectionPooling:MaxPoolSize"] = "2",
         ["TorroZo:Kortex:ConnectionPooling:ConnectionTimeoutSeconds"] = "1",
+        ["torrozo:OpenIddict:Endpoints:Token"] = "/local/token",
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings));
+        // ConfigurationClientService posts to the program itself: here, the in-memory server.
+        builder.ConfigureServices(services => services.AddHttpClient<ConfigurationClientService>()
+            .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();

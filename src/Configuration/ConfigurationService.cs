@@ -255,6 +255,7 @@ public class ConfigurationService : IOEliteService
             {
                 var cacheKeys = new[]
                 {
+                    baseKey,
                     $"{baseKey}_",
                     $"{baseKey}null_null",
                     $"{baseKey}null",
