@@ -2,6 +2,7 @@ using Microsoft.Extensions.ObjectPool;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using TorroZo.Services;
 using TorroZo.Services.Kortex.Metrics;
+using TorroZo.Services.Kortex.MultiCloud;
 using TorroZo.Services.Kortex.Performance;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -21,6 +22,10 @@ services.AddOEliteService<ConnectionPoolingService>();
 services.AddOEliteService<ObjectPoolingService>();
 services.AddOEliteService<ContentOptimizationService>();
 services.AddHostedSingleton<UnifiedBackgroundTaskService>();
+
+// MultiCloud
+services.AddOEliteService<MultiCloudCdnService>();
+services.AddOEliteService<MultiCloudOrchestrationService>();
 
 var app = builder.Build();
 

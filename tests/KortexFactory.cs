@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace TorroZo.Services.Kortex.Tests;
 
@@ -18,12 +19,17 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["ConnectionStrings:Database"] = $"Data Source={Path.Combine(DataFolder, "store.db")}",
         ["TorroZo:Kortex:ConnectionPooling:MaxPoolSize"] = "2",
         ["TorroZo:Kortex:ConnectionPooling:ConnectionTimeoutSeconds"] = "1",
+        ["TorroZo:Kortex:Orchestration:OrchestrationIntervalMinutes"] = "1",
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings));
+        builder.ConfigureLogging(logging => logging.AddProvider(Logs));
     }
+
+    /// <summary>Every message the program logs, for jobs whose only result is a log line.</summary>
+    public static readonly LogCapture Logs = new();
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 }
@@ -32,4 +38,16 @@ public class KortexFactory : WebApplicationFactory<Program>
 public class ProgramCollection : ICollectionFixture<KortexFactory>
 {
     public const string Name = "program";
+}
+
+public class LogCapture : ILoggerProvider, ILogger
+{
+    public System.Collections.Concurrent.ConcurrentQueue<string> Messages { get; } = new();
+
+    public ILogger CreateLogger(string categoryName) => this;
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+    public bool IsEnabled(LogLevel logLevel) => true;
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        => Messages.Enqueue(formatter(state, exception));
+    public void Dispose() { }
 }

@@ -67,10 +67,7 @@ public class GoogleCloudCdnClient
         
         try
         {
-            // These lookups use "TorroZo:GoogleCloud:..." keys, not the
-            // "TorroZo:Kortex:GoogleCloud:..." keys read in the constructor, so the result here
-            // does not depend on _projectId.
-            if (string.IsNullOrEmpty(_configuration.GetValue<string>("TorroZo:GoogleCloud:ProjectId")))
+            if (string.IsNullOrEmpty(_projectId))
             {
                 _logger.LogWarning("Google Cloud project ID not configured, returning estimated analytics");
                 return GetEstimatedAnalytics("GoogleCloud");
@@ -78,7 +75,7 @@ public class GoogleCloudCdnClient
 
             // Every path below returns GetEstimatedAnalytics, so the configuration only changes
             // which message is logged.
-            if (!string.IsNullOrEmpty(_configuration.GetValue<string>("TorroZo:GoogleCloud:ServiceAccountKey")))
+            if (!string.IsNullOrEmpty(_serviceAccountKey))
             {
                 try
                 {

@@ -527,7 +527,7 @@ public class MultiCloudCdnService : IOEliteService
             switch (provider)
             {
                 case CloudProvider.AWS:
-                    invalidationId = await _awsCdnClient.InvalidateContentAsync(distribution.Id, contentPaths);
+                    invalidationId = await _awsCdnClient.InvalidateContentAsync((string)distribution.ProviderSpecificData["distributionId"], contentPaths);
                     break;
                     
                 case CloudProvider.Azure:
@@ -579,7 +579,7 @@ public class MultiCloudCdnService : IOEliteService
             switch (provider)
             {
                 case CloudProvider.AWS:
-                    analytics = await _awsCdnClient.GetAnalyticsAsync(distribution.Id, startDate, endDate);
+                    analytics = await _awsCdnClient.GetAnalyticsAsync((string)distribution.ProviderSpecificData["distributionId"], startDate, endDate);
                     break;
                     
                 case CloudProvider.Azure:
