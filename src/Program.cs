@@ -2,6 +2,7 @@ using Microsoft.Extensions.ObjectPool;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using TorroZo.Services;
 using TorroZo.Services.Kortex.Metrics;
+using TorroZo.Services.Kortex.MultiCloud;
 using TorroZo.Services.Kortex.Performance;
 using TorroZo.Common.Kortex.Configuration;
 using TorroZo.Data.Repositories.Kortex.Configuration;
@@ -35,6 +36,9 @@ services.AddHttpClient<ConfigurationClientService>();
 services.AddHttpClient(nameof(AuthenticatedConfigurationClientService));
 services.AddSingleton(sp => ActivatorUtilities.CreateInstance<AuthenticatedConfigurationClientService>(sp,
     sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(AuthenticatedConfigurationClientService))));
+// MultiCloud
+services.AddOEliteService<MultiCloudCdnService>();
+services.AddOEliteService<MultiCloudOrchestrationService>();
 
 var app = builder.Build();
 

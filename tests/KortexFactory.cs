@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using TorroZo.Services.Kortex.Configuration;
+using Microsoft.Extensions.Logging;
 
 namespace TorroZo.Services.Kortex.Tests;
 
@@ -20,6 +21,7 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["TorroZo:Kortex:ConnectionPooling:MaxPoolSize"] = "2",
         ["TorroZo:Kortex:ConnectionPooling:ConnectionTimeoutSeconds"] = "1",
         ["torrozo:OpenIddict:Endpoints:Token"] = "/local/token",
+        ["TorroZo:Kortex:Orchestration:OrchestrationIntervalMinutes"] = "1",
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -28,7 +30,11 @@ public class KortexFactory : WebApplicationFactory<Program>
         // ConfigurationClientService posts to the program itself: here, the in-memory server.
         builder.ConfigureServices(services => services.AddHttpClient<ConfigurationClientService>()
             .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
+        builder.ConfigureLogging(logging => logging.AddProvider(Logs));
     }
+
+    /// <summary>Every message the program logs, for jobs whose only result is a log line.</summary>
+    public static readonly LogCapture Logs = new();
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 }
@@ -37,4 +43,16 @@ public class KortexFactory : WebApplicationFactory<Program>
 public class ProgramCollection : ICollectionFixture<KortexFactory>
 {
     public const string Name = "program";
+}
+
+public class LogCapture : ILoggerProvider, ILogger
+{
+    public System.Collections.Concurrent.ConcurrentQueue<string> Messages { get; } = new();
+
+    public ILogger CreateLogger(string categoryName) => this;
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+    public bool IsEnabled(LogLevel logLevel) => true;
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        => Messages.Enqueue(formatter(state, exception));
+    public void Dispose() { }
 }

@@ -1,2 +1,5 @@
 // Namespaces that files import but in which nothing is defined.
 namespace TorroZo.Restme.Utils { }
+namespace TorroZo.Common.Kortex { }
+namespace TorroZo.Services.Kortex.Models { }
+namespace TorroZo.Services.Kortex.Edge { }
