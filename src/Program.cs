@@ -3,6 +3,9 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using TorroZo.Services;
 using TorroZo.Services.Kortex.Metrics;
 using TorroZo.Services.Kortex.Performance;
+using TorroZo.Services.Kortex.GeoLocation;
+using TorroZo.Services.Kortex.LoadBalancing;
+using TorroZo.Data.Repositories.Kortex.LoadBalancing;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -22,6 +25,19 @@ services.AddOEliteService<ObjectPoolingService>();
 services.AddOEliteService<ContentOptimizationService>();
 services.AddHostedSingleton<UnifiedBackgroundTaskService>();
 
+// GeoLocation, LoadBalancing, Health
+services.Configure<GeoLocationConfig>(builder.Configuration.GetSection("TorroZo:Kortex:GeoLocation"));
+services.Configure<GeographicAnalyticsConfig>(builder.Configuration.GetSection("TorroZo:Kortex:GeographicAnalytics"));
+services.Configure<GeographicSecurityConfig>(builder.Configuration.GetSection("TorroZo:Kortex:GeographicSecurity"));
+services.AddSingleton<GeoLocationService>();
+services.AddOEliteService<GeographicAnalyticsService>();
+services.AddOEliteService<GeographicSecurityService>();
+services.AddSingleton<LoadBalancingRepository>();
+services.AddOEliteService<LoadBalancingService>();
+services.AddOEliteService<TorroZo.Services.Kortex.Health.HealthCheckService>();
+services.AddSingleton<ITrafficPredictionEngine>(sp => new TrafficPredictionEngine(
+    sp.GetRequiredService<ILogger<TrafficPredictionEngine>>(), sp.GetRequiredService<IConfiguration>()));
+
 var app = builder.Build();
 
 // Each IOEliteService is initialized once before the program serves; a hosted one is
@@ -31,6 +47,9 @@ foreach (var type in app.Services.GetRequiredService<OEliteServiceTypes>())
     var service = (IOEliteService)app.Services.GetRequiredService(type);
     if (service is not IHostedService) await service.InitializeAsync();
 }
+
+// LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
+await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
 
 app.Run();
 

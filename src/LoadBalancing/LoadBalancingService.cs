@@ -322,6 +322,7 @@ public class LoadBalancingService: IOEliteService
     /// </summary>
     public async Task UpdateTargetHealthAsync(DbObjectId targetId, HealthStatus status, int responseTimeMs = 0)
     {
+        foreach (var target in _activeConfigurations.Values.SelectMany(c => c.Targets).Where(t => t.Id == targetId)) target.HealthStatus = status;
         await this._loadBalancingRepository.UpdateTargetHealthAsync(targetId, status, responseTimeMs);
     }
     
@@ -547,7 +548,7 @@ public class LoadBalancingService: IOEliteService
             
             // Only a status is written here. The overload's response-time argument is left at its
             // default, unlike the periodic checks, which record a measured time.
-            await this._loadBalancingRepository.UpdateTargetHealthAsync(target.Id, status);
+            await this.UpdateTargetHealthAsync(target.Id, status);
             
             this._logger.LogDebug("Health check initialized for target {Host}:{Port} - Status: {Status}", 
                 target.Host, target.Port, status);
@@ -582,7 +583,7 @@ public class LoadBalancingService: IOEliteService
                 var responseTime = (int)(DateTime.UtcNow - startTime).TotalMilliseconds;
                 var status = isHealthy ? HealthStatus.Healthy : HealthStatus.Unhealthy;
 
-                await this._loadBalancingRepository.UpdateTargetHealthAsync(target.Id, status, responseTime);
+                await this.UpdateTargetHealthAsync(target.Id, status, responseTime);
                 
                 this._logger.LogTrace("Health check for {Host}:{Port} - Status: {Status}, Response: {ResponseTime}ms", 
                     target.Host, target.Port, status, responseTime);
@@ -592,7 +593,7 @@ public class LoadBalancingService: IOEliteService
                 this._logger.LogWarning(ex, "Health check failed for target {Host}:{Port}", target.Host, target.Port);
                 
                 // Mark as unhealthy on failure
-                await this._loadBalancingRepository.UpdateTargetHealthAsync(target.Id, HealthStatus.Unhealthy, 0);
+                await this.UpdateTargetHealthAsync(target.Id, HealthStatus.Unhealthy, 0);
             }
         });
 
