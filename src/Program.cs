@@ -7,6 +7,9 @@ using TorroZo.Services.Kortex.Performance;
 using TorroZo.Common.Kortex.Configuration;
 using TorroZo.Data.Repositories.Kortex.Configuration;
 using TorroZo.Services.Kortex.Configuration;
+using TorroZo.Services.Kortex.GeoLocation;
+using TorroZo.Services.Kortex.LoadBalancing;
+using TorroZo.Data.Repositories.Kortex.LoadBalancing;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -39,6 +42,18 @@ services.AddSingleton(sp => ActivatorUtilities.CreateInstance<AuthenticatedConfi
 // MultiCloud
 services.AddOEliteService<MultiCloudCdnService>();
 services.AddOEliteService<MultiCloudOrchestrationService>();
+// GeoLocation, LoadBalancing, Health
+services.Configure<GeoLocationConfig>(builder.Configuration.GetSection("TorroZo:Kortex:GeoLocation"));
+services.Configure<GeographicAnalyticsConfig>(builder.Configuration.GetSection("TorroZo:Kortex:GeographicAnalytics"));
+services.Configure<GeographicSecurityConfig>(builder.Configuration.GetSection("TorroZo:Kortex:GeographicSecurity"));
+services.AddSingleton<GeoLocationService>();
+services.AddOEliteService<GeographicAnalyticsService>();
+services.AddOEliteService<GeographicSecurityService>();
+services.AddSingleton<LoadBalancingRepository>();
+services.AddOEliteService<LoadBalancingService>();
+services.AddOEliteService<TorroZo.Services.Kortex.Health.HealthCheckService>();
+services.AddSingleton<ITrafficPredictionEngine>(sp => new TrafficPredictionEngine(
+    sp.GetRequiredService<ILogger<TrafficPredictionEngine>>(), sp.GetRequiredService<IConfiguration>()));
 
 var app = builder.Build();
 
@@ -54,6 +69,8 @@ foreach (var type in app.Services.GetRequiredService<OEliteServiceTypes>())
 await app.Services.GetRequiredService<ConfigurationManagementService>().InitializeDefaultNeuronsAsync();
 app.MapPost("/api/configuration/get", (ConfigurationRequest request, ConfigurationManagementService management)
     => management.GetConfigurationAsync(request));
+// LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
+await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
 
 app.Run();
 
