@@ -10,6 +10,8 @@ using TorroZo.Services.Kortex.Configuration;
 using TorroZo.Services.Kortex.GeoLocation;
 using TorroZo.Services.Kortex.LoadBalancing;
 using TorroZo.Data.Repositories.Kortex.LoadBalancing;
+using TorroZo.Services.Kortex.Dns;
+using TorroZo.Data.Repositories.Kortex.Dns;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -54,6 +56,11 @@ services.AddOEliteService<LoadBalancingService>();
 services.AddOEliteService<TorroZo.Services.Kortex.Health.HealthCheckService>();
 services.AddSingleton<ITrafficPredictionEngine>(sp => new TrafficPredictionEngine(
     sp.GetRequiredService<ILogger<TrafficPredictionEngine>>(), sp.GetRequiredService<IConfiguration>()));
+// Dns
+services.AddSingleton<DnsRepository>();
+services.AddOEliteService<DnsService>();
+services.AddSingleton<IDnsZoneResolver>(sp => sp.GetRequiredService<DnsService>());
+services.AddSingleton<DnsForwarderService>();
 
 var app = builder.Build();
 

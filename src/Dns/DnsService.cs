@@ -18,6 +18,8 @@ public class DnsService :
     private readonly  ILogger<DnsService> _logger;
     private readonly Dictionary<string, Zone> _zoneCache = new();
     private readonly object _cacheLock = new();
+    // Cancelled on refresh, which drops every cached record list at once.
+    private CancellationTokenSource _recordCacheReset = new();
 
     public DnsService(
         DnsRepository dnsRepository,
@@ -149,7 +151,8 @@ public class DnsService :
         var records = await _dnsRepository.GetRecordsAsync(zoneId, normalizedName, type).ConfigureAwait(false);
 
         // Cache for 5 minutes (default)
-        _cache.Set(cacheKey, records, TimeSpan.FromMinutes(5));
+        _cache.Set(cacheKey, records, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5) }
+            .AddExpirationToken(new Microsoft.Extensions.Primitives.CancellationChangeToken(_recordCacheReset.Token)));
 
         return records;
     }
@@ -328,7 +331,7 @@ public class DnsService :
     public async Task RefreshZoneCacheAsync()
     {
         await LoadZonesIntoCache().ConfigureAwait(false);
-        _cache.Remove("dns_record_");
+        Interlocked.Exchange(ref _recordCacheReset, new()).Cancel();
     }
 
     public async Task RefreshConfigurationAsync()
