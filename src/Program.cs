@@ -54,6 +54,10 @@ services.AddOEliteService<LoadBalancingService>();
 services.AddOEliteService<TorroZo.Services.Kortex.Health.HealthCheckService>();
 services.AddSingleton<ITrafficPredictionEngine>(sp => new TrafficPredictionEngine(
     sp.GetRequiredService<ILogger<TrafficPredictionEngine>>(), sp.GetRequiredService<IConfiguration>()));
+// AI: one TrafficOptimizationService, also handed out as ITrafficOptimizationService
+services.AddOEliteService<TorroZo.Services.Kortex.AI.TrafficOptimizationService>();
+services.AddSingleton<TorroZo.Services.Kortex.AI.ITrafficOptimizationService>(sp =>
+    sp.GetRequiredService<TorroZo.Services.Kortex.AI.TrafficOptimizationService>());
 
 var app = builder.Build();
 

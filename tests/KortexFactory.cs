@@ -32,6 +32,9 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["TorroZo:Kortex:GeographicSecurity:SuspiciousTrafficMode"] = "Challenge",
         // LoadBalancing: the prediction models train every minute
         ["TorroZo:Kortex:AI:ModelUpdateIntervalMinutes"] = "1",
+        // AI: traffic optimisation every second, retraining every minute
+        ["TorroZo:Kortex:AI:OptimizationIntervalSeconds"] = "1",
+        ["TorroZo:Kortex:AI:ModelRetrainingIntervalMinutes"] = "1",
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
