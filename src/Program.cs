@@ -61,6 +61,10 @@ services.AddSingleton<DnsRepository>();
 services.AddOEliteService<DnsService>();
 services.AddSingleton<IDnsZoneResolver>(sp => sp.GetRequiredService<DnsService>());
 services.AddSingleton<DnsForwarderService>();
+// AI: one TrafficOptimizationService, also handed out as ITrafficOptimizationService
+services.AddOEliteService<TorroZo.Services.Kortex.AI.TrafficOptimizationService>();
+services.AddSingleton<TorroZo.Services.Kortex.AI.ITrafficOptimizationService>(sp =>
+    sp.GetRequiredService<TorroZo.Services.Kortex.AI.TrafficOptimizationService>());
 
 var app = builder.Build();
 
