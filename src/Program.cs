@@ -10,6 +10,9 @@ using TorroZo.Services.Kortex.Configuration;
 using TorroZo.Services.Kortex.GeoLocation;
 using TorroZo.Services.Kortex.LoadBalancing;
 using TorroZo.Data.Repositories.Kortex.LoadBalancing;
+using TorroZo.Common.Global;
+using TorroZo.Data.Repositories.Kortex.Security;
+using TorroZo.Services.Kortex.Authentication;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -54,6 +57,16 @@ services.AddOEliteService<LoadBalancingService>();
 services.AddOEliteService<TorroZo.Services.Kortex.Health.HealthCheckService>();
 services.AddSingleton<ITrafficPredictionEngine>(sp => new TrafficPredictionEngine(
     sp.GetRequiredService<ILogger<TrafficPredictionEngine>>(), sp.GetRequiredService<IConfiguration>()));
+// Authentication
+services.AddSingleton<OeCore>();
+services.AddSingleton<AuthenticationRepository>();
+services.AddOEliteService<AuthenticationService>();
+services.AddDistributedMemoryCache();
+services.AddHttpClient("NexusProxy");
+services.AddOEliteService<NexusProxyService>();
+services.AddHttpClient(nameof(TorroZoAuthenticationService));
+services.AddSingleton<TorroZoAuthenticationService>();
+services.AddSingleton<AuthenticatedHttpClientService>();
 
 var app = builder.Build();
 
@@ -71,6 +84,21 @@ app.MapPost("/api/configuration/get", (ConfigurationRequest request, Configurati
     => management.GetConfigurationAsync(request));
 // LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
 await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
+// Authentication: the JWT gate of management hosts (the conditional middleware around the JWT one, both
+// ahead of the same next step), and the token endpoints the program's clients call, proxied to the sign-in service.
+app.Use(next => ActivatorUtilities.CreateInstance<ConditionalJwtMiddleware>(app.Services, next,
+    ActivatorUtilities.CreateInstance<JwtValidationMiddleware>(app.Services, next)).InvokeAsync);
+static async Task<Dictionary<string, string>> SignInForm(HttpRequest request)
+    => (await request.ReadFormAsync()).ToDictionary(f => f.Key, f => f.Value.ToString());
+static IResult SignInAnswer(NexusAuthResponse answer) => answer.StatusCode > 0
+    ? Results.Content(answer.Body, answer.ContentType ?? "application/json", statusCode: answer.StatusCode)
+    : Results.Json(new { error = answer.ErrorCode, error_description = answer.ErrorDescription }, statusCode: 503);
+app.MapPost("/auth/token", async (HttpRequest request, NexusProxyService nexus)
+    => SignInAnswer(await nexus.ProxyTokenRequestAsync(await SignInForm(request))));
+app.MapPost("/auth/refresh", async (HttpRequest request, NexusProxyService nexus)
+    => SignInAnswer(await nexus.ProxyRefreshTokenAsync(await SignInForm(request))));
+app.MapPost("/auth/validate-token", async (Dictionary<string, string> body, NexusProxyService nexus)
+    => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(503));
 
 app.Run();
 

@@ -32,6 +32,8 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["TorroZo:Kortex:GeographicSecurity:SuspiciousTrafficMode"] = "Challenge",
         // LoadBalancing: the prediction models train every minute
         ["TorroZo:Kortex:AI:ModelUpdateIntervalMinutes"] = "1",
+        // Authentication: the JWT signing key file
+        ["TorroZo:Kortex:JWT:KeyFilePath"] = Path.Combine(DataFolder, "jwt-signing.key"),
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -39,6 +41,11 @@ public class KortexFactory : WebApplicationFactory<Program>
         builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings));
         // ConfigurationClientService posts to the program itself: here, the in-memory server.
         builder.ConfigureServices(services => services.AddHttpClient<ConfigurationClientService>()
+            .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
+        // So do the clients that get a token from the program's token endpoint.
+        builder.ConfigureServices(services => services.AddHttpClient(nameof(AuthenticatedConfigurationClientService))
+            .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
+        builder.ConfigureServices(services => services.AddHttpClient(nameof(TorroZo.Common.Kortex.Configuration.TorroZoAuthenticationService))
             .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
         builder.ConfigureLogging(logging => logging.AddProvider(Logs));
     }

@@ -505,20 +505,20 @@ public class AuthenticationService : IOEliteService
                 {
                     // Load JWT settings from configuration service
                     var configIssuer = await configService.GetConfigurationValueAsync(
-                        configCat: "system.auth", 
-                        configKey: "jwt.issuer");
+                        setName: "system.auth", 
+                        keyPath: "jwt.issuer");
                         
                     var configAudience = await configService.GetConfigurationValueAsync(
-                        configCat: "system.auth", 
-                        configKey: "jwt.audience");
+                        setName: "system.auth", 
+                        keyPath: "jwt.audience");
                         
                     var configKey = await configService.GetConfigurationValueAsync(
-                        configCat: "system.auth", 
-                        configKey: "jwt.key");
+                        setName: "system.auth", 
+                        keyPath: "jwt.key");
                         
                     var configExpiry = await configService.GetConfigurationValueAsync<int>(
-                        configCat: "system.auth", 
-                        configKey: "jwt.expireMinutes");
+                        setName: "system.auth", 
+                        keyPath: "jwt.expireMinutes");
                     
                     if (!string.IsNullOrEmpty(configIssuer))
                         config.Issuer = configIssuer;

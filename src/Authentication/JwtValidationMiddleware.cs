@@ -166,7 +166,7 @@ public class JwtValidationMiddleware
     {
         try
         {
-            var tokenHandler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler();
+            var tokenHandler = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler { MapInboundClaims = false };
             var validationResult = await tokenHandler.ValidateTokenAsync(token, _tokenValidationParameters);
             
             if (!validationResult.IsValid)

@@ -257,7 +257,7 @@ public class NexusProxyService(
             }
             
             // Use load balancing to select a healthy target
-            var selectedTargets = await loadBalancingService.SelectTargetsAsync(targets.ToList());
+            var selectedTargets = await loadBalancingService.SelectTargetsAsync(targets.ToList(), System.Net.IPAddress.Loopback, LoadBalancingStrategy.RoundRobin);
             // Only the first selected target is used; there is no retry on another instance when
             // this one fails.
             var healthyTarget = selectedTargets?.FirstOrDefault();
