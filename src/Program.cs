@@ -12,6 +12,8 @@ using TorroZo.Services.Kortex.LoadBalancing;
 using TorroZo.Data.Repositories.Kortex.LoadBalancing;
 using TorroZo.Services.Kortex.Dns;
 using TorroZo.Data.Repositories.Kortex.Dns;
+using TorroZo.Services.Kortex.Cdn;
+using TorroZo.Data.Repositories.Kortex.Cdn;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -61,6 +63,16 @@ services.AddSingleton<DnsRepository>();
 services.AddOEliteService<DnsService>();
 services.AddSingleton<IDnsZoneResolver>(sp => sp.GetRequiredService<DnsService>());
 services.AddSingleton<DnsForwarderService>();
+// Cdn (each service that takes an HttpClient gets its own from the factory; CdnService loads the S3 endpoints at start)
+services.AddTransient(sp => sp.GetRequiredService<IHttpClientFactory>().CreateClient());
+services.AddSingleton<CdnRepository>();
+services.AddOEliteService<S3Service>();
+services.AddOEliteService<CdnContentReplicationService>();
+services.AddOEliteService<CdnEdgeHealthMonitorService>();
+services.AddOEliteService<CdnFailoverSlaMonitorService>();
+services.AddOEliteService<CdnGeographicFailoverService>();
+services.AddOEliteService<CdnFailoverTestService>();
+services.AddOEliteService<CdnService>();
 
 var app = builder.Build();
 

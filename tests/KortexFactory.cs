@@ -36,11 +36,17 @@ public class KortexFactory : WebApplicationFactory<Program>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings));
+        builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings).AddInMemoryCollection(Cdn.MotoServer.Settings()));
         // ConfigurationClientService posts to the program itself: here, the in-memory server.
         builder.ConfigureServices(services => services.AddHttpClient<ConfigurationClientService>()
             .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
         builder.ConfigureLogging(logging => logging.AddProvider(Logs));
+        // The CDN failover test fetches content from the tests' own HTTPS server: its certificate is trusted.
+        builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(http => http.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = (_, certificate, _, errors)
+                => errors == System.Net.Security.SslPolicyErrors.None || certificate?.Thumbprint == Cdn.TlsContentServer.Certificate.Thumbprint
+        })));
     }
 
     /// <summary>Every message the program logs, for jobs whose only result is a log line.</summary>

@@ -29,7 +29,9 @@ public enum FailoverReason
     RegionUnhealthy,
     RegionNotAvailable,
     PerformanceDegradation,
-    NoHealthyRegions
+    NoHealthyRegions,
+    RegionDown = RegionNotAvailable,
+    TooManyUnhealthyServers = RegionUnhealthy
 }
 
 /// <summary>

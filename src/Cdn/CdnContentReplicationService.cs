@@ -87,7 +87,7 @@ public class CdnContentReplicationService : IOEliteService
             _activeJobs.TryAdd(jobId, job);
 
             // For high priority jobs, process immediately
-            if (priority == ReplicationPriority.High)
+            if (priority >= ReplicationPriority.High)
             {
                 // High-priority jobs run on the caller's await, outside the five-slot semaphore.
                 // Once the job is InProgress, later timer sweeps skip it because they only select
@@ -124,11 +124,11 @@ public class CdnContentReplicationService : IOEliteService
 
     private async Task ProcessReplicationQueueAsync()
     {
-        // This takes a snapshot of the queued jobs, ordered by ascending Priority enum value and
-        // then oldest first. Jobs added after this point wait for the next tick.
+        // This takes a snapshot of the queued jobs, highest Priority first and then oldest first.
+        // Jobs added after this point wait for the next tick.
         var pendingJobs = _activeJobs.Values
             .Where(j => j.Status == ReplicationJobStatus.Queued)
-            .OrderBy(j => j.Priority)
+            .OrderByDescending(j => j.Priority)
             .ThenBy(j => j.CreatedAt)
             .ToList();
 
@@ -290,8 +290,7 @@ public class CdnContentReplicationService : IOEliteService
                 {
                     try
                     {
-                        await _s3Service.StoreContentAsync(endpoint, job.ContentId, content);
-                        return true;
+                        return await _s3Service.StoreContentAsync(endpoint, job.ContentId, content);
                     }
                     catch (Exception ex)
                     {

@@ -3,3 +3,6 @@ namespace TorroZo.Restme.Utils { }
 namespace TorroZo.Common.Kortex { }
 namespace TorroZo.Services.Kortex.Models { }
 namespace TorroZo.Services.Kortex.Edge { }
+namespace TorroZo.Services.Kortex.Analytics { }
+// Imported by Cdn/BasicServices.cs; its types come with src/Authentication (issue 13), then this line can go.
+namespace TorroZo.Services.Kortex.Authentication { }
