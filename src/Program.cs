@@ -15,6 +15,8 @@ using TorroZo.Data.Repositories.Kortex.Dns;
 using TorroZo.Common.Global;
 using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Services.Kortex.Authentication;
+using TorroZo.Services.Kortex.Cdn;
+using TorroZo.Data.Repositories.Kortex.Cdn;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -78,6 +80,16 @@ services.AddOEliteService<NexusProxyService>();
 services.AddHttpClient(nameof(TorroZoAuthenticationService));
 services.AddSingleton<TorroZoAuthenticationService>();
 services.AddSingleton<AuthenticatedHttpClientService>();
+// Cdn (each service that takes an HttpClient gets its own from the factory; CdnService loads the S3 endpoints at start)
+services.AddTransient(sp => sp.GetRequiredService<IHttpClientFactory>().CreateClient());
+services.AddSingleton<CdnRepository>();
+services.AddOEliteService<S3Service>();
+services.AddOEliteService<CdnContentReplicationService>();
+services.AddOEliteService<CdnEdgeHealthMonitorService>();
+services.AddOEliteService<CdnFailoverSlaMonitorService>();
+services.AddOEliteService<CdnGeographicFailoverService>();
+services.AddOEliteService<CdnFailoverTestService>();
+services.AddOEliteService<CdnService>();
 
 var app = builder.Build();
 

@@ -3,3 +3,4 @@ namespace TorroZo.Restme.Utils { }
 namespace TorroZo.Common.Kortex { }
 namespace TorroZo.Services.Kortex.Models { }
 namespace TorroZo.Services.Kortex.Edge { }
+namespace TorroZo.Services.Kortex.Analytics { }
