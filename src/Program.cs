@@ -12,6 +12,8 @@ using TorroZo.Services.Kortex.LoadBalancing;
 using TorroZo.Data.Repositories.Kortex.LoadBalancing;
 using TorroZo.Services.Kortex.Dns;
 using TorroZo.Data.Repositories.Kortex.Dns;
+using TorroZo.Services.Kortex.Security;
+using TorroZo.Data.Repositories.Kortex.Security;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -61,6 +63,15 @@ services.AddSingleton<DnsRepository>();
 services.AddOEliteService<DnsService>();
 services.AddSingleton<IDnsZoneResolver>(sp => sp.GetRequiredService<DnsService>());
 services.AddSingleton<DnsForwarderService>();
+// Certificates
+services.AddSingleton<CertificateRepository>();
+services.AddHttpClient(nameof(AcmeClientService));
+services.AddSingleton(sp => ActivatorUtilities.CreateInstance<AcmeClientService>(sp,
+    sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(AcmeClientService))));
+services.AddOEliteService<CertificateManagementService>();
+services.AddHostedSingleton<CertificateRenewalBackgroundService>();
+services.AddOEliteService<DnsChallengeService>();
+services.AddHostedSingleton<UnifiedCertificateManagementService>();
 
 var app = builder.Build();
 
@@ -78,6 +89,10 @@ app.MapPost("/api/configuration/get", (ConfigurationRequest request, Configurati
     => management.GetConfigurationAsync(request));
 // LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
 await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
+// Certificates: the ACME account is set up at start when the ACME server answers, else on the first
+// request (the service logs why); the certificate store's host loop does not initialize it, so it is here.
+try { await app.Services.GetRequiredService<AcmeClientService>().InitializeAsync(); } catch (Exception) { }
+await app.Services.GetRequiredService<UnifiedCertificateManagementService>().InitializeAsync();
 
 app.Run();
 

@@ -3,3 +3,5 @@ namespace TorroZo.Restme.Utils { }
 namespace TorroZo.Common.Kortex { }
 namespace TorroZo.Services.Kortex.Models { }
 namespace TorroZo.Services.Kortex.Edge { }
+namespace TorroZo.Services.Kortex.Services.Shared { }
+namespace Certes.Acme.Resource { }

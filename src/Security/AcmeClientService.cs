@@ -44,8 +44,8 @@ public class AcmeClientService : IOEliteService
         _serviceProvider = serviceProvider;
 
         var letsEncryptServer = _configuration["kortex:certificates:letsEncryptServer"] ?? "";
-        // The check is case-sensitive, and a missing setting means production. Only the presence
-        // of "staging" matters; the configured URL itself is not used.
+        // The check is case-sensitive, and a missing setting means production. A setting that is a
+        // URL is the directory itself.
         _useStagingEnvironment = letsEncryptServer.Contains("staging");
         
         // letsEncryptEmail takes precedence over email. Construction fails if neither is set.
@@ -53,7 +53,8 @@ public class AcmeClientService : IOEliteService
                 _configuration["kortex:certificates:email"] ??
                 throw new InvalidOperationException("ACME email configuration is required");
         
-        _acmeDirectoryUrl = _useStagingEnvironment 
+        _acmeDirectoryUrl = Uri.IsWellFormedUriString(letsEncryptServer, UriKind.Absolute) ? letsEncryptServer
+            : _useStagingEnvironment
             ? "https://acme-staging-v02.api.letsencrypt.org/directory"
             : "https://acme-v02.api.letsencrypt.org/directory";
 
@@ -109,10 +110,11 @@ public class AcmeClientService : IOEliteService
             }
             
             // Finalize order
-            var certificateChain = await FinalizeOrderAsync(orderUrl, domain, subjectAlternativeNames);
+            using var certificateKey = RSA.Create(2048);
+            var certificateChain = await FinalizeOrderAsync(orderUrl, domain, subjectAlternativeNames, certificateKey);
             
             // Store certificate
-            var certificate = await StoreCertificateAsync(domain, certificateChain);
+            var certificate = await StoreCertificateAsync(domain, certificateChain, certificateKey);
             
             _logger.LogInformation("Successfully obtained ACME certificate for domain {Domain}", domain);
             return certificate;
@@ -343,12 +345,10 @@ public class AcmeClientService : IOEliteService
             {
                 // Store in system.acme.challenges configuration setting
                 await configService.SetConfigurationValueAsync(
-                    key: "system.acme.challenges",
-                    instanceKey: $"{domain}.{token}",
+                    setName: "system.acme.challenges",
+                    keyPath: $"{domain}.{token}",
                     value: keyAuthorization,
-                    type: Common.Kortex.Configuration.ConfigurationType.String,
-                    description: null,
-                    isRequired: null);
+                    type: Common.Kortex.Configuration.ConfigurationType.String);
                 
                 _logger.LogInformation("Stored ACME challenge in configuration for {Domain}/{Token}", domain, token);
             }
@@ -421,12 +421,12 @@ public class AcmeClientService : IOEliteService
         throw new TimeoutException("Challenge validation timed out");
     }
 
-    private async Task<string> FinalizeOrderAsync(string orderUrl, string domain, List<string>? sans)
+    private async Task<string> FinalizeOrderAsync(string orderUrl, string domain, List<string>? sans, RSA certificateKey)
     {
         _logger.LogDebug("Finalizing ACME order for domain {Domain}", domain);
         
         // Generate certificate signing request (CSR)
-        var csr = CreateCertificateSigningRequest(domain, sans);
+        var csr = CreateCertificateSigningRequest(domain, sans, certificateKey);
         var csrBase64 = Convert.ToBase64String(csr).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         
         var finalizeRequest = new { csr = csrBase64 };
@@ -444,24 +444,21 @@ public class AcmeClientService : IOEliteService
         return certificateChain;
     }
 
-    private byte[] CreateCertificateSigningRequest(string domain, List<string>? sans)
+    private byte[] CreateCertificateSigningRequest(string domain, List<string>? sans, RSA rsa)
     {
-        // The key for the certificate is generated here for each CSR and disposed when this method
-        // returns.
-        using var rsa = RSA.Create(2048);
-        
+        // The certificate's key is made for each request and kept with the certificate.
+
         var request = new CertificateRequest(
             $"CN={domain}",
             rsa,
             HashAlgorithmName.SHA256,
             RSASignaturePadding.Pkcs1);
         
-        // Add SANs if provided
-        if (sans != null && sans.Any())
+        // The domain and any alternative names go in the SAN extension, where the server reads the names
         {
             var sanBuilder = new SubjectAlternativeNameBuilder();
             sanBuilder.AddDnsName(domain);
-            foreach (var san in sans)
+            foreach (var san in sans ?? [])
             {
                 sanBuilder.AddDnsName(san);
             }
@@ -499,7 +496,7 @@ public class AcmeClientService : IOEliteService
         throw new TimeoutException("Certificate issuance timed out");
     }
 
-    private async Task<Certificate> StoreCertificateAsync(string domain, string certificateChain)
+    private async Task<Certificate> StoreCertificateAsync(string domain, string certificateChain, RSA certificateKey)
     {
         _logger.LogDebug("Storing certificate for domain {Domain}", domain);
         
@@ -524,6 +521,7 @@ public class AcmeClientService : IOEliteService
             ExpiresAt = mainCertificate.NotAfter,
             CertificateData = certificateChain,
             CertificateDataBytes = Encoding.UTF8.GetBytes(certificateChain),
+            PrivateKeyData = certificateKey.ExportRSAPrivateKeyPem(),
             SubjectAlternativeNames = ExtractSubjectAlternativeNames(mainCertificate),
             Thumbprint = mainCertificate.Thumbprint,
             SerialNumber = mainCertificate.SerialNumber,
@@ -615,7 +613,7 @@ public class AcmeClientService : IOEliteService
         var content = new StringContent(
             JsonSerializer.Serialize(jws),
             Encoding.UTF8,
-            "application/jose+json");
+            new System.Net.Http.Headers.MediaTypeHeaderValue("application/jose+json"));
         
         var response = await _httpClient.PostAsync(url, content);
         
@@ -630,11 +628,11 @@ public class AcmeClientService : IOEliteService
 
     private async Task<string> GetNonceAsync()
     {
-        // A cached nonce is returned as is; the directory and the newNonce endpoint are only hit
-        // when none has been seen yet.
-        if (_nonce != null)
+        // A nonce is good for one request, so the cached one is taken; the directory and the
+        // newNonce endpoint are only hit when none is left (as when requests run at once).
+        if (Interlocked.Exchange(ref _nonce, null) is { } cached)
         {
-            return _nonce;
+            return cached;
         }
         
         // Fetch new nonce
@@ -643,8 +641,7 @@ public class AcmeClientService : IOEliteService
         
         if (response.Headers.TryGetValues("Replay-Nonce", out var nonceValues))
         {
-            _nonce = nonceValues.FirstOrDefault();
-            return _nonce ?? throw new InvalidOperationException("Failed to get nonce");
+            return nonceValues.FirstOrDefault() ?? throw new InvalidOperationException("Failed to get nonce");
         }
         
         throw new InvalidOperationException("Failed to get nonce from ACME server");

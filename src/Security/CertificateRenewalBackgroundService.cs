@@ -277,8 +277,8 @@ public class CertificateRenewalBackgroundService : BackgroundService
                     {
                         // Store certificate renewal timestamp in configuration
                         await configService.SetConfigurationValueAsync(
-                            scope: "system.certificates",
-                            key: $"lastRenewal.{domain}",
+                            setName: "system.certificates",
+                            keyPath: $"lastRenewal.{domain}",
                             value: DateTime.UtcNow.ToString("O"),
                             type: TorroZo.Common.Kortex.Configuration.ConfigurationType.String
                         );
@@ -355,8 +355,8 @@ public class CertificateRenewalBackgroundService : BackgroundService
                         // One key per domain, so a repeated failure overwrites the earlier health
                         // entry instead of adding a new one.
                         await configService.SetConfigurationValueAsync(
-                            scope: "system.health",
-                            key: $"certificate.failure.{certificate.CommonName}",
+                            setName: "system.health",
+                            keyPath: $"certificate.failure.{certificate.CommonName}",
                             value: System.Text.Json.JsonSerializer.Serialize(alertData),
                             type: TorroZo.Common.Kortex.Configuration.ConfigurationType.String
                         );

@@ -50,7 +50,7 @@ public class DnsChallengeService : IOEliteService
         try
         {
             var challengeName = $"_acme-challenge.{domain}";
-            var challengeValue = keyAuth; // For DNS-01 challenge, we directly use the key authorization
+            var challengeValue = TxtValue(keyAuth); // For DNS-01, the base64url SHA-256 digest of the key authorization
             
             _logger.LogInformation("Creating DNS challenge record for domain {Domain}", domain);
             
@@ -151,11 +151,11 @@ public class DnsChallengeService : IOEliteService
             // Query DNS to verify the record exists
             var records = await QueryTxtRecordsAsync(challenge.ChallengeName);
             
-            // The match ignores case, so a stored value differing from the key authorization only
+            // The match ignores case, so a stored value differing from the expected digest only
             // in letter case still counts as valid. Only records in the zone database are read
             // here, not a live DNS lookup.
             var validRecord = records.FirstOrDefault(r => 
-                r.Value.Equals(expectedKeyAuth, StringComparison.OrdinalIgnoreCase));
+                r.Value.Equals(TxtValue(expectedKeyAuth), StringComparison.OrdinalIgnoreCase));
                 
             if (validRecord != null)
             {
@@ -243,7 +243,7 @@ public class DnsChallengeService : IOEliteService
             }
             
             // Find the zone
-            var zone = await _dnsService.GetZoneAsync(zoneName);
+            var zone = await FindZoneAsync(zoneName);
             if (zone == null)
             {
                 _logger.LogError("Zone not found for challenge: {ZoneName}", zoneName);
@@ -298,7 +298,7 @@ public class DnsChallengeService : IOEliteService
             }
             
             // Find the zone
-            var zone = await _dnsService.GetZoneAsync(zoneName);
+            var zone = await FindZoneAsync(zoneName);
             if (zone == null)
             {
                 _logger.LogError("Zone not found for challenge: {ZoneName}", zoneName);
@@ -358,7 +358,7 @@ public class DnsChallengeService : IOEliteService
                 var zoneName = ExtractZoneFromChallengeName(name);
                 if (!string.IsNullOrEmpty(zoneName))
                 {
-                    var zone = await _dnsService.GetZoneAsync(zoneName);
+                    var zone = await FindZoneAsync(zoneName);
                     if (zone != null)
                     {
                         // Replaces the empty list. Unknown zones or names that give an empty zone
@@ -381,6 +381,21 @@ public class DnsChallengeService : IOEliteService
         }
     }
     
+    /// <summary>The zone that holds a name: the name itself or its nearest parent that is a zone.</summary>
+    private async Task<Zone?> FindZoneAsync(string name)
+    {
+        for (var labels = name.Split('.'); labels.Length > 0; labels = labels[1..])
+        {
+            if (await _dnsService.GetZoneAsync(string.Join('.', labels)) is { } zone) return zone;
+        }
+        return null;
+    }
+
+    /// <summary>The TXT value of a DNS-01 challenge (RFC 8555, 8.4).</summary>
+    private static string TxtValue(string keyAuth)
+        => Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(keyAuth)))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
     private string ExtractZoneFromChallengeName(string challengeName)
     {
         if (string.IsNullOrEmpty(challengeName))

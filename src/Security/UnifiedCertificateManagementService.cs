@@ -158,9 +158,8 @@ public class UnifiedCertificateManagementService : BackgroundService, IOEliteSer
         {
             try
             {
-                // Only the public certificate is decoded here, so the returned object carries no
-                // private key.
-                var x509Cert = new X509Certificate2(Convert.FromBase64String(certificate.CertificateData));
+                // The certificate comes with its private key, so it can serve TLS.
+                var x509Cert = X509Certificate2.CreateFromPem(certificate.CertificateData, certificate.PrivateKeyData);
                 // Cached under the requested domain as given, so lookups with different casing are
                 // separate entries.
                 _certificateCache[domain] = x509Cert;
@@ -217,9 +216,11 @@ public class UnifiedCertificateManagementService : BackgroundService, IOEliteSer
     {
         try
         {
-            await Task.CompletedTask;
-            // Always false, so every request ends in the self-signed branch.
-            return false;
+            // Enabled by the letsencrypt settings of the settings store, as at start.
+            var configurationService = _serviceProvider.GetService<ConfigurationService>();
+            return configurationService != null
+                && await configurationService.GetConfigurationValueAsync<bool>("system.certificates", "letsencrypt.enabled")
+                && !string.IsNullOrEmpty(await configurationService.GetConfigurationValueAsync("system.certificates", "letsencrypt.email", null, (string?)null));
         }
         catch
         {
@@ -232,9 +233,17 @@ public class UnifiedCertificateManagementService : BackgroundService, IOEliteSer
     /// </summary>
     private async Task<X509Certificate2?> RequestLetsEncryptCertificateAsync(string domain, List<string>? additionalDomains)
     {
-        _logger.LogInformation("Let's Encrypt certificate request for {Domain} (implementation pending)", domain);
-        await Task.CompletedTask;
-        return null;
+        _logger.LogInformation("Let's Encrypt certificate request for {Domain}", domain);
+        try
+        {
+            var certificate = await _serviceProvider.GetRequiredService<AcmeClientService>().RequestCertificateAsync(domain, additionalDomains);
+            return _certificateCache[domain] = X509Certificate2.CreateFromPem(certificate.CertificateData, certificate.PrivateKeyData);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Let's Encrypt certificate request failed for {Domain}", domain);
+            return null;
+        }
     }
 
     /// <summary>
@@ -274,8 +283,8 @@ public class UnifiedCertificateManagementService : BackgroundService, IOEliteSer
             Issuer = cert.Issuer,
             ValidFrom = cert.NotBefore,
             ValidTo = cert.NotAfter,
-            CertificateData = Convert.ToBase64String(cert.Export(X509ContentType.Cert)),
-            PrivateKeyData = Convert.ToBase64String(rsa.ExportRSAPrivateKey()),
+            CertificateData = cert.ExportCertificatePem(),
+            PrivateKeyData = rsa.ExportRSAPrivateKeyPem(),
             Status = CertificateStatus.Active,
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow
@@ -428,7 +437,7 @@ public class UnifiedCertificateManagementService : BackgroundService, IOEliteSer
                     {
                         if (!string.IsNullOrEmpty(cert.CertificateData))
                         {
-                            var x509Cert = new X509Certificate2(Convert.FromBase64String(cert.CertificateData));
+                            var x509Cert = X509Certificate2.CreateFromPem(cert.CertificateData, cert.PrivateKeyData);
                             // Keyed by common name, so when two active rows share a name the one
                             // loaded later wins.
                             _certificateCache[cert.CommonName] = x509Cert;
