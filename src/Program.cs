@@ -75,6 +75,10 @@ services.AddHostedSingleton<UnifiedCertificateManagementService>();
 
 var app = builder.Build();
 
+// Certificates: the ACME account is set up at start, before the renewal loops run, when the ACME server
+// answers; else on the first request (the service logs why).
+try { await app.Services.GetRequiredService<AcmeClientService>().InitializeAsync(); } catch (Exception) { }
+
 // Each IOEliteService is initialized once before the program serves; a hosted one is
 // initialized by its own StartAsync when the host starts it.
 foreach (var type in app.Services.GetRequiredService<OEliteServiceTypes>())
@@ -89,9 +93,7 @@ app.MapPost("/api/configuration/get", (ConfigurationRequest request, Configurati
     => management.GetConfigurationAsync(request));
 // LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
 await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
-// Certificates: the ACME account is set up at start when the ACME server answers, else on the first
-// request (the service logs why); the certificate store's host loop does not initialize it, so it is here.
-try { await app.Services.GetRequiredService<AcmeClientService>().InitializeAsync(); } catch (Exception) { }
+// Certificates: the certificate store's host loop does not initialize it, so it is initialized here, once.
 await app.Services.GetRequiredService<UnifiedCertificateManagementService>().InitializeAsync();
 
 app.Run();

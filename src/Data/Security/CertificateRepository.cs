@@ -5,7 +5,8 @@ namespace TorroZo.Data.Repositories.Kortex.Security;
 
 /// <summary>
 /// Certificates (table certificates) and the ACME account key (table acme_account_keys, one row).
-/// A certificate is active while IsActive is set and its Status is Active; of several active rows
+/// A certificate is active while IsActive is set and its Status is Active (both the default for a row
+/// that leaves them out); of several active rows
 /// for one common name (matched in any case) the one expiring last is the domain's current certificate.
 /// </summary>
 public class CertificateRepository(IConfiguration configuration)
@@ -30,9 +31,8 @@ public class CertificateRepository(IConfiguration configuration)
             .Where(c => string.Equals(c.CommonName, commonName, StringComparison.OrdinalIgnoreCase))
             .MaxBy(c => c.ExpiresAt);
 
-    public Task<List<Certificate>> GetActiveCertificatesAsync()
-        => QueryAsync("json_extract(data, '$.IsActive') = 1 AND json_extract(data, '$.Status') = $status",
-            ("$status", nameof(CertificateStatus.Active)));
+    public async Task<List<Certificate>> GetActiveCertificatesAsync()
+        => (await FindAllAsync()).Where(c => c.IsActive && c.Status == CertificateStatus.Active).ToList();
 
     /// <summary>Active certificates, the one expiring last for a name coming last.</summary>
     public async Task<List<Certificate>> GetActiveCertificatesForCacheAsync()
