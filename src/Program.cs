@@ -17,6 +17,8 @@ using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Services.Kortex.Authentication;
 using TorroZo.Services.Kortex.Cdn;
 using TorroZo.Data.Repositories.Kortex.Cdn;
+using TorroZo.Services.Kortex.Security;
+using TorroZo.Data.Repositories.Kortex.Security;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -90,8 +92,21 @@ services.AddOEliteService<CdnFailoverSlaMonitorService>();
 services.AddOEliteService<CdnGeographicFailoverService>();
 services.AddOEliteService<CdnFailoverTestService>();
 services.AddOEliteService<CdnService>();
+// Certificates
+services.AddSingleton<CertificateRepository>();
+services.AddHttpClient(nameof(AcmeClientService));
+services.AddSingleton(sp => ActivatorUtilities.CreateInstance<AcmeClientService>(sp,
+    sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(AcmeClientService))));
+services.AddOEliteService<CertificateManagementService>();
+services.AddHostedSingleton<CertificateRenewalBackgroundService>();
+services.AddOEliteService<DnsChallengeService>();
+services.AddHostedSingleton<UnifiedCertificateManagementService>();
 
 var app = builder.Build();
+
+// Certificates: the ACME account is set up at start, before the renewal loops run, when the ACME server
+// answers; else on the first request (the service logs why).
+try { await app.Services.GetRequiredService<AcmeClientService>().InitializeAsync(); } catch (Exception) { }
 
 // Each IOEliteService is initialized once before the program serves; a hosted one is
 // initialized by its own StartAsync when the host starts it.
@@ -122,6 +137,8 @@ app.MapPost("/auth/refresh", async (HttpRequest request, NexusProxyService nexus
     => SignInAnswer(await nexus.ProxyRefreshTokenAsync(await SignInForm(request))));
 app.MapPost("/auth/validate-token", async (Dictionary<string, string> body, NexusProxyService nexus)
     => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(503));
+// Certificates: the certificate store's host loop does not initialize it, so it is initialized here, once.
+await app.Services.GetRequiredService<UnifiedCertificateManagementService>().InitializeAsync();
 
 app.Run();
 

@@ -499,7 +499,7 @@ public class AuthenticationService : IOEliteService
                 // A scope is created because ConfigurationService is resolved from the container
                 // and may be registered as a scoped service.
                 using var scope = _serviceProvider.CreateScope();
-                var configService = scope.ServiceProvider.GetService<Services.Kortex.Configuration.ConfigurationService>();
+                var configService = scope.ServiceProvider.GetService<global::TorroZo.Services.Kortex.Configuration.ConfigurationService>();
                 
                 if (configService != null)
                 {
