@@ -90,6 +90,14 @@ services.AddOEliteService<CdnFailoverSlaMonitorService>();
 services.AddOEliteService<CdnGeographicFailoverService>();
 services.AddOEliteService<CdnFailoverTestService>();
 services.AddOEliteService<CdnService>();
+// Monitoring
+services.AddOEliteService<TorroZo.Services.Kortex.Monitoring.OpenTelemetryService>();
+services.AddOEliteService<TorroZo.Services.Kortex.Monitoring.HealthCheckService>();
+// EdgeComputing: the runtimes take a plain logger, so they are made here and initialized after the build
+services.AddSingleton(sp => new TorroZo.Services.Kortex.EdgeComputing.CSharpRuntime(
+    sp.GetRequiredService<ILoggerFactory>().CreateLogger<TorroZo.Services.Kortex.EdgeComputing.CSharpRuntime>()));
+services.AddSingleton(sp => new TorroZo.Services.Kortex.EdgeComputing.JavaScriptRuntime(
+    sp.GetRequiredService<ILoggerFactory>().CreateLogger<TorroZo.Services.Kortex.EdgeComputing.JavaScriptRuntime>()));
 
 var app = builder.Build();
 
@@ -122,6 +130,11 @@ app.MapPost("/auth/refresh", async (HttpRequest request, NexusProxyService nexus
     => SignInAnswer(await nexus.ProxyRefreshTokenAsync(await SignInForm(request))));
 app.MapPost("/auth/validate-token", async (Dictionary<string, string> body, NexusProxyService nexus)
     => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(503));
+// Monitoring: the health payload at /health on the management port (the program's own URL)
+app.MapGet("/health", (TorroZo.Services.Kortex.Monitoring.HealthCheckService health) => health.GetHealthCheckApiResponseAsync());
+// EdgeComputing: the runtimes are not IOEliteServices, so they are initialized here, once.
+await app.Services.GetRequiredService<TorroZo.Services.Kortex.EdgeComputing.CSharpRuntime>().InitializeAsync();
+await app.Services.GetRequiredService<TorroZo.Services.Kortex.EdgeComputing.JavaScriptRuntime>().InitializeAsync();
 
 app.Run();
 

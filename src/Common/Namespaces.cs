@@ -4,3 +4,5 @@ namespace TorroZo.Common.Kortex { }
 namespace TorroZo.Services.Kortex.Models { }
 namespace TorroZo.Services.Kortex.Edge { }
 namespace TorroZo.Services.Kortex.Analytics { }
+namespace TorroZo.Common.Kortex.Proxy { }
+namespace TorroZo.Services.Kortex.Proxy { }

@@ -23,6 +23,8 @@ public class CSharpRuntime : EdgeRuntime
         _references.Add(MetadataReference.CreateFromFile(typeof(object).Assembly.Location));
         _references.Add(MetadataReference.CreateFromFile(typeof(Console).Assembly.Location));
         _references.Add(MetadataReference.CreateFromFile(typeof(System.Text.Json.JsonSerializer).Assembly.Location));
+        // The function is handed an EdgeFunctionContext
+        _references.Add(MetadataReference.CreateFromFile(typeof(EdgeFunctionContext).Assembly.Location));
         
         await Task.CompletedTask;
     }

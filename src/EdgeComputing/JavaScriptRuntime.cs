@@ -1,3 +1,4 @@
+using Jint;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Kortex.Models;
@@ -131,11 +132,14 @@ public class JavaScriptRuntime : EdgeRuntime
                     })
                 });
 
-                // Wrap the JavaScript code in a CloudFlare Workers-style execution context
+                // Wrap the JavaScript code in a CloudFlare Workers-style execution context; a handler it
+                // exports through module.exports is called with the context
                 var wrappedCode = $@"
 (function() {{
+    var module = {{ exports: {{}} }}, exports = module.exports;
     try {{
         {code}
+        return typeof module.exports === 'function' ? module.exports(context) : undefined;
     }} catch (error) {{
         return Response.json({{ error: error.message }}, 500);
     }}

@@ -8,6 +8,7 @@ public class CdnConfiguration
     /// <summary>Base URL that content of this domain is fetched from; when empty, a URL is its own origin.</summary>
     public string? Origin { get; set; }
     public CdnGeographicConfiguration? Geographic { get; set; }
+    public EntityStatus Status { get; set; } = EntityStatus.Active;
 }
 
 /// <summary>The geographic part of a CDN configuration: the edge servers of each region.</summary>

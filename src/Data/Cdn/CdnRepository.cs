@@ -9,6 +9,9 @@ public class CdnRepository(IConfiguration configuration)
 {
     public Task<List<CdnConfiguration>> GetAllAsync() => FindAllAsync();
 
+    public async Task<List<CdnConfiguration>> GetActiveConfigurationsAsync()
+        => (await FindAllAsync()).Where(c => c.Status == EntityStatus.Active).ToList();
+
     public Task<CdnConfiguration?> GetByIdAsync(DbObjectId id) => FindAsync(id);
 
     public async Task<CdnConfiguration?> GetByDomainAsync(string domain)
