@@ -101,6 +101,14 @@ services.AddOEliteService<CertificateManagementService>();
 services.AddHostedSingleton<CertificateRenewalBackgroundService>();
 services.AddOEliteService<DnsChallengeService>();
 services.AddHostedSingleton<UnifiedCertificateManagementService>();
+// Monitoring
+services.AddOEliteService<TorroZo.Services.Kortex.Monitoring.OpenTelemetryService>();
+services.AddOEliteService<TorroZo.Services.Kortex.Monitoring.HealthCheckService>();
+// EdgeComputing: the runtimes take a plain logger, so they are made here and initialized after the build
+services.AddSingleton(sp => new TorroZo.Services.Kortex.EdgeComputing.CSharpRuntime(
+    sp.GetRequiredService<ILoggerFactory>().CreateLogger<TorroZo.Services.Kortex.EdgeComputing.CSharpRuntime>()));
+services.AddSingleton(sp => new TorroZo.Services.Kortex.EdgeComputing.JavaScriptRuntime(
+    sp.GetRequiredService<ILoggerFactory>().CreateLogger<TorroZo.Services.Kortex.EdgeComputing.JavaScriptRuntime>()));
 
 var app = builder.Build();
 
@@ -139,6 +147,11 @@ app.MapPost("/auth/validate-token", async (Dictionary<string, string> body, Nexu
     => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(503));
 // Certificates: the certificate store's host loop does not initialize it, so it is initialized here, once.
 await app.Services.GetRequiredService<UnifiedCertificateManagementService>().InitializeAsync();
+// Monitoring: the health payload at /health on the management port (the program's own URL)
+app.MapGet("/health", (TorroZo.Services.Kortex.Monitoring.HealthCheckService health) => health.GetHealthCheckApiResponseAsync());
+// EdgeComputing: the runtimes are not IOEliteServices, so they are initialized here, once.
+await app.Services.GetRequiredService<TorroZo.Services.Kortex.EdgeComputing.CSharpRuntime>().InitializeAsync();
+await app.Services.GetRequiredService<TorroZo.Services.Kortex.EdgeComputing.JavaScriptRuntime>().InitializeAsync();
 
 app.Run();
 

@@ -6,3 +6,5 @@ namespace TorroZo.Services.Kortex.Edge { }
 namespace TorroZo.Services.Kortex.Analytics { }
 namespace TorroZo.Services.Kortex.Services.Shared { }
 namespace Certes.Acme.Resource { }
+namespace TorroZo.Common.Kortex.Proxy { }
+namespace TorroZo.Services.Kortex.Proxy { }
