@@ -19,6 +19,7 @@ using TorroZo.Services.Kortex.Cdn;
 using TorroZo.Data.Repositories.Kortex.Cdn;
 using TorroZo.Services.Kortex.Security;
 using TorroZo.Data.Repositories.Kortex.Security;
+using TorroZo.Data.Repositories.Core.Infrastructure;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -101,6 +102,14 @@ services.AddOEliteService<CertificateManagementService>();
 services.AddHostedSingleton<CertificateRenewalBackgroundService>();
 services.AddOEliteService<DnsChallengeService>();
 services.AddHostedSingleton<UnifiedCertificateManagementService>();
+// Request protection: the request gate's services, the bot challenges, and one ThreatIntelligenceService that is
+// the singleton, the IThreatIntelligenceService and the hosted service (it is not IDisposable: nothing is disposed twice)
+services.AddSingleton<SecurityRepository>();
+services.AddOEliteService<SecurityService>();
+services.AddOEliteService<RateLimitingService>();
+services.AddOEliteService<ChallengeResponseService>();
+services.AddHostedOEliteService<ThreatIntelligenceService>();
+services.AddSingleton<IThreatIntelligenceService>(sp => sp.GetRequiredService<ThreatIntelligenceService>());
 
 var app = builder.Build();
 
@@ -122,6 +131,34 @@ app.MapPost("/api/configuration/get", (ConfigurationRequest request, Configurati
     => management.GetConfigurationAsync(request));
 // LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
 await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
+// Request protection: every request passes the security gate (block list, per-minute limit, geographic block),
+// then the rate limiter (token buckets per client and per domain and path, DDoS detection), ahead of the rest;
+// the bot challenge pages post their answer to /challenge/verify.
+app.Use(async (context, next) =>
+{
+    var security = context.RequestServices.GetRequiredService<SecurityService>();
+    if (!await security.IsRequestAllowedAsync(context))
+    {
+        // TODO(issue 10, phase 2): SecurityErrorHandler page
+        context.Response.StatusCode = StatusCodes.Status403Forbidden;
+        return;
+    }
+    var rateLimit = await context.RequestServices.GetRequiredService<RateLimitingService>()
+        .CheckRateLimitAsync(security.GetClientIpAddress(context), context.Request.Host.Host, context.Request.Path);
+    if (!rateLimit.IsAllowed)
+    {
+        // TODO(issue 10, phase 2): SecurityErrorHandler page
+        context.Response.StatusCode = StatusCodes.Status429TooManyRequests;
+        return;
+    }
+    await next(context);
+});
+app.MapPost("/challenge/verify", async (HttpContext context, SecurityService security, ChallengeResponseService challenges) =>
+{
+    var form = await context.Request.ReadFormAsync();
+    return await challenges.VerifyChallengeAsync(security.GetClientIpAddress(context).ToString(),
+        form["challengeId"].ToString(), form["response"].ToString()) ? Results.Ok() : Results.StatusCode(StatusCodes.Status403Forbidden);
+});
 // Authentication: the JWT gate of management hosts (the conditional middleware around the JWT one, both
 // ahead of the same next step), and the token endpoints the program's clients call, proxied to the sign-in service.
 app.Use(next => ActivatorUtilities.CreateInstance<ConditionalJwtMiddleware>(app.Services, next,

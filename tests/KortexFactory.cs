@@ -37,10 +37,14 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["TorroZo:Kortex:AI:ModelRetrainingIntervalMinutes"] = "1",
         // Authentication: the JWT signing key file
         ["TorroZo:Kortex:JWT:KeyFilePath"] = Path.Combine(DataFolder, "jwt-signing.key"),
+        // Request protection: clients from France and from Asia are refused
+        ["TorroZo:Kortex:Security:BlockedCountries:0"] = "FR",
+        ["TorroZo:Kortex:Security:BlockedRegions:0"] = "AS",
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
+        Security.ThreatFeed.Serve();
         builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(Settings).AddInMemoryCollection(Cdn.MotoServer.Settings()));
         // ConfigurationClientService posts to the program itself: here, the in-memory server.
         builder.ConfigureServices(services => services.AddHttpClient<ConfigurationClientService>()

@@ -3,13 +3,13 @@ using System.Net.Sockets;
 
 namespace TorroZo.Services.Kortex.Tests;
 
-/// <summary>An HTTP server on this machine that answers every request with 200 "ok".</summary>
+/// <summary>An HTTP server on this machine that answers every request with 200 and the given body ("ok" when none).</summary>
 public sealed class LiveHttpServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public int Port { get; } = FreePort();
 
-    public LiveHttpServer()
+    public LiveHttpServer(byte[]? body = null)
     {
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();
@@ -20,7 +20,7 @@ public sealed class LiveHttpServer : IDisposable
                 try
                 {
                     var context = await _listener.GetContextAsync();
-                    await context.Response.OutputStream.WriteAsync("ok"u8.ToArray());
+                    await context.Response.OutputStream.WriteAsync(body ?? "ok"u8.ToArray());
                     context.Response.Close();
                 }
                 catch (Exception) { }

@@ -6,3 +6,4 @@ namespace TorroZo.Services.Kortex.Edge { }
 namespace TorroZo.Services.Kortex.Analytics { }
 namespace TorroZo.Services.Kortex.Services.Shared { }
 namespace Certes.Acme.Resource { }
+namespace TorroZo.Services.Kortex.Network { }

@@ -107,7 +107,7 @@ public class SecurityService : IOEliteService
     return true;
   }
 
-  private IPAddress GetClientIpAddress(HttpContext context)
+  internal IPAddress GetClientIpAddress(HttpContext context)
   {
     // Check for forwarded IP first (for load balancers, CDNs)
     var forwardedFor = context.Request.Headers["X-Forwarded-For"].FirstOrDefault();
