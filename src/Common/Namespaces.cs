@@ -8,3 +8,4 @@ namespace TorroZo.Services.Kortex.Services.Shared { }
 namespace Certes.Acme.Resource { }
 namespace TorroZo.Common.Kortex.Proxy { }
 namespace TorroZo.Services.Kortex.Proxy { }
+namespace TorroZo.Services.Kortex.Network { }
