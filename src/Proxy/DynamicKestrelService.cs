@@ -3,6 +3,7 @@ using Certes.Acme;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -13,6 +14,7 @@ using TorroZo.Common.Kortex.Configuration;
 using TorroZo.Common.Kortex.Proxy;
 using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Services.Kortex.Proxy;
+using TorroZo.Services.Kortex.Dns;
 using TorroZo.Services.Kortex.Security;
 
 namespace TorroZo.Services.Kortex.Proxy;
@@ -291,6 +293,7 @@ public class DynamicKestrelService : BackgroundService, IOEliteService
         options.ListenAnyIP(_resolvedCorePorts.Dns, listenOptions =>
         {
             listenOptions.Protocols = HttpProtocols.None; // Raw TCP for DNS
+            listenOptions.UseConnectionHandler<DnsTcpConnectionHandler>();
         });
 
         // Management API endpoints
