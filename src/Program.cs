@@ -20,6 +20,7 @@ using TorroZo.Data.Repositories.Kortex.Cdn;
 using TorroZo.Services.Kortex.Security;
 using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Data.Repositories.Core.Infrastructure;
+using TorroZo.Services.Kortex.Bootstrap;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -118,6 +119,11 @@ services.AddOEliteService<RateLimitingService>();
 services.AddOEliteService<ChallengeResponseService>();
 services.AddHostedOEliteService<ThreatIntelligenceService>();
 services.AddSingleton<IThreatIntelligenceService>(sp => sp.GetRequiredService<ThreatIntelligenceService>());
+// Bootstrap: the bootstrap credential check, the configuration sets per stage, and one staging service that the
+// stage gate injects and the host runs (it probes the Core API health URL)
+services.AddSingleton<BootstrapAuthenticationService>();
+services.AddSingleton<ConfigurationScopeService>();
+services.AddHostedSingleton<ConfigurationStagingService>();
 
 var app = builder.Build();
 
@@ -167,6 +173,17 @@ app.MapPost("/challenge/verify", async (HttpContext context, SecurityService sec
     return await challenges.VerifyChallengeAsync(security.GetClientIpAddress(context).ToString(),
         form["challengeId"].ToString(), form["response"].ToString()) ? Results.Ok() : Results.StatusCode(StatusCodes.Status403Forbidden);
 });
+// Bootstrap: management paths only on the management port, then the stage gate of configuration paths (bootstrap
+// credentials until the Core API answers), both ahead of the JWT gate, which leaves the three paths below to them.
+app.UseMiddleware<PortBasedSecurityMiddleware>();
+app.UseMiddleware<BootstrapConfigurationMiddleware>();
+static string? RequestedScope(HttpRequest request) => request.Headers["X-Config-Scope"].FirstOrDefault()
+    ?? request.Query["scope"].FirstOrDefault() ?? request.RouteValues["scope"]?.ToString();
+app.MapGet("/api/config/bootstrap/{scope?}", (HttpRequest request, ConfigurationScopeService scopes, ConfigurationStagingService staging)
+    => scopes.GetConfigurationForScope(RequestedScope(request) ?? "", staging.CurrentStage) is { } set ? Results.Json(set) : Results.NotFound());
+app.MapGet("/api/config/scopes", (ConfigurationScopeService scopes, ConfigurationStagingService staging)
+    => scopes.GetAvailableScopes(staging.CurrentStage));
+app.MapGet("/api/config/stage", (ConfigurationStagingService staging) => staging.GetStatus());
 // Authentication: the JWT gate of management hosts (the conditional middleware around the JWT one, both
 // ahead of the same next step), and the token endpoints the program's clients call, proxied to the sign-in service.
 app.Use(next => ActivatorUtilities.CreateInstance<ConditionalJwtMiddleware>(app.Services, next,

@@ -1,7 +1,11 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using TorroZo.Common.Kortex.Configuration;
+using TorroZo.Services.Kortex.Bootstrap;
 using TorroZo.Services.Kortex.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -40,6 +44,10 @@ public class KortexFactory : WebApplicationFactory<Program>
         // Request protection: clients from France and from Asia are refused
         ["TorroZo:Kortex:Security:BlockedCountries:0"] = "FR",
         ["TorroZo:Kortex:Security:BlockedRegions:0"] = "AS",
+        // Bootstrap: the Core API health URL is a server of the tests, probed every second; 3 s without an answer falls back
+        ["Kortex:StageTransition:CoreApiHealthEndpoint"] = $"http://127.0.0.1:{Bootstrap.BootstrapTests.CoreApi.Port}/health",
+        ["Kortex:StageTransition:HealthCheckIntervalSeconds"] = "1",
+        ["Kortex:StageTransition:FallbackToBootstrapAfterMinutes"] = "0.05",
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -55,12 +63,38 @@ public class KortexFactory : WebApplicationFactory<Program>
         builder.ConfigureServices(services => services.AddHttpClient(nameof(TorroZo.Common.Kortex.Configuration.TorroZoAuthenticationService))
             .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
         builder.ConfigureLogging(logging => logging.AddProvider(Logs));
+        // The in-memory server stands for the program's own URL, the management port: a request that sets no local
+        // port arrives there.
+        builder.ConfigureServices(services => services.AddSingleton<IStartupFilter, ManagementPortFilter>());
         // The CDN failover test fetches content from the tests' own HTTPS server: its certificate is trusted.
         builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(http => http.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
         {
             ServerCertificateCustomValidationCallback = (_, certificate, _, errors)
                 => errors == System.Net.Security.SslPolicyErrors.None || certificate?.Thumbprint == Cdn.TlsContentServer.Certificate.Thumbprint
         })));
+    }
+
+    /// <summary>Returns once the Core API health URL has answered (the Live stage), where configuration paths pass freely.</summary>
+    protected override IHost CreateHost(IHostBuilder builder)
+    {
+        var host = base.CreateHost(builder);
+        var staging = host.Services.GetRequiredService<ConfigurationStagingService>();
+        for (var i = 0; i < 100 && staging.CurrentStage != ConfigurationStage.Live; i++) Thread.Sleep(100);
+        return host;
+    }
+
+    private class ManagementPortFilter(IConfiguration configuration) : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((context, nextStep) =>
+            {
+                if (context.Connection.LocalPort == 0)
+                    context.Connection.LocalPort = configuration.GetValue<int>("torrozo:neurons:kortex:corePorts:managementHttp");
+                return nextStep(context);
+            });
+            next(app);
+        };
     }
 
     /// <summary>Every message the program logs, for jobs whose only result is a log line.</summary>

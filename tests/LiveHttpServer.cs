@@ -3,11 +3,12 @@ using System.Net.Sockets;
 
 namespace TorroZo.Services.Kortex.Tests;
 
-/// <summary>An HTTP server on this machine that answers every request with 200 and the given body ("ok" when none).</summary>
+/// <summary>An HTTP server on this machine that answers every request with <see cref="StatusCode"/> (200) and the given body ("ok" when none).</summary>
 public sealed class LiveHttpServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public int Port { get; } = FreePort();
+    public int StatusCode { get; set; } = 200;
 
     public LiveHttpServer(byte[]? body = null)
     {
@@ -20,6 +21,7 @@ public sealed class LiveHttpServer : IDisposable
                 try
                 {
                     var context = await _listener.GetContextAsync();
+                    context.Response.StatusCode = StatusCode;
                     await context.Response.OutputStream.WriteAsync(body ?? "ok"u8.ToArray());
                     context.Response.Close();
                 }

@@ -214,7 +214,7 @@ public class AuthenticationTests(KortexFactory factory)
     [InlineData("localhost:5544", "/api/anything", "Basic abc", 401)]
     [InlineData("localhost:5082", "/api/anything", null, 404)]
     [InlineData("cdn.torrozo.io", "/api/anything", null, 404)]
-    [InlineData("localhost:5081", "/api/config/stage", null, 404)]
+    [InlineData("localhost:5081", "/api/config/stage", null, 200)]
     [InlineData("localhost:5081", "/other", null, 404)]
     public async Task Gate_applies_to_api_paths_on_management_hosts_only(string host, string path, string? authorization, int status)
     {
