@@ -19,6 +19,11 @@ using TorroZo.Services.Kortex.Cdn;
 using TorroZo.Data.Repositories.Kortex.Cdn;
 using TorroZo.Services.Kortex.Security;
 using TorroZo.Data.Repositories.Kortex.Security;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Options;
+using TorroZo.Data.Repositories.Core.Infrastructure;
+using TorroZo.Services.Kortex.Proxy;
+using TorroZo.Services.Kortex.Proxy.ErrorPages;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -101,8 +106,25 @@ services.AddOEliteService<CertificateManagementService>();
 services.AddHostedSingleton<CertificateRenewalBackgroundService>();
 services.AddOEliteService<DnsChallengeService>();
 services.AddHostedSingleton<UnifiedCertificateManagementService>();
+// Proxy: Kestrel's listeners come from DynamicKestrelService (core ports from torrozo:neurons:kortex, proxy
+// configurations' ports from the store), set after the build below; the reverse proxy is a middleware with its own HTTP client.
+services.Configure<KortexConfiguration>(builder.Configuration.GetSection("TorroZo:neurons:kortex"));
+services.AddSingleton<ProxyRepository>();
+services.AddOEliteService<PortConflictDetectionService>();
+services.AddHostedOEliteService<DynamicPortManager>();
+services.AddOEliteService<ProxyTlsService>();
+services.AddHostedOEliteService<DynamicKestrelService>();
+services.AddOEliteService<ModernProtocolService>();
+services.AddHttpClient(nameof(ProxyService)).ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false });
+services.AddSingleton<ProxyService>();
+services.AddErrorPageServices();
 
 var app = builder.Build();
+
+// Proxy: error pages for unhandled exceptions first, then WebSockets and the reverse proxy.
+app.UseErrorPageMiddleware();
+app.UseWebSockets();
+app.UseMiddleware<ProxyService>();
 
 // Certificates: the ACME account is set up at start, before the renewal loops run, when the ACME server
 // answers; else on the first request (the service logs why).
@@ -139,6 +161,20 @@ app.MapPost("/auth/validate-token", async (Dictionary<string, string> body, Nexu
     => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(503));
 // Certificates: the certificate store's host loop does not initialize it, so it is initialized here, once.
 await app.Services.GetRequiredService<UnifiedCertificateManagementService>().InitializeAsync();
+// Proxy: Kestrel's options exist once the app is built; the listeners are added to them here, after the port set
+// and the core ports are resolved, before the host starts Kestrel. The core HTTPS ports present the store's
+// certificates of kortex-core and kortex-management under the base domain, which the store makes (over ACME
+// when enabled, else self-signed) when it has none.
+await app.Services.GetRequiredService<DynamicPortManager>().InitializeAsync();
+var kestrel = app.Services.GetRequiredService<DynamicKestrelService>();
+await kestrel.InitializeAsync();
+foreach (var core in new[] { "kortex-core", "kortex-management" })
+{
+    var certificates = app.Services.GetRequiredService<UnifiedCertificateManagementService>();
+    var domain = $"{core}.{app.Configuration["TorroZo:Kortex:BaseDomain"] ?? "kortex.local"}";
+    if (await certificates.GetCertificateAsync(domain) is null) await certificates.RequestCertificateAsync(domain);
+}
+kestrel.ConfigureKestrelOptions(app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value);
 
 app.Run();
 

@@ -6,3 +6,6 @@ namespace TorroZo.Services.Kortex.Edge { }
 namespace TorroZo.Services.Kortex.Analytics { }
 namespace TorroZo.Services.Kortex.Services.Shared { }
 namespace Certes.Acme.Resource { }
+namespace TorroZo.Common.Kortex.Authentication { }
+namespace TorroZo.Services.Kortex.Infrastructure { }
+namespace TorroZo.Services.Kortex.Logging { }

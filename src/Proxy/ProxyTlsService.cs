@@ -237,10 +237,8 @@ public class ProxyTlsService : IOEliteService
                         .Replace("\r", "")
                         .Trim();
                     
-                    // FromBase64String throws on leftover characters such as a second PEM block.
-                    // The outer catch then turns this into a null result.
-                    var certBytes = Convert.FromBase64String(pemData);
-                    x509Cert = X509CertificateLoader.LoadCertificate(certBytes);
+                    // A chain (leaf first) gives its first certificate, the leaf.
+                    x509Cert = X509Certificate2.CreateFromPem(certificate.CertificateData);
                 }
                 else
                 {
@@ -261,11 +259,10 @@ public class ProxyTlsService : IOEliteService
                 try
                 {
                     // Load the private key and combine with certificate
-                    var privateKeyBytes = Convert.FromBase64String(certificate.PrivateKeyData);
-                    // The key must be PKCS#1 RSAPrivateKey bytes. A PKCS#8 or EC key fails the
-                    // import, and the certificate is returned without a private key.
+                    // The key must be an RSA key in PEM. An EC key fails the import, and the
+                    // certificate is returned without a private key.
                     var rsa = RSA.Create();
-                    rsa.ImportRSAPrivateKey(privateKeyBytes, out _);
+                    rsa.ImportFromPem(certificate.PrivateKeyData);
                     var certWithKey = x509Cert.CopyWithPrivateKey(rsa);
                     x509Cert = certWithKey;
                 }
@@ -432,8 +429,7 @@ public class ProxyTlsService : IOEliteService
                     .Replace("\r", "")
                     .Trim();
                 
-                var certBytes = Convert.FromBase64String(pemData);
-                x509Cert = X509CertificateLoader.LoadCertificate(certBytes);
+                x509Cert = X509Certificate2.CreateFromPem(certificate.CertificateData);
             }
             else
             {
@@ -447,9 +443,8 @@ public class ProxyTlsService : IOEliteService
             {
                 try
                 {
-                    var privateKeyBytes = Convert.FromBase64String(certificate.PrivateKeyData);
                     var rsa = RSA.Create();
-                    rsa.ImportRSAPrivateKey(privateKeyBytes, out _);
+                    rsa.ImportFromPem(certificate.PrivateKeyData);
                     
                     var certWithKey = x509Cert.CopyWithPrivateKey(rsa);
                     x509Cert = certWithKey;
