@@ -37,6 +37,14 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["TorroZo:Kortex:AI:ModelRetrainingIntervalMinutes"] = "1",
         // Authentication: the JWT signing key file
         ["TorroZo:Kortex:JWT:KeyFilePath"] = Path.Combine(DataFolder, "jwt-signing.key"),
+        // Proxy: the core ports on free ports, a busy one moved on
+        ["TorroZo:neurons:kortex:enablePortConflictDetection"] = "true",
+        ["TorroZo:neurons:kortex:autoIncrementOnConflict"] = "true",
+        ["TorroZo:neurons:kortex:corePorts:http"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:https"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:dns"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:managementHttp"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:managementHttps"] = LiveHttpServer.FreePort().ToString(),
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -51,6 +59,8 @@ public class KortexFactory : WebApplicationFactory<Program>
         builder.ConfigureServices(services => services.AddHttpClient(nameof(TorroZo.Common.Kortex.Configuration.TorroZoAuthenticationService))
             .ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
         builder.ConfigureLogging(logging => logging.AddProvider(Logs));
+        // The proxy tests serve the program's pipeline on real listeners too.
+        builder.ConfigureServices(services => services.AddSingleton<Microsoft.AspNetCore.Hosting.IStartupFilter, Proxy.PipelineCapture>());
         // The CDN failover test fetches content from the tests' own HTTPS server: its certificate is trusted.
         builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(http => http.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
         {

@@ -13,7 +13,7 @@ namespace TorroZo.Services.Kortex.Proxy;
 /// proxy configuration, for its Domain, goes to one of the configuration's enabled backends (in turn; by
 /// Weight under the Weighted strategy; the DefaultBackend when none is enabled), and the backend's answer
 /// goes back: WebSocket and gRPC requests through ModernProtocolService, and HTTP/2 requests too where the
-/// configuration's TlsConfig enables HTTP/2 (the backend then speaks HTTPS); others over HTTP/1.1.
+/// configuration's TlsConfig enables HTTP/2 (sent on as HTTP/2 over HTTPS); others over HTTP/1.1.
 /// A backend that cannot be reached answers with the proxy error page. Other requests go on down the
 /// pipeline. A configuration is served while it is active in the store; Kestrel listens on the ports of
 /// the configurations active at start.
@@ -134,7 +134,7 @@ public class ProxyService : IMiddleware
         }
         if (HttpProtocol.IsHttp2(request.Protocol) && configuration.TlsConfig?.EnableHttp2 == true)
         {
-            var http2 = await _modernProtocols.HandleHttp2RequestAsync(request, backend.Host, backend.Port);
+            var http2 = await _modernProtocols.HandleHttp2RequestAsync(request, backend.Host, backend.Port, forceHttp2: true);
             return http2.Success && await CopyResponseAsync(context, http2.Response!);
         }
 
