@@ -48,6 +48,14 @@ public class KortexFactory : WebApplicationFactory<Program>
         ["Kortex:StageTransition:CoreApiHealthEndpoint"] = $"http://127.0.0.1:{Bootstrap.BootstrapTests.CoreApi.Port}/health",
         ["Kortex:StageTransition:HealthCheckIntervalSeconds"] = "1",
         ["Kortex:StageTransition:FallbackToBootstrapAfterMinutes"] = "0.05",
+        // Proxy: the core ports on free ports, a busy one moved on
+        ["TorroZo:neurons:kortex:enablePortConflictDetection"] = "true",
+        ["TorroZo:neurons:kortex:autoIncrementOnConflict"] = "true",
+        ["TorroZo:neurons:kortex:corePorts:http"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:https"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:dns"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:managementHttp"] = LiveHttpServer.FreePort().ToString(),
+        ["TorroZo:neurons:kortex:corePorts:managementHttps"] = LiveHttpServer.FreePort().ToString(),
     };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -66,6 +74,8 @@ public class KortexFactory : WebApplicationFactory<Program>
         // The in-memory server stands for the program's own URL, the management port: a request that sets no local
         // port arrives there.
         builder.ConfigureServices(services => services.AddSingleton<IStartupFilter, ManagementPortFilter>());
+        // The proxy tests serve the program's pipeline on real listeners too.
+        builder.ConfigureServices(services => services.AddSingleton<Microsoft.AspNetCore.Hosting.IStartupFilter, Proxy.PipelineCapture>());
         // The CDN failover test fetches content from the tests' own HTTPS server: its certificate is trusted.
         builder.ConfigureServices(services => services.ConfigureHttpClientDefaults(http => http.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
         {

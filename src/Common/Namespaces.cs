@@ -6,6 +6,7 @@ namespace TorroZo.Services.Kortex.Edge { }
 namespace TorroZo.Services.Kortex.Analytics { }
 namespace TorroZo.Services.Kortex.Services.Shared { }
 namespace Certes.Acme.Resource { }
-namespace TorroZo.Common.Kortex.Proxy { }
-namespace TorroZo.Services.Kortex.Proxy { }
 namespace TorroZo.Services.Kortex.Network { }
+namespace TorroZo.Common.Kortex.Authentication { }
+namespace TorroZo.Services.Kortex.Infrastructure { }
+namespace TorroZo.Services.Kortex.Logging { }

@@ -174,13 +174,14 @@ public class BootstrapTests(KortexFactory factory)
     [Fact]
     public async Task Management_paths_answer_on_the_management_port_only()
     {
+        var managementPort = int.Parse(KortexFactory.Settings["TorroZo:neurons:kortex:corePorts:managementHttp"]!);
         var context = await SendAsync("/api/config/stage", port: 8080);
         Assert.Equal(403, context.Response.StatusCode);
         var body = await BodyAsync(context);
         Assert.Equal("access_forbidden", body.GetProperty("error").GetString());
         Assert.Equal(8080, body.GetProperty("currentPort").GetInt32());
-        Assert.Equal(8081, body.GetProperty("requiredPort").GetInt32());
-        Assert.Equal(200, (await SendAsync("/api/config/stage", port: 8081)).Response.StatusCode);
+        Assert.Equal(managementPort, body.GetProperty("requiredPort").GetInt32());
+        Assert.Equal(200, (await SendAsync("/api/config/stage", port: managementPort)).Response.StatusCode);
 
         foreach (var path in new[] { "/api/admin/users", "/api/management", "/bootstrapx", "/API/Config/Stage", "/api/configuration/get" })
         {
