@@ -199,7 +199,7 @@ public class ProxyTests(KortexFactory factory)
     }
 
     [Fact]
-    public async Task An_unhandled_exception_gives_a_browser_the_500_page()
+    public async Task An_unhandled_exception_gives_a_browser_the_500_page_and_an_api_client_json()
     {
         var listeners = await ProgramListeners.StartAsync(factory);
         var proxy = factory.Get<ProxyService>();
@@ -214,7 +214,7 @@ public class ProxyTests(KortexFactory factory)
 
         var (status, body) = await Get(broken.ListenPort, broken.Domain, accept: "application/json");
         Assert.Equal(HttpStatusCode.InternalServerError, status);
-        Assert.DoesNotContain("error-title", body);
+        Assert.Equal("InternalError", JsonDocument.Parse(body).RootElement.GetProperty("error").GetString());
         await proxy.DeleteProxyConfigurationAsync(broken.Id);
     }
 

@@ -39,12 +39,12 @@ public class ErrorPageMiddleware
         {
             _logger.LogError(ex, "Unhandled exception in proxy pipeline");
             
-            // Only handle if response hasn't started and it's a browser request
-            if (!context.Response.HasStarted && _errorPageService.ShouldServeErrorPage(context))
+            // Only handle if response hasn't started: a browser gets the page, an API client JSON
+            if (!context.Response.HasStarted)
             {
                 // Every unhandled exception is reported as InternalError, which maps to 500; the
                 // exception's details are logged, never shown to the client.
-                await HandleErrorAsync(context, ErrorType.InternalError);
+                await HandleProxyErrorAsync(context, ErrorType.InternalError);
             }
             else
             {
