@@ -26,6 +26,7 @@ using Microsoft.Extensions.Options;
 using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Services.Kortex.Proxy;
 using TorroZo.Services.Kortex.Proxy.ErrorPages;
+using TorroZo.Services.Kortex.Proxy.Security;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -124,6 +125,7 @@ services.AddOEliteService<RateLimitingService>();
 services.AddOEliteService<ChallengeResponseService>();
 services.AddHostedOEliteService<ThreatIntelligenceService>();
 services.AddSingleton<IThreatIntelligenceService>(sp => sp.GetRequiredService<ThreatIntelligenceService>());
+services.AddSingleton<SecurityErrorHandler>();
 // Bootstrap: the bootstrap credential check, the configuration sets per stage, and one staging service that the
 // stage gate injects and the host runs (it probes the Core API health URL)
 services.AddSingleton<BootstrapAuthenticationService>();
@@ -174,16 +176,16 @@ app.Use(async (context, next) =>
     var security = context.RequestServices.GetRequiredService<SecurityService>();
     if (!await security.IsRequestAllowedAsync(context))
     {
-        // TODO(issue 10, phase 2): SecurityErrorHandler page
-        context.Response.StatusCode = StatusCodes.Status403Forbidden;
+        await context.RequestServices.GetRequiredService<SecurityErrorHandler>()
+            .HandleIpBlacklistedAsync(context, security.GetClientIpAddress(context).ToString());
         return;
     }
     var rateLimit = await context.RequestServices.GetRequiredService<RateLimitingService>()
         .CheckRateLimitAsync(security.GetClientIpAddress(context), context.Request.Host.Host, context.Request.Path);
     if (!rateLimit.IsAllowed)
     {
-        // TODO(issue 10, phase 2): SecurityErrorHandler page
-        context.Response.StatusCode = StatusCodes.Status429TooManyRequests;
+        await context.RequestServices.GetRequiredService<SecurityErrorHandler>()
+            .HandleRateLimitExceededAsync(context, security.GetClientIpAddress(context).ToString());
         return;
     }
     await next(context);

@@ -1,11 +1,14 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TorroZo.Services.Kortex.Performance;
+using TorroZo.Services.Kortex.Proxy.Security;
 using TorroZo.Services.Kortex.Security;
 
 namespace TorroZo.Services.Kortex.Tests.Security;
@@ -23,6 +26,15 @@ public class RequestProtectionTests(KortexFactory factory)
         return (await http.SendAsync(request)).StatusCode;
     }
 
+    /// <summary>The page a browser gets through the program's pipeline from the given client.</summary>
+    private async Task<(HttpStatusCode Status, string Body)> Page(string client, string url = "/gate-test")
+    {
+        using var http = factory.CreateClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, url) { Headers = { { "X-Forwarded-For", client }, { "Accept", "text/html" } } };
+        using var response = await http.SendAsync(request);
+        return (response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
     private Task<HttpStatusCode> Answer(string client, ChallengeResult challenge, string response)
         => Send(client, "/challenge/verify", new FormUrlEncodedContent(new Dictionary<string, string>
         {
@@ -35,7 +47,9 @@ public class RequestProtectionTests(KortexFactory factory)
         var security = factory.Get<SecurityService>();
         await security.BlockIpAddressAsync("192.0.2.77", "test");
         Assert.Contains("192.0.2.77", await security.GetBlockedIpAddressesAsync());
-        Assert.Equal(HttpStatusCode.Forbidden, await Send("192.0.2.77"));
+        var refused = await Page("192.0.2.77");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
+        Assert.Contains("Access denied: IP address is blacklisted", refused.Body);
         await security.UnblockIpAddressAsync("192.0.2.77");
         Assert.DoesNotContain("192.0.2.77", await security.GetBlockedIpAddressesAsync());
         Assert.Equal(HttpStatusCode.NotFound, await Send("192.0.2.77"));
@@ -67,7 +81,9 @@ public class RequestProtectionTests(KortexFactory factory)
         {
             for (var i = 0; i < 50; i++) Assert.Equal(HttpStatusCode.NotFound, await Send($"10.78.0.{client}", "http://burst.kortex.test/rate-test"));
         }
-        Assert.Equal(HttpStatusCode.TooManyRequests, await Send("10.78.1.1", "http://burst.kortex.test/rate-test"));
+        var limited = await Page("10.78.1.1", "http://burst.kortex.test/rate-test");
+        Assert.Equal(HttpStatusCode.TooManyRequests, limited.Status);
+        Assert.Contains("Please slow down your requests and try again later. (IP: 10.78.1.1)", limited.Body);
         Assert.Equal(HttpStatusCode.NotFound, await Send("10.78.1.1", "http://burst.kortex.test/other-path"));
 
         var tasks = factory.Get<UnifiedBackgroundTaskService>();
@@ -189,6 +205,47 @@ public class RequestProtectionTests(KortexFactory factory)
         using var http = new HttpClient();
         Assert.Contains("kortex_security_events_total{event_type=\"threat_reported\",severity=\"high\",source=\"test-report\"} 1",
             await http.GetStringAsync("http://127.0.0.1:9090/metrics"));
+    }
+
+    [Fact]
+    public async Task Security_error_handler_answers_each_case_with_its_status_as_a_page_for_a_browser_and_json_otherwise()
+    {
+        var handler = factory.Get<SecurityErrorHandler>();
+        var cases = new (Func<HttpContext, Task> Handle, int Status, string Message)[]
+        {
+            (c => handler.HandleRateLimitExceededAsync(c, "192.0.2.5"), 429, "try again later. (IP: 192.0.2.5)"),
+            (c => handler.HandleRateLimitExceededAsync(c), 429, "(IP: unknown)"),
+            (c => handler.HandleSecurityViolationAsync(c, "bad token"), 403, "security policy violation: bad token"),
+            (c => handler.HandleGeoBlockedAsync(c, "France"), 451, "Access from France is not permitted"),
+            (c => handler.HandleSuspiciousActivityAsync(c, "path scan"), 403, "suspicious activity: path scan"),
+            (c => handler.HandleWafBlockAsync(c, "SQLi-1"), 403, "blocked by security rules: SQLi-1"),
+            (c => handler.HandleBotDetectedAsync(c, "scraper"), 403, "traffic detected and blocked: scraper"),
+            (c => handler.HandleIpBlacklistedAsync(c, "192.0.2.5"), 403, "IP address is blacklisted"),
+            (c => handler.HandleUserAgentBlockedAsync(c, "curl/8"), 403, "User agent is not permitted"),
+            (c => handler.HandleRequestTooLargeAsync(c, 2048, 1024), 403, "Request size (2048 bytes) exceeds the allowed limit (1024 bytes)"),
+            (c => handler.HandleTooManyRequestsAsync(c, 5, TimeSpan.FromMinutes(2)), 429, "Too many requests (5 in "),
+        };
+        foreach (var (handle, status, message) in cases)
+        {
+            foreach (var browser in new[] { true, false })
+            {
+                var context = new DefaultHttpContext { RequestServices = factory.Services, Response = { Body = new MemoryStream() } };
+                context.Request.Headers.Accept = browser ? "text/html" : "application/json";
+                await handle(context);
+                var body = Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray());
+                Assert.Equal(status, context.Response.StatusCode);
+                if (browser)
+                {
+                    Assert.StartsWith("text/html", context.Response.ContentType);
+                    Assert.Contains(message, body);
+                    continue;
+                }
+                Assert.Equal("application/json", context.Response.ContentType);
+                var json = JsonDocument.Parse(body).RootElement;
+                Assert.Equal(status, json.GetProperty("statusCode").GetInt32());
+                Assert.Contains(message, json.GetProperty("details").GetString());
+            }
+        }
     }
 
     [Fact]
