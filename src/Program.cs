@@ -169,7 +169,8 @@ app.MapPost("/api/configuration/get", (ConfigurationRequest request, Configurati
 // LoadBalancing: the prediction engine is not an IOEliteService, so it is initialized here, once.
 await app.Services.GetRequiredService<ITrafficPredictionEngine>().InitializeAsync();
 // Request protection: every request passes the security gate (block list, per-minute limit, geographic block),
-// then the rate limiter (token buckets per client and per domain and path, DDoS detection), ahead of the rest;
+// then the rate limiter (token buckets per client and per domain and path, DDoS detection), ahead of the rest; a
+// refused request gets SecurityErrorHandler's page (the gate's bool does not tell its cases apart: the block-list page);
 // the bot challenge pages post their answer to /challenge/verify.
 app.Use(async (context, next) =>
 {
