@@ -129,6 +129,9 @@ services.AddSingleton<IThreatIntelligenceService>(sp => sp.GetRequiredService<Th
 services.AddSingleton<BootstrapAuthenticationService>();
 services.AddSingleton<ConfigurationScopeService>();
 services.AddHostedSingleton<ConfigurationStagingService>();
+// Bootstrap: the first-run seeding of the configs/*-init.json files (run once below, before anything loads the store)
+services.AddSingleton<TorroZo.Data.Repositories.Kortex.Proxy.ProxyConfigurationRepository>();
+services.AddSingleton<BootstrapInitializationService>();
 // Proxy: Kestrel's listeners come from DynamicKestrelService (core ports from torrozo:neurons:kortex, proxy
 // configurations' ports from the store), set after the build below; the reverse proxy is a middleware with its own HTTP client.
 services.Configure<KortexConfiguration>(builder.Configuration.GetSection("TorroZo:neurons:kortex"));
@@ -147,6 +150,10 @@ var app = builder.Build();
 // Proxy: error pages for unhandled exceptions first, then WebSockets; the reverse proxy follows the request gate below.
 app.UseErrorPageMiddleware();
 app.UseWebSockets();
+
+// Bootstrap: on an empty store the init files' proxies, load balancers, zones with their records, CDN configurations
+// and certificate requests are saved, before DNS, load balancing, the CDN and the proxy load their data.
+await app.Services.GetRequiredService<BootstrapInitializationService>().InitializeAsync();
 
 // Certificates: the ACME account is set up at start, before the renewal loops run, when the ACME server
 // answers; else on the first request (the service logs why).

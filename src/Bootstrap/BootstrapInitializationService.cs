@@ -10,6 +10,7 @@ using TorroZo.Common.Kortex.LoadBalancing;
 using TorroZo.Common.Kortex.Proxy;
 using TorroZo.Common.Kortex.Security;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace TorroZo.Services.Kortex.Bootstrap;
 
@@ -149,7 +150,7 @@ public class BootstrapInitializationService : IOEliteService
             // camelCase or PascalCase names.
             var config = JsonSerializer.Deserialize<ProxyInitConfiguration>(jsonContent, new JsonSerializerOptions
             {
-                PropertyNameCaseInsensitive = true
+                PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() }
             });
 
             // The default empty list is replaced by null when the JSON sets "proxies": null, so
@@ -209,7 +210,7 @@ public class BootstrapInitializationService : IOEliteService
             // normalization.
             var config = JsonSerializer.Deserialize<LoadBalancerInitConfiguration>(jsonContent, new JsonSerializerOptions
             {
-                PropertyNameCaseInsensitive = true
+                PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() }
             });
 
             if (config?.LoadBalancers == null || !config.LoadBalancers.Any())
@@ -259,7 +260,7 @@ public class BootstrapInitializationService : IOEliteService
             var jsonContent = await File.ReadAllTextAsync(configFile);
             var config = JsonSerializer.Deserialize<DnsInitConfiguration>(jsonContent, new JsonSerializerOptions
             {
-                PropertyNameCaseInsensitive = true
+                PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() }
             });
 
             // Unlike the other steps, a file with no zones is not warned about. It still logs the
@@ -322,7 +323,7 @@ public class BootstrapInitializationService : IOEliteService
             var jsonContent = await File.ReadAllTextAsync(configFile);
             var config = JsonSerializer.Deserialize<CdnInitConfiguration>(jsonContent, new JsonSerializerOptions
             {
-                PropertyNameCaseInsensitive = true
+                PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() }
             });
 
             // The null check covers an explicit JSON null as well as an empty array.
@@ -384,7 +385,7 @@ public class BootstrapInitializationService : IOEliteService
 
             var config = JsonSerializer.Deserialize<LetsEncryptInitConfiguration>(jsonContent, new JsonSerializerOptions
             {
-                PropertyNameCaseInsensitive = true
+                PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter() }
             });
 
             // The ACME and DNS-provider sections are parsed but not used in this method; only

@@ -4,6 +4,7 @@ namespace TorroZo.Common.Kortex.Cdn;
 public class CdnConfiguration
 {
     public DbObjectId Id { get; set; } = DbObjectId.NewId();
+    public string Name { get; set; } = string.Empty;
     public string Domain { get; set; } = string.Empty;
     /// <summary>Base URL that content of this domain is fetched from; when empty, a URL is its own origin.</summary>
     public string? Origin { get; set; }

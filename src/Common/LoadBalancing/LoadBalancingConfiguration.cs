@@ -7,6 +7,7 @@ public class LoadBalancingConfiguration
 {
     public DbObjectId Id { get; set; } = DbObjectId.NewId();
     public DbObjectId ZoneId { get; set; }
+    public string Name { get; set; } = string.Empty;
     public string Domain { get; set; } = string.Empty;
     public EntityStatus Status { get; set; } = EntityStatus.Active;
     public List<LoadBalancingTarget> Targets { get; set; } = new();

@@ -11,6 +11,7 @@ namespace TorroZo.Common.Kortex.Security;
 public class Certificate
 {
     public DbObjectId Id { get; set; } = DbObjectId.NewId();
+    public string Name { get; set; } = string.Empty;
     public string? CommonName { get; set; }
     [JsonIgnore] public string Domain { get => CommonName ?? string.Empty; set => CommonName = value; }
     public CertificateType Type { get; set; }
@@ -55,5 +56,6 @@ public enum CertificateType
 /// <summary>State of a stored certificate.</summary>
 public enum CertificateStatus
 {
-    Active
+    Active,
+    Requested
 }

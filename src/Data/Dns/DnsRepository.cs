@@ -23,7 +23,12 @@ public class DnsRepository(IConfiguration configuration)
     public Task<List<DnsRecord>> GetZoneRecordsAsync(DbObjectId zoneId)
         => _records.Where("json_extract(data, '$.ZoneId') = $zoneId", ("$zoneId", zoneId.ToString()));
 
-    public Task SaveZoneAsync(Zone zone) => UpsertAsync(zone.Id, zone);
+    /// <summary>Saves the zone, and each record it carries as a row of its own (where lookups read records).</summary>
+    public async Task SaveZoneAsync(Zone zone)
+    {
+        await UpsertAsync(zone.Id, zone);
+        foreach (var record in zone.Records ?? []) await _records.Save(record);
+    }
 
     public Task SaveRecordAsync(DnsRecord record) => _records.Save(record);
 

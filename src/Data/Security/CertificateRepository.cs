@@ -20,6 +20,7 @@ public class CertificateRepository(IConfiguration configuration)
     public Task StoreAcmeAccountKeyAsync(byte[] key) => _accountKeys.Save(AccountKeyId, new AcmeAccountKey { Key = key });
 
     public Task StoreCertificateAsync(Certificate certificate) => UpsertAsync(certificate.Id, certificate);
+    public Task SaveAsync(Certificate certificate) => UpsertAsync(certificate.Id, certificate);
     public Task CreateAsync(Certificate certificate) => UpsertAsync(certificate.Id, certificate);
     public Task UpdateAsync(Certificate certificate) => UpsertAsync(certificate.Id, certificate);
     public Task UpdateCertificateAsync(Certificate certificate) => UpsertAsync(certificate.Id, certificate);
