@@ -3,15 +3,16 @@ using System.Net.Sockets;
 
 namespace TorroZo.Services.Kortex.Tests;
 
-/// <summary>An HTTP server on this machine that answers every request with <see cref="StatusCode"/> (200) and the given body ("ok" when none).</summary>
+/// <summary>An HTTP server on this machine that answers every request with <see cref="StatusCode"/> (200) and the given body ("ok" when none), on a free port or the given one.</summary>
 public sealed class LiveHttpServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    public int Port { get; } = FreePort();
+    public int Port { get; }
     public int StatusCode { get; set; } = 200;
 
-    public LiveHttpServer(byte[]? body = null)
+    public LiveHttpServer(byte[]? body = null, int? port = null)
     {
+        Port = port ?? FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();
         _ = Task.Run(async () =>

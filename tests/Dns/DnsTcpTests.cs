@@ -35,7 +35,7 @@ public class DnsTcpTests(KortexFactory factory)
         return client.GetStream();
     }
 
-    private static async Task<Response> Ask(NetworkStream stream, string name, RecordType type = RecordType.A)
+    internal static async Task<Response> Ask(NetworkStream stream, string name, RecordType type = RecordType.A)
     {
         var request = new Request { Id = 4321, RecursionDesired = true };
         request.Questions.Add(new Question(Domain.FromString(name), type));
