@@ -141,6 +141,13 @@ services.AddOEliteService<ModernProtocolService>();
 services.AddHttpClient(nameof(ProxyService)).ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false });
 services.AddSingleton<ProxyService>();
 services.AddErrorPageServices();
+// Mail and raw-protocol proxying: raw TCP proxy ports (DynamicKestrelService) feed the coordinator, which relays
+// SMTP and IMAP through their services and the other protocols through the converter to the HTTP backends.
+services.AddSingleton<TorroZo.Data.Repositories.Kortex.Proxy.ProxyConfigurationRepository>();
+services.AddOEliteService<ProtocolConverterService>();
+services.AddSingleton<TorroZo.Services.Kortex.Protocols.SmtpProtocolService>();
+services.AddSingleton<TorroZo.Services.Kortex.Protocols.ImapProtocolService>();
+services.AddOEliteService<TorroZo.Services.Kortex.Protocols.ProtocolCoordinationService>();
 
 var app = builder.Build();
 

@@ -124,7 +124,7 @@ public class ProtocolCoordinationService : IOEliteService
             }
 
             // Get backend configuration
-            var backend = config.DefaultBackend;
+            var backend = config.DefaultBackend ?? config.Backends.FirstOrDefault(b => b.Enabled);
             if (backend == null)
             {
                 _logger.LogWarning("No backend configured for protocol {Protocol} on port {Port}",

@@ -15,6 +15,7 @@ using TorroZo.Common.Kortex.Proxy;
 using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Services.Kortex.Proxy;
 using TorroZo.Services.Kortex.Dns;
+using TorroZo.Services.Kortex.Protocols;
 using TorroZo.Services.Kortex.Security;
 
 namespace TorroZo.Services.Kortex.Proxy;
@@ -329,6 +330,8 @@ public class DynamicKestrelService : BackgroundService, IOEliteService
                 options.ListenAnyIP(endpoint.Port, listenOptions =>
                 {
                     listenOptions.Protocols = endpoint.Protocols;
+                    // Raw TCP ports (TCP_RAW rules, the mail ports) are served through ProtocolCoordinationService.
+                    if (endpoint.Protocols == HttpProtocols.None) listenOptions.UseConnectionHandler<ProtocolConnectionHandler>();
                     
                     if (endpoint.IsHttps)
                     {

@@ -8,6 +8,7 @@ using TorroZo.Common.Kortex.Proxy;
 using TorroZo.Common.Kortex.Security;
 using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Services;
+using TorroZo.Services.Kortex.Protocols;
 
 namespace TorroZo.Services.Kortex.Proxy;
 

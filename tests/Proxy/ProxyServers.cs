@@ -91,6 +91,9 @@ public sealed class ProgramListeners : IHttpApplication<HttpContext>
     public ProxyConfiguration Secure { get; }
     public Backend One { get; } = new("one");
     public Backend Two { get; } = new("two");
+    /// <summary>Raw-TCP ports: the SMTP, IMAP and POP3 proxies of mail.proxy.test, one port with FTP, SSH
+    /// and TELNET rules, and one with a plain-TCP rule; all convert to HTTP calls on the backend "raw".</summary>
+    public List<ProxyConfiguration> Raw { get; } = [];
 
     private ProgramListeners(KortexFactory factory)
     {
@@ -101,6 +104,15 @@ public sealed class ProgramListeners : IHttpApplication<HttpContext>
         Down = new() { Domain = "down.proxy.test", ListenPort = shared, Backends = [new() { Host = "127.0.0.1", Port = LiveHttpServer.FreePort() }] };
         Secure = new() { Domain = "secure.proxy.test", ListenPort = LiveHttpServer.FreePort(),
             TlsConfig = new() { EnableTlsTermination = true, EnableHttp2 = true }, Backends = [new() { Host = "localhost", Port = new Backend("tls", tls: true).Port }] };
+        var raw = new Backend("raw").Port;
+        Raw.Add(MailServerProxyConfiguration.CreateSmtpProxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", raw));
+        Raw.Add(MailServerProxyConfiguration.CreateImapProxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", raw));
+        Raw.Add(MailServerProxyConfiguration.CreatePop3Proxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", raw));
+        var shell = LiveHttpServer.FreePort();
+        var tcp = LiveHttpServer.FreePort();
+        foreach (var (protocol, port) in new[] { (ProtocolType.FTP, shell), (ProtocolType.SSH, shell), (ProtocolType.TELNET, shell), (ProtocolType.TCP, tcp) })
+            Raw.Add(new() { Domain = "raw.proxy.test", Type = ProxyType.TCP_RAW, ListenPort = port, Backends = [new() { Host = "127.0.0.1", Port = raw }],
+                ProtocolConversion = new() { Enabled = true, SourceProtocol = protocol, TargetProtocol = ProtocolType.HTTP } });
     }
 
     public static async Task<ProgramListeners> StartAsync(KortexFactory factory)
@@ -111,7 +123,7 @@ public sealed class ProgramListeners : IHttpApplication<HttpContext>
             if (_started != null) return _started;
             var listeners = new ProgramListeners(factory);
             var proxy = factory.Get<ProxyService>();
-            foreach (var configuration in new[] { listeners.App, listeners.Down, listeners.Secure })
+            foreach (var configuration in listeners.Raw.Prepend(listeners.Secure).Prepend(listeners.Down).Prepend(listeners.App))
             {
                 await proxy.CreateProxyConfigurationAsync(configuration);
             }

@@ -1,6 +1,9 @@
 namespace TorroZo.Common.Kortex.Proxy;
 
-/// <summary>Protocols of raw-protocol rules; the mail helper, the converter and the coordinator spell them differently.</summary>
+/// <summary>
+/// Protocols of raw-protocol rules; the mail helper, the converter and the coordinator spell them differently.
+/// TCP, the converter's plain data, is what the coordinator calls Unknown: traffic no detector recognises.
+/// </summary>
 public enum ProtocolType
 {
     Unknown,
@@ -16,9 +19,9 @@ public enum ProtocolType
     Ftps,
     Ssh,
     Telnet,
-    TCP,
-    SMTP_SUBMISSION,
-    SMTP_SUBMISSION_TLS,
+    TCP = Unknown,
+    SMTP_SUBMISSION = Smtp,
+    SMTP_SUBMISSION_TLS = Smtps,
     HTTP = Http,
     HTTPS = Https,
     SMTP = Smtp,
@@ -45,6 +48,14 @@ public class ProtocolConversionConfig
     public int ConversionTimeoutSeconds { get; set; }
     public SessionManagementConfig? SessionManagement { get; set; }
     public TlsConversionConfig TlsConfig { get; set; } = new();
+    public ProtocolConversionMatrix ConversionMatrix { get; set; } = new();
+}
+
+/// <summary>The conversions the converter carries out: a raw protocol (or plain TCP data) to HTTP or HTTPS.</summary>
+public class ProtocolConversionMatrix
+{
+    public bool IsConversionSupported(ProtocolType source, ProtocolType target)
+        => target is ProtocolType.Http or ProtocolType.Https && source is not (ProtocolType.Http or ProtocolType.Https);
 }
 
 public class SessionManagementConfig
