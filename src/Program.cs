@@ -141,6 +141,10 @@ services.AddOEliteService<ModernProtocolService>();
 services.AddHttpClient(nameof(ProxyService)).ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false });
 services.AddSingleton<ProxyService>();
 services.AddErrorPageServices();
+// MessageQueue: the broker client when TorroZo:Kortex:RabbitMQ names a host (without it the handler polls the store),
+// and one ConfigurationUpdateMessageHandler: the singleton that SendConfigurationUpdateAsync is called on and the hosted service that reads.
+if (builder.Configuration["TorroZo:Kortex:RabbitMQ:Host"] is not null) services.AddSingleton<TorroZo.Rest>();
+services.AddHostedSingleton<TorroZo.Services.Kortex.MessageQueue.ConfigurationUpdateMessageHandler>();
 
 var app = builder.Build();
 

@@ -5,5 +5,7 @@ public enum EntityStatus
 {
     Active,
     Inactive,
+    /// <summary>Stored, waiting to be applied (proxy configurations picked up by polling).</summary>
+    Pending,
     active = Active
 }

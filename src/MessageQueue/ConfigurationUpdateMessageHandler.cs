@@ -119,7 +119,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
             
             // All four consumers start at once, and this await only completes when every one has
             // returned. A failure in one consumer is logged inside its own lambda and does not
-            // stop the others.
+            // stop the others; it is then rethrown, so that the set ends in the fallback below.
             await Task.WhenAll(new[]
             {
                 (RoutingKey: $"{queuePrefix}.config.proxy", ExchangeName: "torrozo.kortex.config", QueueName: "proxy"),
@@ -151,13 +151,14 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error in consumer for queue: {QueueName}", config.QueueName);
+                    throw;
                 }
             }));
         }
         catch (Exception ex)
         {
-            // Reached only when building or awaiting the consumer set throws outside the per-queue
-            // catch. The handler then switches to polling for the rest of the service's lifetime.
+            // Reached when a consumer failed (e.g. the broker cannot be reached). The handler then
+            // switches to polling for the rest of the service's lifetime.
             _logger.LogError(ex, "Failed to start RabbitMQ consumers, falling back to polling mode");
             await StartPollingModeAsync(cancellationToken);
         }

@@ -3,7 +3,7 @@ using TorroZo.Common.Kortex.Proxy;
 
 namespace TorroZo.Data.Repositories.Core.Infrastructure
 {
-    /// <summary>Proxy configurations (table proxy_configurations); a configuration is active while its Status is Active.</summary>
+    /// <summary>Proxy configurations (table proxy_configurations); a configuration is active while its Status is Active, pending until the handler applies it.</summary>
     public class ProxyRepository(IConfiguration configuration)
         : SqliteRepository<ProxyConfiguration>(configuration, "proxy_configurations")
     {
@@ -13,6 +13,10 @@ namespace TorroZo.Data.Repositories.Core.Infrastructure
         public Task<List<ProxyConfiguration>> GetAllAsync() => FindAllAsync();
 
         public Task<ProxyConfiguration?> GetByIdAsync(DbObjectId id) => FindAsync(id);
+
+        /// <summary>The configurations stored as Pending: written to the store, not yet applied (polling applies them).</summary>
+        public async Task<IEnumerable<ProxyConfiguration>> GetPendingUpdatesAsync()
+            => await QueryAsync("json_extract(data, '$.Status') = $status", ("$status", nameof(EntityStatus.Pending)));
 
         public Task SaveAsync(ProxyConfiguration configuration) => UpsertAsync(configuration.Id, configuration);
 
