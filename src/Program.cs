@@ -153,6 +153,10 @@ services.AddOEliteService<ProtocolConverterService>();
 services.AddSingleton<TorroZo.Services.Kortex.Protocols.SmtpProtocolService>();
 services.AddSingleton<TorroZo.Services.Kortex.Protocols.ImapProtocolService>();
 services.AddOEliteService<TorroZo.Services.Kortex.Protocols.ProtocolCoordinationService>();
+// MessageQueue: the broker client when TorroZo:Kortex:RabbitMQ names a host (without it the handler polls the store),
+// and one ConfigurationUpdateMessageHandler: the singleton that SendConfigurationUpdateAsync is called on and the hosted service that reads.
+if (builder.Configuration["TorroZo:Kortex:RabbitMQ:Host"] is not null) services.AddSingleton<TorroZo.Rest>();
+services.AddHostedSingleton<TorroZo.Services.Kortex.MessageQueue.ConfigurationUpdateMessageHandler>();
 
 var app = builder.Build();
 
