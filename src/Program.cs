@@ -18,12 +18,10 @@ using TorroZo.Services.Kortex.Authentication;
 using TorroZo.Services.Kortex.Cdn;
 using TorroZo.Data.Repositories.Kortex.Cdn;
 using TorroZo.Services.Kortex.Security;
-using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Services.Kortex.Bootstrap;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Options;
-using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Services.Kortex.Proxy;
 using TorroZo.Services.Kortex.Proxy.ErrorPages;
 using TorroZo.Services.Kortex.Proxy.Security;
@@ -147,8 +145,8 @@ services.AddHttpClient(nameof(ProxyService)).ConfigurePrimaryHttpMessageHandler(
 services.AddSingleton<ProxyService>();
 services.AddErrorPageServices();
 // Mail and raw-protocol proxying: raw TCP proxy ports (DynamicKestrelService) feed the coordinator, which relays
-// SMTP and IMAP through their services and the other protocols through the converter to the HTTP backends.
-services.AddSingleton<TorroZo.Data.Repositories.Kortex.Proxy.ProxyConfigurationRepository>();
+// SMTP and IMAP through their services and the other protocols through the converter to the HTTP backends
+// (ProxyConfigurationRepository is registered with the Bootstrap block above).
 services.AddOEliteService<ProtocolConverterService>();
 services.AddSingleton<TorroZo.Services.Kortex.Protocols.SmtpProtocolService>();
 services.AddSingleton<TorroZo.Services.Kortex.Protocols.ImapProtocolService>();
