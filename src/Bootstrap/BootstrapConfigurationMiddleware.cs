@@ -191,8 +191,9 @@ public class BootstrapConfigurationMiddleware
             }
         }
 
-        // Fall back to connection remote IP
-        return context.Connection.RemoteIpAddress ?? System.Net.IPAddress.Loopback;
+        // Fall back to connection remote IP (an IPv4 client on a dual-stack port arrives IPv4-mapped)
+        var remoteIp = context.Connection.RemoteIpAddress;
+        return remoteIp is { IsIPv4MappedToIPv6: true } ? remoteIp.MapToIPv4() : remoteIp ?? System.Net.IPAddress.Loopback;
     }
 
     /// <summary>

@@ -127,8 +127,9 @@ public class SecurityService : IOEliteService
       return realIpAddress;
     }
 
-    // Fallback to connection IP
-    return context.Connection.RemoteIpAddress ?? IPAddress.Loopback;
+    // Fallback to connection IP (an IPv4 client on a dual-stack port arrives IPv4-mapped)
+    var remoteIp = context.Connection.RemoteIpAddress;
+    return remoteIp is { IsIPv4MappedToIPv6: true } ? remoteIp.MapToIPv4() : remoteIp ?? IPAddress.Loopback;
   }
 
   private async Task<bool> IsIpBlockedAsync(IPAddress ipAddress)

@@ -61,6 +61,14 @@ public class BootstrapTests(KortexFactory factory)
         Assert.Equal(ConfigurationStage.Bootstrap, context.Items["AuthenticationStage"]);
         Assert.Equal("database-basic", context.Items["RequestedScope"]);
         Assert.Equal(200, (await SendAsync($"/api/config/stage?bootstrap_secret={Secret}", new() { ["X-Forwarded-For"] = "::1" })).Response.StatusCode);
+        // A direct IPv4 client on the dual-stack port arrives IPv4-mapped.
+        var direct = await factory.Server.SendAsync(c =>
+        {
+            c.Request.Path = "/api/config/bootstrap/database-basic";
+            c.Request.Headers["X-Bootstrap-Secret"] = Secret;
+            c.Connection.RemoteIpAddress = IPAddress.Parse("::ffff:127.0.0.1");
+        });
+        Assert.Equal(200, direct.Response.StatusCode);
 
         async Task Refused(int status, string message, Dictionary<string, string> headers)
         {

@@ -50,6 +50,13 @@ public class RequestProtectionTests(KortexFactory factory)
         var refused = await Page("192.0.2.77");
         Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
         Assert.Contains("Access denied: IP address is blacklisted", refused.Body);
+        // A direct IPv4 client on a dual-stack port arrives IPv4-mapped.
+        var direct = await factory.Server.SendAsync(c =>
+        {
+            c.Request.Path = "/gate-test";
+            c.Connection.RemoteIpAddress = IPAddress.Parse("::ffff:192.0.2.77");
+        });
+        Assert.Equal(403, direct.Response.StatusCode);
         await security.UnblockIpAddressAsync("192.0.2.77");
         Assert.DoesNotContain("192.0.2.77", await security.GetBlockedIpAddressesAsync());
         Assert.Equal(HttpStatusCode.NotFound, await Send("192.0.2.77"));
