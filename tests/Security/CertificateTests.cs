@@ -193,6 +193,22 @@ public class CertificateTests(KortexFactory factory)
     }
 
     [Fact]
+    public async Task Certificate_request_is_issued_once_by_the_stores_check_at_start_and_never_served_itself()
+    {
+        // The seeded request (configs/letsencrypt-init.json) is issued by the check the store's loop runs at start.
+        var store = factory.Get<UnifiedCertificateManagementService>();
+        await LiveHttpServer.Until(async () => await Repository.GetCertificateByCommonNameAsync("www.kortex.test") is not null, 30);
+        Assert.Single(await Repository.GetActiveCertificatesAsync(), c => c.CommonName == "www.kortex.test");
+        Assert.True((await store.GetCertificateAsync("www.kortex.test"))!.HasPrivateKey);
+        Assert.DoesNotContain(await store.GetCertificatesNeedingRenewalAsync(), c => c.CommonName == "www.kortex.test");
+
+        var request = new Certificate { CommonName = "requested.store.kortex.test", Type = CertificateType.SelfSigned, Status = CertificateStatus.Requested };
+        await Repository.CreateAsync(request);
+        Assert.Null(await store.GetCertificateAsync(request.CommonName));
+        Assert.Contains(await store.GetCertificatesNeedingRenewalAsync(), c => c.Id == request.Id);
+    }
+
+    [Fact]
     public async Task Dns01_challenge_is_published_in_the_zone_that_holds_the_domain_and_cleaned_up()
     {
         await factory.Get<IDnsZoneResolver>().AddOrUpdateZoneAsync(new Zone { Name = "challenge.kortex.test" });

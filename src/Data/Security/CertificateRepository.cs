@@ -43,9 +43,12 @@ public class CertificateRepository(IConfiguration configuration)
     public async Task<List<Certificate>> GetExpiringCertificatesAsync(DateTime before)
         => (await GetActiveCertificatesAsync()).Where(c => c.ExpiresAt < before).ToList();
 
-    /// <summary>Current certificates of their domains that expire before the given time (a domain renewed since is left out).</summary>
+    /// <summary>
+    /// Current certificates of their domains that expire before the given time (a domain renewed since is left out),
+    /// and requested rows of domains that have no certificate yet (a request has no expiry, so it is due).
+    /// </summary>
     public async Task<List<Certificate>> GetCertificatesNeedingRenewalAsync(DateTime before)
-        => (await GetActiveCertificatesAsync())
+        => (await FindAllAsync()).Where(c => c.IsActive && c.Status is CertificateStatus.Active or CertificateStatus.Requested)
             .GroupBy(c => c.CommonName?.ToLowerInvariant())
             .Select(g => g.MaxBy(c => c.ExpiresAt)!)
             .Where(c => c.ExpiresAt < before)
