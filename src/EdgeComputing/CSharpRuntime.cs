@@ -25,6 +25,9 @@ public class CSharpRuntime : EdgeRuntime
         _references.Add(MetadataReference.CreateFromFile(typeof(System.Text.Json.JsonSerializer).Assembly.Location));
         // The function is handed an EdgeFunctionContext
         _references.Add(MetadataReference.CreateFromFile(typeof(EdgeFunctionContext).Assembly.Location));
+        // The reference facades those assemblies' types are exposed through (the context's Dictionary among them)
+        foreach (var facade in new[] { "System.Runtime", "System.Collections" })
+            _references.Add(MetadataReference.CreateFromFile(Assembly.Load(facade).Location));
         
         await Task.CompletedTask;
     }

@@ -28,12 +28,13 @@ public class EdgeComputingTests(KortexFactory factory)
             using TorroZo.Common.Kortex.Models;
             public class EdgeFunction
             {
-                public string Execute(EdgeFunctionContext context) => $"{context.Method} {context.Path} from {context.ClientIp}";
+                public string Execute(EdgeFunctionContext context) => $"{context.Method} {context.Path} from {context.ClientIp} "
+                    + System.Text.Json.JsonSerializer.Serialize(new { agent = context.Headers["User-Agent"], query = context.QueryString });
             }
             """;
 
         Assert.True((await runtime.ValidateCodeAsync(code)).IsValid);
-        Assert.Equal("GET /edge/hello from 203.0.113.7", await Run(runtime, code));
+        Assert.Equal("""GET /edge/hello from 203.0.113.7 {"agent":"edge-test","query":"?a=1"}""", await Run(runtime, code));
     }
 
     [Fact]
