@@ -153,7 +153,7 @@ services.AddSingleton<TorroZo.Services.Kortex.Protocols.ImapProtocolService>();
 services.AddOEliteService<TorroZo.Services.Kortex.Protocols.ProtocolCoordinationService>();
 // MessageQueue: the broker client when TorroZo:Kortex:RabbitMQ names a host (without it the handler polls the store),
 // and one ConfigurationUpdateMessageHandler: the singleton that SendConfigurationUpdateAsync is called on and the hosted service that reads.
-if (builder.Configuration["TorroZo:Kortex:RabbitMQ:Host"] is not null) services.AddSingleton<TorroZo.Rest>();
+if (NamesBrokerHost(builder.Configuration)) services.AddSingleton<TorroZo.Rest>();
 services.AddHostedSingleton<TorroZo.Services.Kortex.MessageQueue.ConfigurationUpdateMessageHandler>();
 
 var app = builder.Build();
@@ -265,7 +265,11 @@ kestrel.ConfigureKestrelOptions(app.Services.GetRequiredService<IOptions<Kestrel
 
 app.Run();
 
-public partial class Program { }
+public partial class Program
+{
+    /// <summary>Whether TorroZo:Kortex:RabbitMQ names a broker host: an empty one (a setting switched off) names none.</summary>
+    public static bool NamesBrokerHost(IConfiguration configuration) => !string.IsNullOrEmpty(configuration["TorroZo:Kortex:RabbitMQ:Host"]);
+}
 
 /// <summary>The IOEliteService types registered, in order, for the start-up loop.</summary>
 internal class OEliteServiceTypes : List<Type> { }

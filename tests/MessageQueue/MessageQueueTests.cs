@@ -141,10 +141,13 @@ public class MessageQueueTests(KortexFactory factory)
     {
         var configuration = new ProxyConfiguration { Domain = "pending.mq.test", ListenPort = LiveHttpServer.FreePort(), Status = EntityStatus.Pending };
         await factory.Get<ProxyRepository>().SaveAsync(configuration);
-        using var handler = Handler(factory.Get<IConfiguration>());
+        // An empty host (an environment variable switching the setting off) names no broker, as the program decides.
+        var emptyHost = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["TorroZo:Kortex:RabbitMQ:Host"] = "" }).Build();
+        using var handler = Handler(emptyHost, Program.NamesBrokerHost(emptyHost) ? factory.Get<TorroZo.Rest>() : null);
         await handler.StartAsync(CancellationToken.None);
         Assert.False(await Served(configuration));
         await LiveHttpServer.Until(() => Served(configuration), 40);
+        Assert.Contains("RabbitMQ not configured, falling back to polling mode", KortexFactory.Logs.Messages);
         await handler.StopAsync(CancellationToken.None);
     }
 
