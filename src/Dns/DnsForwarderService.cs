@@ -220,7 +220,8 @@ public class DnsForwarderService
     /// </summary>
     private async Task<byte[]?> ForwardToServerAsync(IPAddress server, byte[] queryData)
     {
-        using var udpClient = new UdpClient();
+        // The socket takes the forwarder's address family, so IPv6 forwarders are reached too
+        using var udpClient = new UdpClient(server.AddressFamily);
         
         try
         {
@@ -238,17 +239,21 @@ public class DnsForwarderService
             var timeoutTask = Task.Delay(_timeout);
             var completedTask = await Task.WhenAny(responseTask, timeoutTask);
             
-            if (completedTask == responseTask)
+            while (completedTask == responseTask)
             {
                 var result = await responseTask;
-                // This is the first datagram received on this socket.
-                return result.Buffer;
+                // Only a datagram from the forwarder's address and port that carries the query's
+                // transaction id is the answer; any other is dropped and the wait goes on, within
+                // the same timeout.
+                if (result.RemoteEndPoint.Equals(endpoint) && result.Buffer.Length >= 2
+                    && result.Buffer[0] == queryData[0] && result.Buffer[1] == queryData[1])
+                    return result.Buffer;
+                responseTask = udpClient.ReceiveAsync();
+                completedTask = await Task.WhenAny(responseTask, timeoutTask);
             }
-            else
-            {
-                _logger.LogDebug("DNS forwarder timeout for {Server}", server);
-                return null;
-            }
+            
+            _logger.LogDebug("DNS forwarder timeout for {Server}", server);
+            return null;
         }
         catch (SocketException ex)
         {

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.Data.Sqlite;
 using TorroZo.Common.Kortex.Dns;
 using TorroZo.Data.Repositories.Kortex.Dns;
@@ -131,27 +132,40 @@ public class DnsTests(KortexFactory factory)
     public async Task Queries_of_allowed_clients_are_forwarded_to_the_configured_resolver()
     {
         var forwarder = factory.Get<DnsForwarderService>();
-        // A resolver on the address configs/dns-init.json names: it answers each question with an A record.
-        using var resolver = new UdpClient(new IPEndPoint(forwarder.Forwarders[0], 53));
         var received = 0;
-        _ = Task.Run(async () =>
+        // A resolver: it answers a question with an A record, after a datagram from another port and one with
+        // another transaction id, neither of which is the answer.
+        async Task Serve(UdpClient resolver)
         {
+            using var stray = new UdpClient(resolver.Client.AddressFamily);
             var request = await resolver.ReceiveAsync();
             received++;
-            var reply = request.Buffer.Concat(new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 192, 0, 2, 77 }).ToArray();
+            byte[] reply = [.. request.Buffer, 0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 192, 0, 2, 77];
             reply[2] |= 0x80;
             reply[7] = 1;
+            await stray.SendAsync((byte[])[.. reply[..^1], 66], request.RemoteEndPoint);
+            await resolver.SendAsync((byte[])[0x43, 0x21, .. reply[2..]], request.RemoteEndPoint);
             await resolver.SendAsync(reply, request.RemoteEndPoint);
-        });
+        }
+        // On the address configs/dns-init.json names, and on IPv6 loopback (a forwarder the file may name).
+        using var resolver = new UdpClient(new IPEndPoint(forwarder.Forwarders[0], 53));
+        using var resolver6 = new UdpClient(new IPEndPoint(IPAddress.IPv6Loopback, 53));
+        _ = Serve(resolver);
+        _ = Serve(resolver6);
         byte[] query = [0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 3, (byte)'w', (byte)'w', (byte)'w', 4, (byte)'f', (byte)'w', (byte)'d', 0, 0, 0, 1, 0, 1];
 
         Assert.Null(await forwarder.ForwardQueryAsync(query, IPAddress.Parse("192.0.2.40")));
         var answer = await forwarder.ForwardQueryAsync(query, IPAddress.Loopback);
+        var toServer = typeof(DnsForwarderService).GetMethod("ForwardToServerAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var answer6 = await (Task<byte[]?>)toServer.Invoke(forwarder, [IPAddress.IPv6Loopback, query])!;
 
-        Assert.NotNull(answer);
-        Assert.Equal(1, received);
-        Assert.Equal([0x12, 0x34], answer[..2]);
-        Assert.Equal([192, 0, 2, 77], answer[^4..]);
+        Assert.Equal(2, received);
+        foreach (var reply in new[] { answer, answer6 })
+        {
+            Assert.NotNull(reply);
+            Assert.Equal([0x12, 0x34], reply[..2]);
+            Assert.Equal([192, 0, 2, 77], reply[^4..]);
+        }
     }
 
     [Fact]
