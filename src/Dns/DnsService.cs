@@ -85,8 +85,8 @@ public class DnsService :
                 return CreateNoDataResponse(query, zone);
             }
 
-            // Apply load balancing if needed
-            if (records.Count > 1 && zone.LoadBalancing?.Strategy != LoadBalancingStrategy.RoundRobin)
+            // Apply load balancing if the zone configures it; without a configuration all records answer
+            if (records.Count > 1 && zone.LoadBalancing != null)
             {
                 records = await ApplyLoadBalancingAsync(records, clientIp, zone.LoadBalancing).ConfigureAwait(false);
             }

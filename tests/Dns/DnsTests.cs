@@ -81,9 +81,9 @@ public class DnsTests(KortexFactory factory)
             return (await Ask("www." + zone)).Records.Select(r => r.Value).ToList();
         }
 
-        Assert.Equal(["192.0.2.1", "192.0.2.2"], await Values("round-robin.test", LoadBalancingStrategy.RoundRobin,
+        Assert.Single(await Values("round-robin.test", LoadBalancingStrategy.RoundRobin,
             A("www.round-robin.test", "192.0.2.1"), A("www.round-robin.test", "192.0.2.2")));
-        Assert.Single(await Values("no-strategy.test", null, A("www.no-strategy.test", "192.0.2.1"), A("www.no-strategy.test", "192.0.2.2")));
+        Assert.Equal(["192.0.2.1", "192.0.2.2"], await Values("no-strategy.test", null, A("www.no-strategy.test", "192.0.2.1"), A("www.no-strategy.test", "192.0.2.2")));
         Assert.Equal(["192.0.2.2"], await Values("weighted.test", LoadBalancingStrategy.Weighted,
             A("www.weighted.test", "192.0.2.1", weight: 0), A("www.weighted.test", "192.0.2.2", weight: 5)));
         // Records with targets go through the load-balancing service: the healthy, fastest, or nearest target's record.
