@@ -1,5 +1,6 @@
 using Jint;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Kortex.Models;
 
@@ -131,6 +132,15 @@ public class JavaScriptRuntime : EdgeRuntime
                         headers = new Dictionary<string, string> { ["Content-Type"] = "text/html" }
                     })
                 });
+
+                // Code with export declarations is an ES module, which cannot sit in the function body
+                // below: it is loaded as a module, and its default export is the handler
+                if (Regex.IsMatch(code, @"^\s*export\b", RegexOptions.Multiline))
+                {
+                    engine.Modules.Add("function", code);
+                    engine.SetValue("__module", engine.Modules.Import("function"));
+                    code = "module.exports = __module.default;";
+                }
 
                 // Wrap the JavaScript code in a CloudFlare Workers-style execution context; a handler it
                 // exports through module.exports is called with the context

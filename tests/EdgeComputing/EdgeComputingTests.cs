@@ -76,6 +76,15 @@ public class EdgeComputingTests(KortexFactory factory)
     }
 
     [Fact]
+    public async Task JavaScript_module_handler_exported_as_default_runs()
+    {
+        var runtime = factory.Get<JavaScriptRuntime>();
+        const string code = "export default function (context) { return Response.text('hi ' + context.method, 200); }";
+        Assert.True((await runtime.ValidateCodeAsync(code)).IsValid);
+        Assert.Equal("hi GET", Assert.IsType<Dictionary<string, object>>(await Run(runtime, code))["body"]);
+    }
+
+    [Fact]
     public async Task JavaScript_validation_errors()
     {
         var runtime = factory.Get<JavaScriptRuntime>();
