@@ -94,7 +94,10 @@ public class CSharpRuntime : EdgeRuntime
 
     public override async Task<EdgeExecutionEnvironment> CreateExecutionEnvironmentAsync(EdgeFunction function)
     {
-        var assembly = Assembly.Load((byte[])function.CompiledCode!);
+        // The function is loaded into a collectible context of its own, which the environment's
+        // Dispose unloads; it still runs in this process, with its rights and no time or memory limit
+        var loadContext = new AssemblyLoadContext(function.Name, isCollectible: true);
+        var assembly = loadContext.LoadFromStream(new MemoryStream((byte[])function.CompiledCode!));
         
         return new CSharpExecutionEnvironment
         {
@@ -102,7 +105,8 @@ public class CSharpRuntime : EdgeRuntime
             Runtime = "csharp",
             CompiledCode = function.CompiledCode,
             Configuration = function.Configuration,
-            Assembly = assembly
+            Assembly = assembly,
+            LoadContext = loadContext
         };
     }
 

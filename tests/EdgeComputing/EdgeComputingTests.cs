@@ -35,6 +35,12 @@ public class EdgeComputingTests(KortexFactory factory)
 
         Assert.True((await runtime.ValidateCodeAsync(code)).IsValid);
         Assert.Equal("""GET /edge/hello from 203.0.113.7 {"agent":"edge-test","query":"?a=1"}""", await Run(runtime, code));
+
+        // Its assembly is loaded into a context of its own, which disposing the environment unloads.
+        var function = new EdgeFunction { Code = code };
+        await runtime.PrepareFunctionAsync(function);
+        using var environment = (CSharpExecutionEnvironment)await runtime.CreateExecutionEnvironmentAsync(function);
+        Assert.True(environment.Assembly!.IsCollectible);
     }
 
     [Fact]
