@@ -35,6 +35,12 @@ public class EdgeComputingTests(KortexFactory factory)
 
         Assert.True((await runtime.ValidateCodeAsync(code)).IsValid);
         Assert.Equal("""GET /edge/hello from 203.0.113.7 {"agent":"edge-test","query":"?a=1"}""", await Run(runtime, code));
+
+        // Its assembly is loaded into a context of its own, which disposing the environment unloads.
+        var function = new EdgeFunction { Code = code };
+        await runtime.PrepareFunctionAsync(function);
+        using var environment = (CSharpExecutionEnvironment)await runtime.CreateExecutionEnvironmentAsync(function);
+        Assert.True(environment.Assembly!.IsCollectible);
     }
 
     [Fact]
@@ -73,6 +79,15 @@ public class EdgeComputingTests(KortexFactory factory)
         Assert.Equal("""{"path":"/edge/hello","agent":"edge-test"}""", result["body"]);
         Assert.Equal("application/json", Assert.IsType<Dictionary<string, object>>(result["headers"])["Content-Type"]);
         Assert.Contains("JS Console: edge /edge/hello", KortexFactory.Logs.Messages);
+    }
+
+    [Fact]
+    public async Task JavaScript_module_handler_exported_as_default_runs()
+    {
+        var runtime = factory.Get<JavaScriptRuntime>();
+        const string code = "export default function (context) { return Response.text('hi ' + context.method, 200); }";
+        Assert.True((await runtime.ValidateCodeAsync(code)).IsValid);
+        Assert.Equal("hi GET", Assert.IsType<Dictionary<string, object>>(await Run(runtime, code))["body"]);
     }
 
     [Fact]
