@@ -91,10 +91,13 @@ public class ContentOptimizationService : IOEliteService
             // Compress text-based content
             if (ShouldCompressContent(result.OptimizedContentType, clientHeaders))
             {
-                // The null algorithm makes CompressContentAsync try all three encodings regardless
-                // of what Accept-Encoding listed; ShouldCompressContent only checks that at least
-                // one of them appears.
-                var compressionResult = await CompressContentAsync(result.OptimizedContent, null);
+                // Without an Accept-Encoding header, or with one listing all three encodings, the
+                // null algorithm tries them all and keeps the smallest; otherwise only the client's
+                // best accepted encoding is tried.
+                var acceptEncoding = clientHeaders?.GetValueOrDefault("Accept-Encoding")?.ToLower();
+                var algorithm = acceptEncoding == null || new[] { "br", "gzip", "deflate" }.All(acceptEncoding.Contains)
+                    ? null : GetBestCompressionAlgorithm(clientHeaders);
+                var compressionResult = await CompressContentAsync(result.OptimizedContent, algorithm);
                 if (compressionResult.Success)
                 {
                     result.OptimizedContent = compressionResult.CompressedData;
@@ -158,6 +161,17 @@ public class ContentOptimizationService : IOEliteService
             {
                 result.ErrorMessage = "Failed to decode image";
                 return result;
+            }
+
+            // Only the first frame is decoded, so an animated image (a GIF of several frames) is
+            // left as it is rather than losing its animation.
+            using (var codec = SKCodec.Create(new MemoryStream(imageData)))
+            {
+                if (codec?.FrameCount > 1)
+                {
+                    result.ErrorMessage = "Animated images are not re-encoded";
+                    return result;
+                }
             }
 
             // Determine optimal output format and settings
@@ -388,9 +402,9 @@ public class ContentOptimizationService : IOEliteService
 
     private bool IsCompressibleContent(string contentType)
     {
-        // Exact match, case-insensitive, so a type carrying parameters such as "text/html;
-        // charset=utf-8" is not compressible.
-        return _compressibleContentTypes.Contains(contentType);
+        // Case-insensitive match of the media type, so parameters such as "; charset=utf-8" in
+        // "text/html; charset=utf-8" are ignored.
+        return _compressibleContentTypes.Contains(contentType.Split(';')[0].Trim());
     }
 
     private bool ClientSupportsWebP(Dictionary<string, string>? clientHeaders)
@@ -418,7 +432,7 @@ public class ContentOptimizationService : IOEliteService
         // The inner using block must close the compressor before ToArray, because the final
         // compressed block and trailer are written on dispose; leaveOpen keeps the output stream
         // readable after that.
-        using (var gzip = new GZipStream(output, CompressionLevel.Optimal, leaveOpen: true))
+        using (var gzip = new GZipStream(output, _config.CompressionLevel, leaveOpen: true))
         {
             await gzip.WriteAsync(content, 0, content.Length);
             await gzip.FlushAsync();
@@ -429,7 +443,7 @@ public class ContentOptimizationService : IOEliteService
     private async Task<byte[]> CompressDeflateAsync(byte[] content)
     {
         using var output = new MemoryStream();
-        using (var deflate = new DeflateStream(output, CompressionLevel.Optimal, leaveOpen: true))
+        using (var deflate = new DeflateStream(output, _config.CompressionLevel, leaveOpen: true))
         {
             await deflate.WriteAsync(content, 0, content.Length);
             await deflate.FlushAsync();
@@ -440,7 +454,7 @@ public class ContentOptimizationService : IOEliteService
     private async Task<byte[]> CompressBrotliAsync(byte[] content)
     {
         using var output = new MemoryStream();
-        using (var brotli = new BrotliStream(output, CompressionLevel.Optimal, leaveOpen: true))
+        using (var brotli = new BrotliStream(output, _config.CompressionLevel, leaveOpen: true))
         {
             await brotli.WriteAsync(content, 0, content.Length);
             await brotli.FlushAsync();

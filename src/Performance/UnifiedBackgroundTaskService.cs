@@ -193,8 +193,9 @@ public class UnifiedBackgroundTaskService : BackgroundService
         }
         catch (OperationCanceledException)
         {
-            // A cancelled run leaves NextRunTime unchanged, so the task is due again on the next
-            // pass if the service keeps running.
+            // A run cancelled by the service stopping leaves NextRunTime unchanged; one ended by its
+            // own timeout or cancellation is rescheduled, else it would be due on every pass.
+            if (!cancellationToken.IsCancellationRequested) task.NextRunTime = DateTime.UtcNow.Add(task.Interval);
             _logger.LogDebug("Background task {TaskId} cancelled", task.TaskId);
         }
         catch (Exception ex)

@@ -15,6 +15,10 @@ public class PerformanceTests(KortexFactory factory)
         var runs = 0;
         scheduler.RegisterTask("test-tick", _ => { Interlocked.Increment(ref runs); return Task.CompletedTask; },
             TimeSpan.FromMilliseconds(100), TimeSpan.Zero);
+        // A run ended by its own timeout waits out its hour like any other run.
+        var timedOut = 0;
+        scheduler.RegisterTask("test-timeout", async _ => { Interlocked.Increment(ref timedOut); await Task.Delay(1000, new CancellationTokenSource(10).Token); },
+            TimeSpan.FromHours(1), TimeSpan.Zero);
 
         await WaitFor(() => runs >= 2);
         var detail = scheduler.GetStats().TaskDetails.Single(t => t.TaskId == "test-tick");
@@ -28,6 +32,8 @@ public class PerformanceTests(KortexFactory factory)
         Assert.Equal(frozen, runs);
 
         scheduler.UnregisterTask("test-tick");
+        scheduler.UnregisterTask("test-timeout");
+        Assert.Equal(1, timedOut);
         Assert.DoesNotContain(scheduler.GetStats().TaskDetails, t => t.TaskId == "test-tick");
     }
 
@@ -91,6 +97,10 @@ public class PerformanceTests(KortexFactory factory)
         var sizes = new[] { "gzip", "deflate", "br" }
             .Select(a => (a, optimizer.CompressContentAsync(text, a).Result.CompressedSize)).ToList();
         Assert.Equal(sizes.MinBy(s => s.CompressedSize).a, result.CompressionAlgorithm);
+        // A charset parameter keeps the type compressible; a gzip-only client gets gzip.
+        Assert.True((await optimizer.OptimizeContentAsync(text, "text/html; charset=utf-8")).WasOptimized);
+        var gzipOnly = await optimizer.OptimizeContentAsync(text, "text/html", clientHeaders: new() { ["Accept-Encoding"] = "gzip" });
+        Assert.Equal("gzip", gzipOnly.CompressionAlgorithm);
 
         var small = await optimizer.OptimizeContentAsync(new byte[100], "text/html");
         Assert.False(small.WasOptimized);
@@ -115,6 +125,13 @@ public class PerformanceTests(KortexFactory factory)
         var plain = await optimizer.OptimizeImageAsync(png.ToArray(), "image/png");
         Assert.False(plain.ConvertedToWebP);
         Assert.Equal(SKEncodedImageFormat.Png, SKCodec.Create(new MemoryStream(plain.OptimizedData)).EncodedFormat);
+
+        // A GIF of two 1x1 frames is left as it is, animation and all.
+        const string frame = "21F904000A000000" + "2C000000000100010000" + "0202440100";
+        var gif = Convert.FromHexString("4749463839610100010080" + "0000000000FFFFFF" + frame + frame + "3B");
+        var animated = await optimizer.OptimizeImageAsync(gif, "image/gif", new() { ["Accept"] = "image/webp" });
+        Assert.False(animated.Success);
+        Assert.Equal(gif, animated.OptimizedData);
     }
 
     private static async Task WaitFor(Func<bool> condition)
