@@ -290,7 +290,7 @@ public class PrometheusMetricsService : IOEliteService, IHostedService
         {
             // Each tick reads the current process; TotalProcessorTime accumulates from process
             // start, so cpu_time_total only rises and a rate over it gives CPU use.
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
 
             // Memory metrics
             SetMemoryUsage("working_set", process.WorkingSet64);
@@ -363,23 +363,23 @@ public class PrometheusMetricsService : IOEliteService, IHostedService
 
     private double GetTotalRequestCount()
     {
-        // Simplified - would sum all labels
-        return _requestsTotal.Value;
+        // Sums every labelled child; RecordRequest never counts on the unlabelled one.
+        return _requestsTotal.GetAllLabelValues().Sum(labels => _requestsTotal.WithLabels(labels).Value);
     }
 
     private double GetTotalErrorCount()
     {
-        // Simplified - would sum all error labels
-        return _errorsTotal.Value;
+        // Sums every labelled child, as for requests.
+        return _errorsTotal.GetAllLabelValues().Sum(labels => _errorsTotal.WithLabels(labels).Value);
     }
 
     private double GetAverageResponseTime()
     {
-        // Simplified - would calculate from histogram
-        var sum = _requestDuration.Sum;
-        var count = _requestDuration.Count;
-        // Uses the unlabelled histogram's sum and count; an empty count returns 0 instead of
-        // dividing by zero.
+        // Sum and count over every labelled child of the histogram
+        var children = _requestDuration.GetAllLabelValues().Select(labels => _requestDuration.WithLabels(labels)).ToList();
+        var sum = children.Sum(child => child.Sum);
+        var count = children.Sum(child => child.Count);
+        // An empty count returns 0 instead of dividing by zero.
         return count > 0 ? sum / count : 0.0;
     }
 }

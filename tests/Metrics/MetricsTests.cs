@@ -9,7 +9,12 @@ public class MetricsTests(KortexFactory factory)
     public async Task Prometheus_serves_what_is_recorded_on_its_port()
     {
         var prometheus = factory.Get<PrometheusMetricsService>();
+        var (requests, errors) = (prometheus.GetCurrentMetric("requests_total"), prometheus.GetCurrentMetric("errors_total"));
         prometheus.RecordRequest("test-service", "GET", "success", 0.25);
+        prometheus.RecordError("test-service", "timeout", "warning");
+        // The totals and the average are read over the labelled series.
+        Assert.Equal((requests + 1, errors + 1), (prometheus.GetCurrentMetric("requests_total"), prometheus.GetCurrentMetric("errors_total")));
+        Assert.True(prometheus.GetCurrentMetric("response_time_avg") > 0);
         prometheus.SetCertificateExpiry("test.example", "tls", 42);
 
         using var http = new HttpClient();
