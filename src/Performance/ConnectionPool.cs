@@ -179,9 +179,10 @@ public class ConnectionPool : IDisposable
         var host = parts[1];
         if (!int.TryParse(parts[2], out var port)) return null;
 
+        TcpClient? tcpClient = null;
         try
         {
-            var tcpClient = new TcpClient();
+            tcpClient = new TcpClient();
             // No connect timeout is applied here, so an unreachable host holds the caller until
             // the operating system gives up.
             await tcpClient.ConnectAsync(host, port);
@@ -199,6 +200,7 @@ public class ConnectionPool : IDisposable
         }
         catch (Exception ex)
         {
+            tcpClient?.Dispose();
             _logger.LogError(ex, "Failed to create connection for pool {PoolKey}", PoolKey);
             return null;
         }

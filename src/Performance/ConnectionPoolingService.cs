@@ -95,12 +95,12 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
             var connection = await pool.GetConnectionAsync();
             if (connection != null)
             {
-                _statistics.ConnectionsAcquired++;
+                lock (_statistics) _statistics.ConnectionsAcquired++;
                 _logger.LogDebug("Connection acquired from pool {PoolKey}", poolKey);
             }
             else
             {
-                _statistics.ConnectionsRejected++;
+                lock (_statistics) _statistics.ConnectionsRejected++;
                 _logger.LogWarning("Failed to acquire connection from pool {PoolKey}", poolKey);
             }
 
@@ -108,7 +108,7 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
         }
         catch (Exception ex)
         {
-            _statistics.ConnectionErrors++;
+            lock (_statistics) _statistics.ConnectionErrors++;
             _logger.LogError(ex, "Error acquiring connection from pool {PoolKey}", poolKey);
             // Errors are swallowed here, so callers see the same null as for a rejected request.
             return null;
@@ -123,7 +123,7 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
         if (connection.Pool != null)
         {
             await connection.Pool.ReturnConnectionAsync(connection);
-            _statistics.ConnectionsReturned++;
+            lock (_statistics) _statistics.ConnectionsReturned++;
             _logger.LogDebug("Connection returned to pool {PoolKey}", connection.Pool.PoolKey);
         }
     }
@@ -134,9 +134,10 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
     /// </summary>
     public async Task<TcpConnection?> CreateTcpConnectionAsync(string targetHost, int targetPort)
     {
+        TcpClient? tcpClient = null;
         try
         {
-            var tcpClient = new TcpClient();
+            tcpClient = new TcpClient();
             
             // Configure TCP client for optimal performance
             tcpClient.ReceiveTimeout = _config.ConnectionTimeoutSeconds * 1000;
@@ -157,7 +158,7 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
                     LastUsed = DateTime.UtcNow
                 };
 
-                _statistics.TcpConnectionsCreated++;
+                lock (_statistics) _statistics.TcpConnectionsCreated++;
                 _logger.LogDebug("TCP connection established to {TargetHost}:{TargetPort}", targetHost, targetPort);
                 
                 return connection;
@@ -170,7 +171,8 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
         }
         catch (Exception ex)
         {
-            _statistics.ConnectionErrors++;
+            tcpClient?.Dispose();
+            lock (_statistics) _statistics.ConnectionErrors++;
             _logger.LogError(ex, "Failed to create TCP connection to {TargetHost}:{TargetPort}", targetHost, targetPort);
             return null;
         }
@@ -252,7 +254,7 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
         client.DefaultRequestHeaders.Connection.Add("keep-alive");
         client.DefaultRequestHeaders.Add("User-Agent", "TorroZo-Kortex/1.0");
 
-        _statistics.HttpClientsCreated++;
+        lock (_statistics) _statistics.HttpClientsCreated++;
         _logger.LogDebug("HTTP client created for {TargetHost}:{TargetPort} (HTTPS: {UseHttps})", 
             targetHost, targetPort, useHttps);
 
@@ -322,7 +324,7 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
             if (_httpClientPool.TryRemove(key, out var client))
             {
                 client.Dispose();
-                _statistics.HttpClientsDisposed++;
+                lock (_statistics) _statistics.HttpClientsDisposed++;
             }
         }
     }
