@@ -65,8 +65,8 @@ public class TrafficOptimizationService : ITrafficOptimizationService, IOEliteSe
         // Start optimization background tasks
         _optimizationTimer = new Timer(RunOptimization, null, _optimizationInterval, _optimizationInterval);
         _modelTrainingTimer = new Timer(RetrainModels, null, _modelRetrainingInterval, _modelRetrainingInterval);
-        // Every 10 seconds. Combined with the 1440-point cap, this is about four hours of samples
-        // when no other writers add points.
+        // Every 10 seconds. With the default cap of MaxTrafficDataPoints (50000), this is nearly six
+        // days of samples when no other writers add points.
         _dataCollectionTimer = new Timer(CollectTrafficData, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
     }
 
@@ -334,8 +334,8 @@ public class TrafficOptimizationService : ITrafficOptimizationService, IOEliteSe
             {
                 _trafficData.Enqueue(dataPoint);
 
-                // Keep only the last 1440 data points
-                while (_trafficData.Count > 1440)
+                // Keep only the last MaxTrafficDataPoints data points
+                while (_trafficData.Count > _maxDataPoints)
                 {
                     _trafficData.TryDequeue(out _);
                 }
@@ -581,7 +581,7 @@ public class TrafficOptimizationService : ITrafficOptimizationService, IOEliteSe
             foreach (var dataPoint in baselineData)
             {
                 // The baseline points are enqueued without trimming. A BaselineDataPoints value
-                // above the caps is only cut down by the next enqueue.
+                // above MaxTrafficDataPoints is only cut down by the next enqueue.
                 _trafficData.Enqueue(dataPoint);
                 _trafficPredictor.AddTrainingData(dataPoint);
             }

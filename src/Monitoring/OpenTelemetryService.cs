@@ -45,10 +45,10 @@ public class OpenTelemetryService : IOEliteService, IDisposable
     
     private readonly TelemetryConfig _config;
     /// <summary>
-    /// Keyed by connection type, but the observable gauge reads only the "total" entry, so counts
-    /// stored under other keys are never exported.
+    /// Keyed by connection type; the observable gauge exports each entry tagged with its type,
+    /// "total" from 0 until it is first set.
     /// </summary>
-    private readonly ConcurrentDictionary<string, int> _activeConnectionsStorage = new();
+    private readonly ConcurrentDictionary<string, int> _activeConnectionsStorage = new() { ["total"] = 0 };
     private readonly ConcurrentDictionary<string, double> _systemResourcesStorage = new();
 
     /// <summary>
@@ -81,10 +81,11 @@ public class OpenTelemetryService : IOEliteService, IDisposable
         _requestCounter = _meter.CreateCounter<long>("kortex_requests_total", "Total number of requests processed");
         _requestDuration = _meter.CreateHistogram<double>("kortex_request_duration_seconds", "Duration of requests in seconds");
         _errorCounter = _meter.CreateCounter<long>("kortex_errors_total", "Total number of errors");
-        // Observed on each collection cycle rather than pushed. It reports 0 until
-        // UpdateActiveConnections stores a "total" value.
+        // Observed on each collection cycle rather than pushed, one measurement per connection
+        // type; "total" reports 0 until UpdateActiveConnections stores a value for it.
         _activeConnections = _meter.CreateObservableGauge<int>("kortex_active_connections", 
-            () => _activeConnectionsStorage.GetValueOrDefault("total", 0), "Number of active connections");
+            () => _activeConnectionsStorage.Select(kv => new Measurement<int>(kv.Value, new KeyValuePair<string, object?>("type", kv.Key))),
+            "Number of active connections");
         _dnsQueries = _meter.CreateCounter<long>("kortex_dns_queries_total", "Total DNS queries processed");
         _dnsResponseTime = _meter.CreateHistogram<double>("kortex_dns_response_time_seconds", "DNS query response time in seconds");
         _cdnRequests = _meter.CreateCounter<long>("kortex_cdn_requests_total", "Total CDN requests processed");
