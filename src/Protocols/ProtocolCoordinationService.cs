@@ -96,7 +96,9 @@ public class ProtocolCoordinationService : IOEliteService
             {
                 // Detection runs only while the session is still Unknown. Once a type is set it is
                 // never re-evaluated, even if later packets would match another detector.
-                var detectedProtocol = DetectProtocol(data);
+                var configured = (await _configRepository.GetConfigurationsByPortAsync(destinationPort))
+                    .Where(c => c.ProtocolConversion?.Enabled == true).Select(c => c.ProtocolConversion!.SourceProtocol).ToHashSet();
+                var detectedProtocol = DetectProtocol(data, configured);
                 // An Unknown result leaves the session undetected, so the next packet gets another
                 // detection attempt.
                 if (detectedProtocol != ProtocolType.Unknown)
@@ -258,12 +260,14 @@ public class ProtocolCoordinationService : IOEliteService
     }
 
     /// <summary>
-    /// Returns the first detector that matches, so overlaps decide the outcome. A TLS handshake
-    /// satisfies Https, Smtps, Imaps, Pop3s and Ftps alike, and "220 " satisfies both Smtp and Ftp.
-    /// The resulting type depends on the dictionary's enumeration order.
+    /// Overlaps are decided by the port's configured protocols: a TLS handshake satisfies Https, Smtps,
+    /// Imaps, Pop3s and Ftps alike, "220 " both Smtp and Ftp, "USER " both Pop3 and Ftp. The first
+    /// matching detector whose protocol the port is configured for wins; else the first that matches,
+    /// in the dictionary's enumeration order.
     /// </summary>
-    private ProtocolType DetectProtocol(byte[] data)
+    private ProtocolType DetectProtocol(byte[] data, ISet<ProtocolType> configured)
     {
+        var firstMatch = ProtocolType.Unknown;
         foreach (var detector in ProtocolDetectors)
         {
             // A throwing detector is logged and skipped so one bad check cannot stop detection for
@@ -272,7 +276,14 @@ public class ProtocolCoordinationService : IOEliteService
             {
                 if (detector.Value(data))
                 {
-                    return detector.Key;
+                    if (configured.Contains(detector.Key))
+                    {
+                        return detector.Key;
+                    }
+                    if (firstMatch == ProtocolType.Unknown)
+                    {
+                        firstMatch = detector.Key;
+                    }
                 }
             }
             catch (Exception ex)
@@ -281,7 +292,7 @@ public class ProtocolCoordinationService : IOEliteService
             }
         }
 
-        return ProtocolType.Unknown;
+        return firstMatch;
     }
 
     private async Task<ProxyConfiguration?> GetProtocolConfigurationAsync(ProtocolType protocol, int port)

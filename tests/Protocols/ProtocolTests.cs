@@ -110,9 +110,16 @@ public class ProtocolTests(KortexFactory factory)
         Assert.Equal(ProtocolType.Smtp, (await Send(tcp, Line("EHLO x"))).Protocol);
         Assert.True((await Send(tcp, Line("GET / HTTP/1.1"))).RequiresPassthrough);
         Assert.True((await Send(tcp, [0x16, 0x03, 0x03, 0x00])).RequiresPassthrough);
-        // "USER" is taken for POP3 ahead of FTP, and the FTP/SSH/TELNET port has no POP3 rule.
-        var pop3OnShell = await Send(listeners.Raw[3].ListenPort, Line("USER bob"));
-        Assert.Equal("503 Service unavailable\r\n", Encoding.UTF8.GetString(pop3OnShell.ResponseData));
+        // "USER" fits POP3 and FTP, a TLS handshake HTTPS and SMTPS: the port's rules decide; a port without a rule for any answers 503.
+        var ftp = await Send(listeners.Raw[3].ListenPort, Line("USER bob"));
+        Assert.StartsWith("200 raw HTTP/1.1 /api/protocol/ftp/command {\"command\":\"USER bob\"", Encoding.UTF8.GetString(ftp.ResponseData));
+        var smtps = MailServerProxyConfiguration.CreateSmtpProxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", listeners.Raw[0].Backends[0].Port, enableTls: true);
+        await factory.Get<ProxyService>().CreateProxyConfigurationAsync(smtps);
+        var secure = coordinator.GetSessionStatistics().ProtocolCounts.GetValueOrDefault(ProtocolType.Smtps);
+        await Send(smtps.ListenPort, [0x16, 0x03, 0x03, 0x00]);
+        await factory.Get<ProxyService>().DeleteProxyConfigurationAsync(smtps.Id);
+        Assert.Equal(secure + 1, coordinator.GetSessionStatistics().ProtocolCounts[ProtocolType.Smtps]);
+        Assert.Equal("503 Service unavailable\r\n", Encoding.UTF8.GetString((await Send(listeners.Raw[0].ListenPort, Line("USER bob"))).ResponseData));
     }
 
     [Theory]
