@@ -130,7 +130,7 @@ public class ProtocolConverterService : IOEliteService
     
     /// <summary>
     /// The reply dialect follows SourceProtocol, not TargetProtocol, so the client gets an answer
-    /// in the protocol it spoke. originalData is not read here.
+    /// in the protocol it spoke. originalData is read only for an IMAP command's tag.
     /// </summary>
     public async Task<byte[]> ConvertHttpToTargetProtocolAsync(
         HttpResponseMessage httpResponse, 
@@ -152,7 +152,7 @@ public class ProtocolConverterService : IOEliteService
                     
                 case ProtocolType.IMAP:
                 case ProtocolType.IMAPS:
-                    responseData = ConvertHttpToImapResponse(httpResponse, responseContent, mailConfig.Imap);
+                    responseData = ConvertHttpToImapResponse(httpResponse, responseContent, mailConfig.Imap, originalData);
                     break;
                     
                 case ProtocolType.POP3:
@@ -224,7 +224,7 @@ public class ProtocolConverterService : IOEliteService
                     break;
                     
                 case ProtocolType.IMAP:
-                    responseData = ConvertHttpToImapResponse(httpResponse, responseContent, mailConfig.Imap);
+                    responseData = ConvertHttpToImapResponse(httpResponse, responseContent, mailConfig.Imap, originalTcpData);
                     break;
                     
                 case ProtocolType.POP3:
@@ -340,8 +340,8 @@ public class ProtocolConverterService : IOEliteService
         httpRequest.Content = new StringContent(jsonData, Encoding.UTF8, "application/json");
         httpRequest.Headers.Add("X-Protocol", "IMAP");
         httpRequest.Headers.Add("X-Command", imapCommand.Command);
-        // The tag goes both into the body and into a header so the backend can echo it. Note that
-        // ConvertHttpToImapResponse always answers with "*" rather than this tag.
+        // The tag goes both into the body and into a header so the backend can echo it;
+        // ConvertHttpToImapResponse answers with this tag.
         httpRequest.Headers.Add("X-Tag", imapCommand.Tag);
         
         _logger.LogDebug("Sending IMAP command {Tag} {Command} to HTTP endpoint {Url}", 
@@ -404,9 +404,10 @@ public class ProtocolConverterService : IOEliteService
     {
         // Convert HTTP response to SMTP response
         var statusCode = (int)httpResponse.StatusCode;
-        // Any HTTP status missing from the mapping becomes 250. For example, an unmapped 404 is
-        // sent to the client as "250 <body>".
-        var smtpResponseCode = smtpConfig.ResponseCodeMapping.TryGetValue(statusCode, out var code) ? code : 250;
+        // An HTTP status missing from the mapping becomes 250 when it is a success, else 421 for a
+        // server error and 550 for any other. For example, an unmapped 418 is sent as "550 <body>".
+        var smtpResponseCode = smtpConfig.ResponseCodeMapping.TryGetValue(statusCode, out var code) ? code
+            : httpResponse.IsSuccessStatusCode ? 250 : statusCode >= 500 ? 421 : 550;
         
         // The backend body is inserted as is, so any line breaks in it end up inside the
         // single-line reply.
@@ -414,13 +415,14 @@ public class ProtocolConverterService : IOEliteService
         return Encoding.UTF8.GetBytes(smtpResponse);
     }
     
-    private byte[] ConvertHttpToImapResponse(HttpResponseMessage httpResponse, string responseContent, ImapToHttpConfig imapConfig)
+    private byte[] ConvertHttpToImapResponse(HttpResponseMessage httpResponse, string responseContent, ImapToHttpConfig imapConfig, string originalData)
     {
         // Convert HTTP response to IMAP response
         var statusText = httpResponse.IsSuccessStatusCode ? "OK" : "NO";
-        // Every reply is untagged ("* OK ..." or "* NO ..."), whatever tag the request carried.
-        // Any 2xx status counts as OK.
-        var imapResponse = $"* {statusText} {responseContent}\r\n";
+        // The reply is the tagged completion of the request ("a1 OK ..." or "a1 NO ..."); a line
+        // without a tag gets an untagged one ("* OK ..."). Any 2xx status counts as OK.
+        var tag = ParseImapCommand(originalData)?.Tag ?? "*";
+        var imapResponse = $"{tag} {statusText} {responseContent}\r\n";
         return Encoding.UTF8.GetBytes(imapResponse);
     }
     
@@ -428,9 +430,9 @@ public class ProtocolConverterService : IOEliteService
     {
         // Convert HTTP response to POP3 response
         var statusCode = (int)httpResponse.StatusCode;
-        // An unmapped status falls back to "+OK", so an unmapped 500 still reads as success to the
-        // client.
-        var pop3Status = pop3Config.ResponseCodeMapping.TryGetValue(statusCode, out var status) ? status : "+OK";
+        // An unmapped status falls back to "+OK" when it is a success, else to "-ERR".
+        var pop3Status = pop3Config.ResponseCodeMapping.TryGetValue(statusCode, out var status) ? status
+            : httpResponse.IsSuccessStatusCode ? "+OK" : "-ERR";
         
         var pop3Response = $"{pop3Status} {responseContent}\r\n";
         return Encoding.UTF8.GetBytes(pop3Response);

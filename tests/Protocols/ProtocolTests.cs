@@ -43,7 +43,7 @@ public class ProtocolTests(KortexFactory factory)
         var listeners = await ProgramListeners.StartAsync(factory);
         var (smtp, imap, pop3) = (listeners.Raw[0].ListenPort, listeners.Raw[1].ListenPort, listeners.Raw[2].ListenPort);
         Assert.StartsWith("250 raw HTTP/1.1 /api/protocol/smtp/ehlo {\"command\":\"EHLO\",\"parameters\":\"client.test\"", (await Session(smtp, Line("EHLO client.test")))[0]);
-        Assert.StartsWith("* OK raw HTTP/1.1 /api/protocol/imap/authenticate {\"tag\":\"a1\",\"command\":\"LOGIN\"", (await Session(imap, Line("a1 LOGIN alice secret")))[0]);
+        Assert.StartsWith("a1 OK raw HTTP/1.1 /api/protocol/imap/authenticate {\"tag\":\"a1\",\"command\":\"LOGIN\"", (await Session(imap, Line("a1 LOGIN alice secret")))[0]);
         Assert.StartsWith("+OK raw HTTP/1.1 /api/protocol/pop3/user {\"command\":\"USER\",\"parameters\":\"alice\"", (await Session(pop3, Line("USER alice")))[0]);
     }
 
@@ -123,9 +123,11 @@ public class ProtocolTests(KortexFactory factory)
     }
 
     [Theory]
-    [InlineData(404, "550 gone\r\n", "* NO gone\r\n", "+OK gone\r\n")]
-    [InlineData(500, "421 gone\r\n", "* NO gone\r\n", "-ERR Server error gone\r\n")]
-    [InlineData(418, "250 gone\r\n", "* NO gone\r\n", "+OK gone\r\n")]
+    [InlineData(404, "550 gone\r\n", "a2 NO gone\r\n", "-ERR gone\r\n")]
+    [InlineData(500, "421 gone\r\n", "a2 NO gone\r\n", "-ERR Server error gone\r\n")]
+    [InlineData(418, "550 gone\r\n", "a2 NO gone\r\n", "-ERR gone\r\n")]
+    [InlineData(502, "421 gone\r\n", "a2 NO gone\r\n", "-ERR gone\r\n")]
+    [InlineData(202, "250 gone\r\n", "a2 OK gone\r\n", "+OK gone\r\n")]
     public async Task Backend_statuses_map_to_the_protocols_reply_codes(int status, string smtp, string imap, string pop3)
     {
         using var backend = new LiveHttpServer("gone"u8.ToArray()) { StatusCode = status };
