@@ -97,10 +97,18 @@ public class ModernProtocolService : IOEliteService
             // Copy WebSocket headers/protocols from upgrade request
             CopyWebSocketHeaders(context.Request.Headers, targetWebSocket);
 
-            // The client socket is already accepted at this point, so a failed connect lands in
-            // the catch with the client socket left open and never registered or disposed; nothing
-            // else will close it.
-            await targetWebSocket.ConnectAsync(targetUri, CancellationToken.None);
+            // The client socket is already accepted at this point, so a failed connect disposes
+            // both sockets (the connection is not registered yet) before the catch below.
+            try
+            {
+                await targetWebSocket.ConnectAsync(targetUri, CancellationToken.None);
+            }
+            catch
+            {
+                clientWebSocket.Dispose();
+                targetWebSocket.Dispose();
+                throw;
+            }
 
             // Store the connection for management
             var connection = new WebSocketConnection
@@ -502,7 +510,7 @@ public class ModernProtocolService : IOEliteService
             try
             {
                 // Only sockets still Open get a close frame; a socket already closing or closed
-                // would reject CloseAsync, and Dispose is still reached either way.
+                // would reject CloseAsync. Dispose is reached either way, in the finally below.
                 if (connection.ClientWebSocket.State == System.Net.WebSockets.WebSocketState.Open)
                 {
                     await connection.ClientWebSocket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "Connection closed", CancellationToken.None);
@@ -513,17 +521,17 @@ public class ModernProtocolService : IOEliteService
                     await connection.TargetWebSocket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "Connection closed", CancellationToken.None);
                 }
 
-                // If either CloseAsync above throws, these Dispose calls are skipped and only the
-                // error is logged.
-                connection.ClientWebSocket.Dispose();
-                connection.TargetWebSocket.Dispose();
-
                 var duration = DateTime.UtcNow - connection.EstablishedAt;
                 _logger.LogInformation("WebSocket connection {ConnectionId} closed after {Duration}", connectionId, duration);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error cleaning up WebSocket connection {ConnectionId}", connectionId);
+            }
+            finally
+            {
+                connection.ClientWebSocket.Dispose();
+                connection.TargetWebSocket.Dispose();
             }
         }
     }
