@@ -202,8 +202,9 @@ public class ModernProtocolService : IOEliteService
                 }
             }
 
-            // Copy request body
-            if (request.ContentLength > 0 || request.Headers.ContainsKey("Transfer-Encoding"))
+            // Copy request body (over HTTP/2 a streamed body has neither Content-Length nor Transfer-Encoding)
+            if (request.ContentLength > 0 || request.Headers.ContainsKey("Transfer-Encoding") ||
+                request.HttpContext.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature>()?.CanHaveBody == true)
             {
                 // The incoming request body is wrapped rather than buffered, so it can be read
                 // only once; a retried send would find the stream already consumed.
@@ -274,8 +275,8 @@ public class ModernProtocolService : IOEliteService
 
         try
         {
-            // IsGrpcRequest also requires a grpc-encoding header, so a gRPC call that omits it is
-            // refused here even with the right method and content type.
+            // IsGrpcRequest checks the method and content type; grpc-encoding is optional (an
+            // uncompressed call omits it).
             if (!IsGrpcRequest(request))
             {
                 return new GrpcProxyResult
@@ -304,8 +305,8 @@ public class ModernProtocolService : IOEliteService
             // Copy gRPC headers
             CopyGrpcHeaders(request.Headers, targetRequest);
 
-            // Copy request body
-            if (request.ContentLength > 0)
+            // Copy request body (a streamed call over HTTP/2 has no Content-Length)
+            if (request.ContentLength != 0)
             {
                 var streamContent = new StreamContent(request.Body);
                 streamContent.Headers.TryAddWithoutValidation("Content-Type", "application/grpc");
@@ -313,7 +314,8 @@ public class ModernProtocolService : IOEliteService
             }
 
             var startTime = DateTime.UtcNow;
-            var response = await _httpClient.SendAsync(targetRequest);
+            // Only the headers are awaited, so a streaming response reaches the caller as it comes.
+            var response = await _httpClient.SendAsync(targetRequest, HttpCompletionOption.ResponseHeadersRead);
             var duration = DateTime.UtcNow - startTime;
 
             _logger.LogDebug("gRPC request to {TargetUri} completed in {Duration}ms with status {StatusCode}",
@@ -619,8 +621,7 @@ public class ModernProtocolService : IOEliteService
     private bool IsGrpcRequest(HttpRequest request)
     {
         return request.Method == "POST" && 
-               request.ContentType?.StartsWith("application/grpc") == true &&
-               request.Headers.ContainsKey("grpc-encoding");
+               request.ContentType?.StartsWith("application/grpc") == true;
     }
 
     /// <summary>
