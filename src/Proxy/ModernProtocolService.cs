@@ -97,10 +97,18 @@ public class ModernProtocolService : IOEliteService
             // Copy WebSocket headers/protocols from upgrade request
             CopyWebSocketHeaders(context.Request.Headers, targetWebSocket);
 
-            // The client socket is already accepted at this point, so a failed connect lands in
-            // the catch with the client socket left open and never registered or disposed; nothing
-            // else will close it.
-            await targetWebSocket.ConnectAsync(targetUri, CancellationToken.None);
+            // The client socket is already accepted at this point, so a failed connect disposes
+            // both sockets (the connection is not registered yet) before the catch below.
+            try
+            {
+                await targetWebSocket.ConnectAsync(targetUri, CancellationToken.None);
+            }
+            catch
+            {
+                clientWebSocket.Dispose();
+                targetWebSocket.Dispose();
+                throw;
+            }
 
             // Store the connection for management
             var connection = new WebSocketConnection
@@ -194,8 +202,9 @@ public class ModernProtocolService : IOEliteService
                 }
             }
 
-            // Copy request body
-            if (request.ContentLength > 0 || request.Headers.ContainsKey("Transfer-Encoding"))
+            // Copy request body (over HTTP/2 a streamed body has neither Content-Length nor Transfer-Encoding)
+            if (request.ContentLength > 0 || request.Headers.ContainsKey("Transfer-Encoding") ||
+                request.HttpContext.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature>()?.CanHaveBody == true)
             {
                 // The incoming request body is wrapped rather than buffered, so it can be read
                 // only once; a retried send would find the stream already consumed.
@@ -266,8 +275,8 @@ public class ModernProtocolService : IOEliteService
 
         try
         {
-            // IsGrpcRequest also requires a grpc-encoding header, so a gRPC call that omits it is
-            // refused here even with the right method and content type.
+            // IsGrpcRequest checks the method and content type; grpc-encoding is optional (an
+            // uncompressed call omits it).
             if (!IsGrpcRequest(request))
             {
                 return new GrpcProxyResult
@@ -296,8 +305,8 @@ public class ModernProtocolService : IOEliteService
             // Copy gRPC headers
             CopyGrpcHeaders(request.Headers, targetRequest);
 
-            // Copy request body
-            if (request.ContentLength > 0)
+            // Copy request body (a streamed call over HTTP/2 has no Content-Length)
+            if (request.ContentLength != 0)
             {
                 var streamContent = new StreamContent(request.Body);
                 streamContent.Headers.TryAddWithoutValidation("Content-Type", "application/grpc");
@@ -305,7 +314,8 @@ public class ModernProtocolService : IOEliteService
             }
 
             var startTime = DateTime.UtcNow;
-            var response = await _httpClient.SendAsync(targetRequest);
+            // Only the headers are awaited, so a streaming response reaches the caller as it comes.
+            var response = await _httpClient.SendAsync(targetRequest, HttpCompletionOption.ResponseHeadersRead);
             var duration = DateTime.UtcNow - startTime;
 
             _logger.LogDebug("gRPC request to {TargetUri} completed in {Duration}ms with status {StatusCode}",
@@ -502,7 +512,7 @@ public class ModernProtocolService : IOEliteService
             try
             {
                 // Only sockets still Open get a close frame; a socket already closing or closed
-                // would reject CloseAsync, and Dispose is still reached either way.
+                // would reject CloseAsync. Dispose is reached either way, in the finally below.
                 if (connection.ClientWebSocket.State == System.Net.WebSockets.WebSocketState.Open)
                 {
                     await connection.ClientWebSocket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "Connection closed", CancellationToken.None);
@@ -513,17 +523,17 @@ public class ModernProtocolService : IOEliteService
                     await connection.TargetWebSocket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "Connection closed", CancellationToken.None);
                 }
 
-                // If either CloseAsync above throws, these Dispose calls are skipped and only the
-                // error is logged.
-                connection.ClientWebSocket.Dispose();
-                connection.TargetWebSocket.Dispose();
-
                 var duration = DateTime.UtcNow - connection.EstablishedAt;
                 _logger.LogInformation("WebSocket connection {ConnectionId} closed after {Duration}", connectionId, duration);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error cleaning up WebSocket connection {ConnectionId}", connectionId);
+            }
+            finally
+            {
+                connection.ClientWebSocket.Dispose();
+                connection.TargetWebSocket.Dispose();
             }
         }
     }
@@ -611,8 +621,7 @@ public class ModernProtocolService : IOEliteService
     private bool IsGrpcRequest(HttpRequest request)
     {
         return request.Method == "POST" && 
-               request.ContentType?.StartsWith("application/grpc") == true &&
-               request.Headers.ContainsKey("grpc-encoding");
+               request.ContentType?.StartsWith("application/grpc") == true;
     }
 
     /// <summary>

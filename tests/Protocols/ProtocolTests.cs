@@ -43,7 +43,7 @@ public class ProtocolTests(KortexFactory factory)
         var listeners = await ProgramListeners.StartAsync(factory);
         var (smtp, imap, pop3) = (listeners.Raw[0].ListenPort, listeners.Raw[1].ListenPort, listeners.Raw[2].ListenPort);
         Assert.StartsWith("250 raw HTTP/1.1 /api/protocol/smtp/ehlo {\"command\":\"EHLO\",\"parameters\":\"client.test\"", (await Session(smtp, Line("EHLO client.test")))[0]);
-        Assert.StartsWith("* OK raw HTTP/1.1 /api/protocol/imap/authenticate {\"tag\":\"a1\",\"command\":\"LOGIN\"", (await Session(imap, Line("a1 LOGIN alice secret")))[0]);
+        Assert.StartsWith("a1 OK raw HTTP/1.1 /api/protocol/imap/authenticate {\"tag\":\"a1\",\"command\":\"LOGIN\"", (await Session(imap, Line("a1 LOGIN alice secret")))[0]);
         Assert.StartsWith("+OK raw HTTP/1.1 /api/protocol/pop3/user {\"command\":\"USER\",\"parameters\":\"alice\"", (await Session(pop3, Line("USER alice")))[0]);
     }
 
@@ -110,15 +110,24 @@ public class ProtocolTests(KortexFactory factory)
         Assert.Equal(ProtocolType.Smtp, (await Send(tcp, Line("EHLO x"))).Protocol);
         Assert.True((await Send(tcp, Line("GET / HTTP/1.1"))).RequiresPassthrough);
         Assert.True((await Send(tcp, [0x16, 0x03, 0x03, 0x00])).RequiresPassthrough);
-        // "USER" is taken for POP3 ahead of FTP, and the FTP/SSH/TELNET port has no POP3 rule.
-        var pop3OnShell = await Send(listeners.Raw[3].ListenPort, Line("USER bob"));
-        Assert.Equal("503 Service unavailable\r\n", Encoding.UTF8.GetString(pop3OnShell.ResponseData));
+        // "USER" fits POP3 and FTP, a TLS handshake HTTPS and SMTPS: the port's rules decide; a port without a rule for any answers 503.
+        var ftp = await Send(listeners.Raw[3].ListenPort, Line("USER bob"));
+        Assert.StartsWith("200 raw HTTP/1.1 /api/protocol/ftp/command {\"command\":\"USER bob\"", Encoding.UTF8.GetString(ftp.ResponseData));
+        var smtps = MailServerProxyConfiguration.CreateSmtpProxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", listeners.Raw[0].Backends[0].Port, enableTls: true);
+        await factory.Get<ProxyService>().CreateProxyConfigurationAsync(smtps);
+        var secure = coordinator.GetSessionStatistics().ProtocolCounts.GetValueOrDefault(ProtocolType.Smtps);
+        await Send(smtps.ListenPort, [0x16, 0x03, 0x03, 0x00]);
+        await factory.Get<ProxyService>().DeleteProxyConfigurationAsync(smtps.Id);
+        Assert.Equal(secure + 1, coordinator.GetSessionStatistics().ProtocolCounts[ProtocolType.Smtps]);
+        Assert.Equal("503 Service unavailable\r\n", Encoding.UTF8.GetString((await Send(listeners.Raw[0].ListenPort, Line("USER bob"))).ResponseData));
     }
 
     [Theory]
-    [InlineData(404, "550 gone\r\n", "* NO gone\r\n", "+OK gone\r\n")]
-    [InlineData(500, "421 gone\r\n", "* NO gone\r\n", "-ERR Server error gone\r\n")]
-    [InlineData(418, "250 gone\r\n", "* NO gone\r\n", "+OK gone\r\n")]
+    [InlineData(404, "550 gone\r\n", "a2 NO gone\r\n", "-ERR gone\r\n")]
+    [InlineData(500, "421 gone\r\n", "a2 NO gone\r\n", "-ERR Server error gone\r\n")]
+    [InlineData(418, "550 gone\r\n", "a2 NO gone\r\n", "-ERR gone\r\n")]
+    [InlineData(502, "421 gone\r\n", "a2 NO gone\r\n", "-ERR gone\r\n")]
+    [InlineData(202, "250 gone\r\n", "a2 OK gone\r\n", "+OK gone\r\n")]
     public async Task Backend_statuses_map_to_the_protocols_reply_codes(int status, string smtp, string imap, string pop3)
     {
         using var backend = new LiveHttpServer("gone"u8.ToArray()) { StatusCode = status };
