@@ -95,6 +95,10 @@ public class BootstrapAuthenticationService
     {
         try
         {
+            // An IPv4 client on a dual-stack socket arrives IPv4-mapped; it is matched as its IPv4 address
+            if (ipAddress.IsIPv4MappedToIPv6)
+                ipAddress = ipAddress.MapToIPv4();
+
             // Handle exact IP match
             if (!range.Contains('/'))
             {

@@ -167,10 +167,20 @@ public class BootstrapConfigurationMiddleware
     }
 
     /// <summary>
-    /// Gets the client's IP address, accounting for proxy headers
+    /// Gets the client's IP address, accounting for proxy headers from a known proxy
     /// </summary>
     private static System.Net.IPAddress GetClientIpAddress(HttpContext context)
     {
+        // The connection's address (an IPv4 client on a dual-stack port arrives IPv4-mapped; none in the in-memory test server)
+        var remoteIp = context.Connection.RemoteIpAddress;
+        remoteIp = remoteIp is { IsIPv4MappedToIPv6: true } ? remoteIp.MapToIPv4() : remoteIp ?? System.Net.IPAddress.Loopback;
+
+        // Forwarding headers are trusted only from a known proxy, a loopback peer; any other peer is the client itself
+        if (!System.Net.IPAddress.IsLoopback(remoteIp))
+        {
+            return remoteIp;
+        }
+
         // Check for forwarded IP first (when behind load balancer/proxy)
         if (context.Request.Headers.TryGetValue("X-Forwarded-For", out var forwardedFor))
         {
@@ -191,9 +201,8 @@ public class BootstrapConfigurationMiddleware
             }
         }
 
-        // Fall back to connection remote IP (an IPv4 client on a dual-stack port arrives IPv4-mapped)
-        var remoteIp = context.Connection.RemoteIpAddress;
-        return remoteIp is { IsIPv4MappedToIPv6: true } ? remoteIp.MapToIPv4() : remoteIp ?? System.Net.IPAddress.Loopback;
+        // Fall back to connection remote IP
+        return remoteIp;
     }
 
     /// <summary>

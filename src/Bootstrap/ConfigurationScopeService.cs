@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using TorroZo.Common.Kortex.Configuration;
 
@@ -9,15 +10,17 @@ namespace TorroZo.Services.Kortex.Bootstrap;
 public class ConfigurationScopeService
 {
     private readonly ILogger<ConfigurationScopeService> _logger;
+    private readonly IConfiguration _configuration;
     /// <summary>
     /// Uses the default ordinal, case-sensitive comparer, so scope lookups must match the key's
     /// case exactly.
     /// </summary>
     private readonly Dictionary<string, BootstrapConfigurationSet> _bootstrapConfigurations;
 
-    public ConfigurationScopeService(ILogger<ConfigurationScopeService> logger)
+    public ConfigurationScopeService(ILogger<ConfigurationScopeService> logger, IConfiguration configuration)
     {
         _logger = logger;
+        _configuration = configuration;
         // Built once per service instance. Callers receive these same mutable objects, so changes
         // they make show up in later calls.
         _bootstrapConfigurations = InitializeBootstrapConfigurations();
@@ -127,7 +130,8 @@ public class ConfigurationScopeService
                 {
                     ["TorroZo:Authentication:TokenExpirationMinutes"] = 60,
                     ["TorroZo:Authentication:RefreshTokenExpirationDays"] = 30,
-                    ["TorroZo:Auth:JwtSecret"] = "your-super-secret-jwt-key-that-should-be-in-config-not-hardcoded"
+                    // The secret is this program's own setting of the same name (empty when unset), never a value in code
+                    ["TorroZo:Auth:JwtSecret"] = _configuration["TorroZo:Auth:JwtSecret"] ?? string.Empty
                 }
             },
 

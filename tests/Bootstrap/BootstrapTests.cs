@@ -69,6 +69,15 @@ public class BootstrapTests(KortexFactory factory)
             c.Connection.RemoteIpAddress = IPAddress.Parse("::ffff:127.0.0.1");
         });
         Assert.Equal(200, direct.Response.StatusCode);
+        // Forwarding headers count only from a loopback peer (a proxy): another peer naming a whitelisted address is refused.
+        var forwarded = await factory.Server.SendAsync(c =>
+        {
+            c.Request.Path = "/api/config/bootstrap/database-basic";
+            c.Request.Headers["X-Bootstrap-Secret"] = Secret;
+            c.Request.Headers["X-Forwarded-For"] = "127.0.0.1";
+            c.Connection.RemoteIpAddress = IPAddress.Parse("198.51.100.7");
+        });
+        Assert.Equal(403, forwarded.Response.StatusCode);
 
         async Task Refused(int status, string message, Dictionary<string, string> headers)
         {
@@ -108,6 +117,8 @@ public class BootstrapTests(KortexFactory factory)
         Assert.False(await Allowed("192.0.2.128"));
         Assert.True(await Allowed("2001:db8:ffff::1"));
         Assert.False(await Allowed("2001:db9::1"));
+        Assert.True(await Allowed("::ffff:192.0.2.5"));
+        Assert.True(await Allowed("::ffff:10.1.2.3"));
         Assert.False(await Allowed("10.1.2.3", "S"));
         Assert.False(await Allowed("10.1.2.3", null));
         Assert.False(await Service(false, "10.1.2.3").ValidateBootstrapAccessAsync(IPAddress.Parse("10.1.2.3"), "s"));
@@ -165,6 +176,9 @@ public class BootstrapTests(KortexFactory factory)
         Assert.Equal(100, all.GetProperty("configurationEntries").GetProperty("Database:MaxPoolSize").GetInt32());
         Assert.Equal("Information", all.GetProperty("configurationEntries").GetProperty("Serilog:MinimumLevel").GetString());
         Assert.Equal(404, (await SendAsync("/api/config/bootstrap/unknown")).Response.StatusCode);
+        // The token secret handed out is the program's setting (unset here), not a value in code.
+        var authentication = await BodyAsync(await SendAsync("/api/config/bootstrap/authentication-basic"));
+        Assert.Equal("", authentication.GetProperty("configurationEntries").GetProperty("TorroZo:Auth:JwtSecret").GetString());
 
         await InBootstrapAsync(async () =>
         {
