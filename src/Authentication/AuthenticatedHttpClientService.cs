@@ -108,6 +108,7 @@ public class AuthenticatedHttpClientService
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && attempts == 0)
                 {
                     _logger.LogWarning("Received 401 Unauthorized, refreshing token and retrying");
+                    response.Dispose();
                     await _authService.RefreshTokenAsync();
                     attempts++;
                     continue;

@@ -531,9 +531,13 @@ public class AuthenticationService : IOEliteService
                     if (!string.IsNullOrEmpty(configKey))
                         config.SigningKey = Convert.ToBase64String(Encoding.UTF8.GetBytes(configKey));
                         
-                    // Zero or a negative value leaves _jwtExpirationMinutes at its default of 60.
+                    // Zero or a negative value leaves _jwtExpirationMinutes at its default of 60 and
+                    // the access-token lifetime at one hour.
                     if (configExpiry > 0)
+                    {
                         _jwtExpirationMinutes = configExpiry;
+                        config.AccessTokenLifetime = TimeSpan.FromMinutes(_jwtExpirationMinutes);
+                    }
                     
                     _logger.LogDebug("Loaded JWT configuration from ConfigurationService");
                 }
@@ -696,8 +700,12 @@ public class AuthenticationService : IOEliteService
             {
                 var fileInfo = new FileInfo(keyPath);
                 var security = fileInfo.GetAccessControl();
-                // Turns off inherited access rules and does not copy them, leaving only rules set
-                // explicitly on the file.
+                // The current user gets an explicit rule, since inherited access rules are then
+                // turned off without being copied, leaving only rules set explicitly on the file.
+                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
+                    System.Security.Principal.WindowsIdentity.GetCurrent().User!,
+                    System.Security.AccessControl.FileSystemRights.FullControl,
+                    System.Security.AccessControl.AccessControlType.Allow));
                 security.SetAccessRuleProtection(true, false);
                 fileInfo.SetAccessControl(security);
             }

@@ -74,8 +74,8 @@ public class JwtValidationMiddleware
             return;
         }
 
-        // Any exception thrown here, including one from further down the pipeline after
-        // authentication succeeds, ends in a 401 response.
+        // Any exception thrown while authenticating ends in a 401 response; one from further down
+        // the pipeline after authentication succeeds is not caught here.
         try
         {
             // Extract token from Authorization header
@@ -104,14 +104,15 @@ public class JwtValidationMiddleware
 
             _logger.LogDebug("Successfully authenticated request for user {UserId}", 
                 validationResult.FindFirst("sub")?.Value);
-
-            await _next(context);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error during JWT token validation");
             await HandleAuthenticationFailure(context, "Authentication error");
+            return;
         }
+
+        await _next(context);
     }
 
     /// <summary>

@@ -21,9 +21,9 @@ public class NexusProxyService(
     : IOEliteService
 {
     /// <summary>
-    /// The load balancer is queried by this fixed domain name to find sign-in service instances.
+    /// The load balancer is queried by this domain name (setting TorroZo:Nexus:Domain) to find sign-in service instances.
     /// </summary>
-    private const string NexusDomain = "dev.nexus.torrozo.io";
+    private string NexusDomain => configuration["TorroZo:Nexus:Domain"] ?? "dev.nexus.torrozo.io";
     /// <summary>
     /// The upper bound on how long a positive validation is cached; a shorter token lifetime wins.
     /// </summary>

@@ -158,6 +158,7 @@ public class AuthenticationTests(KortexFactory factory)
         var store = factory.Get<ConfigurationService>();
         await store.SetConfigurationValueAsync("system.auth", "jwt.issuer", "test-issuer");
         await store.SetConfigurationValueAsync("system.auth", "jwt.key", "a-plain-text-key-of-at-least-32-bytes");
+        await store.SetConfigurationValueAsync("system.auth", "jwt.expireMinutes", "15", ConfigurationType.Number);
         try
         {
             var fromStore = await StartedServiceAsync(new() { ["TorroZo:Kortex:JWT:SecureSigningKey"] = configured });
@@ -166,6 +167,8 @@ public class AuthenticationTests(KortexFactory factory)
                 ValidIssuer = "test-issuer", ValidAudience = "torrozo-api",
                 IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes("a-plain-text-key-of-at-least-32-bytes"))
             }, out _);
+            var access = new JwtSecurityTokenHandler().ReadJwtToken(await fromStore.GenerateJwtTokenAsync(account));
+            Assert.Equal(TimeSpan.FromMinutes(15), access.ValidTo - access.ValidFrom);
         }
         finally
         {
@@ -249,6 +252,13 @@ public class AuthenticationTests(KortexFactory factory)
         Assert.Equal("oe-api", context.Items["UserId"]);
         Assert.Equal("oe-api", context.Items["TorroZo.ClientId"]);
         Assert.Equal(["config.read"], (List<string>)context.Items["TorroZo.Permissions"]!);
+        // An error further down the pipeline after authentication is not turned into a 401.
+        var gate = ActivatorUtilities.CreateInstance<JwtValidationMiddleware>(factory.Services, (RequestDelegate)(_ => throw new InvalidOperationException("downstream")));
+        var downstream = new DefaultHttpContext();
+        downstream.Request.Host = new HostString("localhost:5081");
+        downstream.Request.Path = "/api/anything";
+        downstream.Request.Headers.Authorization = $"Bearer {token}";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => gate.InvokeAsync(downstream));
 
         var tampered = token![..^2] + (token[^2] == 'A' ? "B" : "A") + token[^1];
         context = await factory.Server.SendAsync(c =>
@@ -266,6 +276,10 @@ public class AuthenticationTests(KortexFactory factory)
         var tokens = await SignInAsync();
         Assert.Equal("Bearer", tokens.GetProperty("token_type").GetString());
         Assert.Equal("invalid_client", (await SignInAsync("wrong")).GetProperty("error").GetString());
+        // The sign-in domain is a setting: another environment's domain has no load balancer here.
+        var elsewhere = ActivatorUtilities.CreateInstance<NexusProxyService>(factory.Services, new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["TorroZo:Nexus:Domain"] = "nexus.elsewhere.test" }).Build());
+        Assert.Equal("nexus_unavailable", (await elsewhere.ProxyTokenRequestAsync(new() { ["grant_type"] = "client_credentials" })).ErrorCode);
 
         using var http = factory.CreateClient();
         var refreshed = await http.PostAsync("/auth/refresh", new FormUrlEncodedContent(new Dictionary<string, string>
