@@ -98,9 +98,12 @@ public class ConfigurationManagementService
         var result = new ConfigurationValidationResult();
         
         // Validate neuron exists and client credentials
-        var neuron = await _neuronRepository.GetNeuronByClientIdAsync(request.ClientId);
-        // The client ID alone selects the stored application, and the neuron ID, secret,
-        // environment and active flag are then checked against that record.
+        // Several neurons may share a client ID, so the named neuron is taken when it is registered
+        // with that client ID; else the client ID selects the stored application, and the neuron ID,
+        // secret, environment and active flag are then checked against that record.
+        var neuron = await _neuronRepository.GetNeuronAsync(request.NeuronId) is { } named && named.ClientId == request.ClientId
+            ? named
+            : await _neuronRepository.GetNeuronByClientIdAsync(request.ClientId);
         if (neuron == null)
         {
             result.Errors.Add($"Neuron application with client ID '{request.ClientId}' not found");

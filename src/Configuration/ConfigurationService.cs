@@ -110,9 +110,10 @@ public class ConfigurationService : IOEliteService
     public async Task SetConfigurationValueAsync(string setName, string keyPath, string value, ConfigurationType type = ConfigurationType.String, 
         string? environment = null, string? application = null)
     {
-        // The set may come from the cache, so SetValue below changes the cached object itself
-        // before the repository write happens.
-        var configSet = await GetConfigurationSetAsync(setName, environment, application);
+        // The set is read from the repository, not the cache, so SetValue below never changes the
+        // cached object that other readers share.
+        var configSet = await _configurationRepository.GetConfigurationSetByNameAsync(setName, environment, application);
+        var isNewSet = configSet == null;
         if (configSet == null)
         {
             configSet = new ConfigurationSet
@@ -128,9 +129,8 @@ public class ConfigurationService : IOEliteService
         
         configSet.SetValue(keyPath, value, type);
         
-        // A new set is given an Id from NewId above, so this branch depends on whether NewId can
-        // equal Empty; otherwise new sets go to Update.
-        if (configSet.Id == DbObjectId.Empty)
+        // A set that did not exist is created; an existing one is updated.
+        if (isNewSet)
         {
             await _configurationRepository.CreateConfigurationSetAsync(configSet);
         }

@@ -89,6 +89,11 @@ public class ConfigurationTests(KortexFactory factory)
         var stored = await factory.Get<ConfigurationManagementRepository>().GetConfigurationAsync("api", "Development");
         Assert.Equal(body.Version, stored!.Version);
         Assert.NotNull((await factory.Get<NeuronApplicationRepository>().GetNeuronAsync("api"))!.LastAccessedAt);
+        // Another seeded neuron sharing the client ID is served too.
+        var kortex = ApiRequest();
+        kortex.NeuronId = "kortex";
+        var served = await factory.Get<ConfigurationManagementService>().GetConfigurationAsync(kortex);
+        Assert.True(served.Success, served.ErrorMessage);
     }
 
     [Fact]
@@ -116,7 +121,7 @@ public class ConfigurationTests(KortexFactory factory)
 
     [Theory]
     [InlineData("nobody", "api", "local-client-secret", "Development", "Neuron application with client ID 'nobody' not found")]
-    [InlineData("oe-api", "kortex", "local-client-secret", "Development", "Neuron ID mismatch. Expected 'api', got 'kortex'")]
+    [InlineData("oe-api", "test-inactive", "local-client-secret", "Development", "Neuron ID mismatch. Expected 'api', got 'test-inactive'")]
     [InlineData("oe-api", "api", "wrong", "Development", "Invalid client secret")]
     [InlineData("oe-api", "api", "local-client-secret", "Staging", "Environment 'Staging' is not supported for neuron 'api'")]
     [InlineData("test-inactive-client", "test-inactive", "s", "Development", "Neuron 'test-inactive' is not active")]
