@@ -322,6 +322,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling proxy update for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -350,6 +351,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling proxy deletion for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -383,6 +385,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling DNS update for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -407,6 +410,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling DNS deletion for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -438,6 +442,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling CDN update for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -460,6 +465,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling CDN deletion for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -491,6 +497,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling Load Balancing update for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -513,6 +520,7 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error handling Load Balancing deletion for {EntityId}", message.EntityId);
+            throw;
         }
     }
     
@@ -540,7 +548,14 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
                 
                 // Messages are handled inline, one at a time, on the polling loop. They do not
                 // pass through the channel.
-                await HandleConfigurationUpdateAsync(message);
+                try
+                {
+                    await HandleConfigurationUpdateAsync(message);
+                }
+                catch (Exception)
+                {
+                    // Logged by its handler; the remaining pending updates still run.
+                }
             }
             
             // The result is enumerated again here and by Count. A lazily evaluated sequence would

@@ -50,6 +50,15 @@ public class MessageQueueTests(KortexFactory factory)
     }
 
     [Fact]
+    public async Task An_update_that_cannot_be_handled_is_reported_to_the_consumer_as_failed()
+    {
+        var id = DbObjectId.NewId().ToString();
+        await Publish(ConfigurationUpdateType.ProxyUpdated, id, "not a proxy configuration");
+        await LiveHttpServer.Until(() => Task.FromResult(KortexFactory.Logs.Messages.Contains($"Error processing configuration message: ProxyUpdated for {id}")), 10);
+        Assert.DoesNotContain($"Processed configuration update: ProxyUpdated for {id}", KortexFactory.Logs.Messages);
+    }
+
+    [Fact]
     public async Task An_update_that_changes_the_port_stops_the_old_listener_and_serves_the_new_port()
     {
         var proxies = factory.Get<ProxyService>();
