@@ -223,8 +223,10 @@ public class HealthCheckService : IOEliteService
                 {
                     var buffer = new byte[1024];
                     // Only a single read of up to 1024 bytes is checked, so a reply split across
-                    // packets or longer than this can fail the match.
-                    var bytesRead = await networkStream.ReadAsync(buffer, 0, buffer.Length);
+                    // packets or longer than this can fail the match. A target that sends nothing
+                    // within the timeout is unhealthy.
+                    using var readTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(parentConfig.TimeoutSeconds));
+                    var bytesRead = await networkStream.ReadAsync(buffer, 0, buffer.Length, readTimeout.Token);
                     var response = Encoding.UTF8.GetString(buffer, 0, bytesRead);
                     if (!response.Contains(tcpConfig.ExpectedResponse))
                     {

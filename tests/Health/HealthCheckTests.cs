@@ -12,6 +12,9 @@ public class HealthCheckTests(KortexFactory factory)
     {
         using var server = new LiveHttpServer();
         var closed = LiveHttpServer.FreePort();
+        // Accepts connections (into its backlog) but never replies.
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
         LoadBalancingTarget Target(string name, int port, HealthCheckConfiguration? check, string host = "127.0.0.1")
             => new() { Name = name, Host = host, Port = port, HealthCheck = check };
         HealthCheckConfiguration Http(string? pattern = null, int status = 200)
@@ -23,7 +26,7 @@ public class HealthCheckTests(KortexFactory factory)
             ["http"] = HealthStatus.Healthy, ["http-body"] = HealthStatus.Healthy, ["http-other-body"] = HealthStatus.Unhealthy,
             ["http-other-status"] = HealthStatus.Unhealthy, ["http-closed"] = HealthStatus.Unhealthy,
             ["tcp"] = HealthStatus.Healthy, ["tcp-expect"] = HealthStatus.Healthy, ["tcp-other-reply"] = HealthStatus.Unhealthy,
-            ["tcp-closed"] = HealthStatus.Unhealthy, ["ping"] = HealthStatus.Healthy, ["ping-unknown-host"] = HealthStatus.Unhealthy,
+            ["tcp-closed"] = HealthStatus.Unhealthy, ["tcp-silent"] = HealthStatus.Unhealthy, ["ping"] = HealthStatus.Healthy, ["ping-unknown-host"] = HealthStatus.Unhealthy,
         };
         const string request = "GET /health HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n";
         await factory.Get<LoadBalancingRepository>().SaveAsync(new LoadBalancingConfiguration
@@ -35,7 +38,8 @@ public class HealthCheckTests(KortexFactory factory)
                 Target("http-other-body", server.Port, Http("missing")), Target("http-other-status", server.Port, Http(status: 204)),
                 Target("http-closed", closed, Http()), Target("tcp", server.Port, Tcp()),
                 Target("tcp-expect", server.Port, Tcp(request, "200 OK")), Target("tcp-other-reply", server.Port, Tcp(request, "500")),
-                Target("tcp-closed", closed, Tcp()), Target("ping", 0, null), Target("ping-unknown-host", 0, new() { Enabled = false }, "host.invalid"),
+                Target("tcp-closed", closed, Tcp()), Target("tcp-silent", ((System.Net.IPEndPoint)silent.LocalEndpoint).Port, Tcp(request, "200 OK")),
+                Target("ping", 0, null), Target("ping-unknown-host", 0, new() { Enabled = false }, "host.invalid"),
             }
         });
 
