@@ -70,8 +70,12 @@ public class GeographicAnalyticsService : IOEliteService
             _countryMetrics.AddOrUpdate(country, 
                 new GeographicMetrics { Country = country, RequestCount = 1, LastRequestTime = DateTime.UtcNow },
                 (key, existing) => {
-                    existing.RequestCount++;
-                    existing.LastRequestTime = DateTime.UtcNow;
+                    // Requests of one country may be recorded on several threads at once.
+                    lock (existing)
+                    {
+                        existing.RequestCount++;
+                        existing.LastRequestTime = DateTime.UtcNow;
+                    }
                     return existing;
                 });
 

@@ -55,6 +55,18 @@ public class GeoLocationTests(KortexFactory factory)
     }
 
     [Fact]
+    public async Task Requests_recorded_at_once_on_several_threads_are_all_counted()
+    {
+        var analytics = factory.Get<GeographicAnalyticsService>();
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(async () =>
+        {
+            for (var i = 0; i < 50000; i++) await analytics.RecordRequestAsync(Ip("2001:db8::7"));
+        })));
+
+        Assert.Equal(400000, (await analytics.GetCountryAnalyticsAsync("JP"))!.TotalRequests);
+    }
+
+    [Fact]
     public async Task A_burst_is_a_spike_until_the_clean_up_loop_prunes_it()
     {
         var analytics = factory.Get<GeographicAnalyticsService>();
