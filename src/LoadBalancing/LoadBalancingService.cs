@@ -129,10 +129,9 @@ public class LoadBalancingService: IOEliteService
                     if (_activeConfigurations.TryGetValue(config.Id, out var existingConfig))
                     {
                         var configChanged = HasConfigurationChanged(existingConfig, config);
-                        // Only health-check settings or the target ID set trigger a restart and
-                        // replacement. Other edits, such as weights or strategy, leave the old
-                        // object in _activeConfigurations while the cache below receives the new
-                        // one.
+                        // Only health-check settings or the target ID set trigger a restart. Other
+                        // edits, such as weights or strategy, replace the entry without one; the
+                        // running timer reads the new entry by ID.
                         if (configChanged)
                         {
                             // Restart health checks with new configuration
@@ -141,6 +140,10 @@ public class LoadBalancingService: IOEliteService
                             // so a concurrent change made since the read is not overwritten.
                             _activeConfigurations.TryUpdate(config.Id, config, existingConfig);
                             this._logger.LogInformation("Updated load balancing configuration for {Domain}", config.Domain);
+                        }
+                        else
+                        {
+                            _activeConfigurations.TryUpdate(config.Id, config, existingConfig);
                         }
                     }
                 }
@@ -426,10 +429,10 @@ public class LoadBalancingService: IOEliteService
                     return null;
                 }
 
-                // The token source is created but never passed to the operation, so actualTimeout
-                // does not bound it.
+                // The operation takes no token, so the wait for it is bounded: past actualTimeout
+                // the attempt fails (and is retried), though the operation itself is not cancelled.
                 using var cts = new CancellationTokenSource(actualTimeout);
-                var result = await operation(selectedTarget);
+                var result = await operation(selectedTarget).WaitAsync(cts.Token);
                 
                 // A null result counts as a failed attempt but records no exception, so the final
                 // log can carry a null lastException.
@@ -513,12 +516,20 @@ public class LoadBalancingService: IOEliteService
             var checkInterval = TimeSpan.FromSeconds(config.HealthCheck.IntervalSeconds);
             // The timer first fires after one full interval, because the first round of checks
             // already ran just above. The async lambda makes this fire-and-forget: if an overrun
-            // occurs, callbacks may overlap.
+            // occurs, callbacks may overlap, and a failure (such as an unreachable store) is logged
+            // here, as nothing awaits it.
             var timer = new System.Threading.Timer(async _ =>
             {
                 // Only the ID is captured, so each tick reads the current configuration. After the
                 // configuration is removed, the callback logs and returns.
-                await PerformHealthChecksForConfiguration(config.Id);
+                try
+                {
+                    await PerformHealthChecksForConfiguration(config.Id);
+                }
+                catch (Exception ex)
+                {
+                    this._logger.LogError(ex, "Error running health checks for configuration {ConfigId}", config.Id);
+                }
             }, null, checkInterval, checkInterval);
 
             // TryAdd leaves an existing timer in place. A second timer created for the same ID is
