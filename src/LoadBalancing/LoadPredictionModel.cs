@@ -89,8 +89,9 @@ public class LoadPredictionModel : IDisposable
         // Initialize seasonal, trend, and level
         var level = values.Take(seasonalityPeriod).Average();
         // Trend is the per-step slope between the first two 24-point windows; with 30 values the
-        // second window holds only 6, so it averages those.
-        var trend = (values.Skip(seasonalityPeriod).Take(seasonalityPeriod).Average() - level) / seasonalityPeriod;
+        // second window holds only 6, so it averages those, and with exactly 24 it is empty, so
+        // the trend is 0.
+        var trend = (values.Skip(seasonalityPeriod).Take(seasonalityPeriod).DefaultIfEmpty(level).Average() - level) / seasonalityPeriod;
         model.Level = level;
         model.Trend = trend;
         model.Seasonal = new double[seasonalityPeriod];

@@ -38,6 +38,7 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
     // Models update timer
     private readonly Timer _modelTrainingTimer;
     private readonly Timer _dataCollectionTimer;
+    private DateTime _lastTrainingTime; // DateTime.MinValue until the models have been trained
     
     // Thread safety
     private readonly object _modelLock = new object();
@@ -456,8 +457,9 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
     /// </summary>
     public void UpdateServerPerformance(string serverHost, double responseTime, bool wasError)
     {
-        // The lambda may run more than once under contention. It also mutates the shared history
-        // object in place, so concurrent readers can see a list being modified.
+        // The lambda may run more than once under contention, so it builds a new history from the
+        // existing one and leaves that untouched: no count is lost, and concurrent readers never
+        // see a list being modified.
         _serverHistory.AddOrUpdate(serverHost, 
             new ServerPerformanceHistory 
             { 
@@ -469,19 +471,22 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
             },
             (key, existing) =>
             {
-                existing.ResponseTimes.Add(responseTime);
+                var responseTimes = new List<double>(existing.ResponseTimes) { responseTime };
                 // Keeps at most 100 samples. RemoveAt(0) shifts the whole list, which costs O(n)
                 // per update.
-                if (existing.ResponseTimes.Count > 100) // Keep last 100 measurements
+                if (responseTimes.Count > 100) // Keep last 100 measurements
                 {
-                    existing.ResponseTimes.RemoveAt(0);
+                    responseTimes.RemoveAt(0);
                 }
                 
-                if (wasError) existing.ErrorCount++;
-                existing.TotalRequests++;
-                existing.LastUpdated = DateTime.UtcNow;
-                
-                return existing;
+                return new ServerPerformanceHistory
+                {
+                    ServerHost = serverHost,
+                    ResponseTimes = responseTimes,
+                    ErrorCount = existing.ErrorCount + (wasError ? 1 : 0),
+                    TotalRequests = existing.TotalRequests + 1,
+                    LastUpdated = DateTime.UtcNow
+                };
             });
     }
 
@@ -512,6 +517,7 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
             // Train load predictor
             _loadPredictor.Train(trainingPoints);
             
+            _lastTrainingTime = DateTime.UtcNow;
             _logger.LogInformation("AI models trained successfully with {Count} data points", trainingPoints.Length);
         }
         catch (Exception ex)
@@ -532,10 +538,9 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
             // Clean old training data
             lock(_modelLock)
             {
-                // This is a hard cap of 1000, applied every 30 seconds regardless of
-                // MaxTrainingDataPoints. A larger configured limit is therefore cut back to 1000.
+                // The cap of MaxTrainingDataPoints, applied again every 30 seconds.
                 // The lock only serializes callers that also take _modelLock.
-                while (_trainingData.Count > 1000)
+                while (_trainingData.Count > _maxTrainingDataPoints)
                 {
                     _trainingData.TryDequeue(out _);
                 }
@@ -647,7 +652,7 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
                 ["PatternAnalysis"] = _patternAnalyzer.GetConfidence(),
                 ["LoadPrediction"] = _loadPredictor.GetConfidence()
             },
-            LastTrainingTime = DateTime.UtcNow
+            LastTrainingTime = _lastTrainingTime
         };
     }
 

@@ -41,6 +41,31 @@ public class LoadBalancingTests(KortexFactory factory)
     }
 
     [Fact]
+    public async Task A_refresh_takes_an_edit_that_keeps_the_targets_and_their_checks()
+    {
+        var repository = factory.Get<LoadBalancingRepository>();
+        var service = factory.Get<LoadBalancingService>();
+        var config = new LoadBalancingConfiguration { Domain = "weights.test", Targets = { new() { Host = "127.0.0.1", Port = LiveHttpServer.FreePort(), Weight = 1 } } };
+        await repository.SaveAsync(config);
+        await service.RefreshConfigurationAsync();
+        config.Targets[0].Weight = 5;
+        await repository.SaveAsync(config);
+        await service.RefreshConfigurationAsync();
+
+        Assert.Equal(5, (await service.GetTargetsForDomainAsync("weights.test"))!.Single().Weight);
+    }
+
+    [Fact]
+    public async Task A_load_balanced_operation_that_hangs_ends_at_its_timeout()
+    {
+        var service = factory.Get<LoadBalancingService>();
+        var hanging = new TaskCompletionSource<string?>();
+        var result = service.ExecuteWithLoadBalancingAsync(new List<string> { "target" }, _ => true, _ => 1, _ => 0, _ => hanging.Task,
+            LoadBalancingStrategy.RoundRobin, maxRetries: 1, timeout: TimeSpan.FromMilliseconds(100));
+        Assert.Null(await result.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task Each_strategy_picks_among_the_healthy_targets()
     {
         var service = factory.Get<LoadBalancingService>();
@@ -99,6 +124,31 @@ public class LoadBalancingTests(KortexFactory factory)
         Assert.InRange(prediction.Confidence, 0.36, 1);
         Assert.True(engine.GetStatistics().ServersWithHistory >= 1);
 
+        // Over 1000 points are kept (up to MaxTrainingDataPoints, 10000) past the 30 s clean-up of the training data.
+        for (var i = 0; i < 1001; i++) await engine.PredictOptimalServerAsync([fresh], IPAddress.Loopback);
+        var cleanUp = Task.Delay(TimeSpan.FromSeconds(31));
         await LiveHttpServer.Until(() => Task.FromResult(engine.GetStatistics().ModelConfidence["PatternAnalysis"] > 0), 90);
+        await cleanUp;
+        Assert.True(engine.GetStatistics().TrainingDataPoints > 1000);
+    }
+
+    [Fact]
+    public async Task Performance_fed_on_several_threads_is_all_counted()
+    {
+        var engine = factory.Get<ITrafficPredictionEngine>();
+        Parallel.For(0, 100000, i => engine.UpdateServerPerformance("busy.test", 100, wasError: i % 4 == 0));
+
+        var prediction = await engine.PredictOptimalServerAsync([new CdnEdgeServer { Host = "busy.test", Region = "eu-west", Weight = 10 }], IPAddress.Loopback);
+        // 100 ms and a quarter of errors: 0.8 * 0.7 + (1 - 2 * 0.25) * 0.3
+        Assert.Contains($"History: {0.71:P1}", prediction.Reasoning);
+    }
+
+    [Fact]
+    public void The_load_model_trains_on_a_server_with_exactly_one_day_of_points()
+    {
+        var model = new LoadPredictionModel();
+        var start = DateTime.UtcNow.AddHours(-24);
+        model.Train(Enumerable.Range(0, 24).Select(i => new TrafficDataPoint { ServerHost = "day.test", Timestamp = start.AddHours(i), ResponseTime = 100 + i }).ToArray());
+        Assert.InRange(model.GetConfidence(), 0.01, 1);
     }
 }
