@@ -255,11 +255,12 @@ public class TrafficPatternAnalyzer : IDisposable
         var ip = ipAddress.ToString();
         
         // Basic mapping for demonstration
-        if (ip.StartsWith("10.") || ip.StartsWith("192.168.") || ip.StartsWith("172."))
+        if (ip.StartsWith("10.") || ip.StartsWith("192.168.") ||
+            (ip.StartsWith("172.") && int.TryParse(ip.Split('.')[1], out var second) && second >= 16 && second <= 31))
             return "local";
             
-        // For demo purposes, assign regions based on hash
-        var regionHash = ip.GetHashCode() % 8;
+        // For demo purposes, assign regions based on a hash of the address bytes, the same in every run
+        var regionHash = ipAddress.GetAddressBytes().Sum(b => b) % 8;
         return regionHash switch
         {
             0 => "us-east",
