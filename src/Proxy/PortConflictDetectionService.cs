@@ -93,17 +93,19 @@ public class PortConflictDetectionService : IOEliteService
     }
 
     /// <summary>
-    /// Find the next available port starting from the given port
+    /// Find the next available port starting from the given port, skipping the ports in taken
+    /// (ports already given out or meant for another listener); the port found is added to it.
     /// </summary>
-    public async Task<int> FindNextAvailablePortAsync(int startPort, int maxAttempts = 100)
+    public async Task<int> FindNextAvailablePortAsync(int startPort, int maxAttempts = 100, ISet<int>? taken = null)
     {
         // Tries startPort through startPort + maxAttempts - 1. For example, 8080 with the default
         // of 100 tries 8080 to 8179. A maxAttempts of zero or less throws without probing.
         for (int i = 0; i < maxAttempts; i++)
         {
             var port = startPort + i;
-            if (await IsPortAvailableAsync(port))
+            if (taken?.Contains(port) != true && await IsPortAvailableAsync(port))
             {
+                taken?.Add(port);
                 // Logs only when the requested port itself was busy. Attempts is i + 1, so finding
                 // 8082 from 8080 logs 3.
                 if (i > 0)
@@ -138,6 +140,9 @@ public class PortConflictDetectionService : IOEliteService
         // returned.
         var resolvedPorts = new CorePortsConfiguration();
         var conflicts = new List<string>();
+        // A busy port moves past the other requested core ports and the ports already given out,
+        // so no two core listeners get the same port.
+        var taken = new HashSet<int> { requestedPorts.Http, requestedPorts.Https, requestedPorts.Dns, requestedPorts.ManagementHttp, requestedPorts.ManagementHttps };
 
         // Check HTTP port
         if (await IsPortAvailableAsync(requestedPorts.Http))
@@ -151,7 +156,7 @@ public class PortConflictDetectionService : IOEliteService
             // the conflict is still logged as detected.
             if (_configuration.AutoIncrementOnConflict)
             {
-                resolvedPorts.Http = await FindNextAvailablePortAsync(requestedPorts.Http);
+                resolvedPorts.Http = await FindNextAvailablePortAsync(requestedPorts.Http, taken: taken);
             }
             else
             {
@@ -169,7 +174,7 @@ public class PortConflictDetectionService : IOEliteService
             conflicts.Add($"HTTPS port {requestedPorts.Https}");
             if (_configuration.AutoIncrementOnConflict)
             {
-                resolvedPorts.Https = await FindNextAvailablePortAsync(requestedPorts.Https);
+                resolvedPorts.Https = await FindNextAvailablePortAsync(requestedPorts.Https, taken: taken);
             }
             else
             {
@@ -187,7 +192,7 @@ public class PortConflictDetectionService : IOEliteService
             conflicts.Add($"DNS port {requestedPorts.Dns}");
             if (_configuration.AutoIncrementOnConflict)
             {
-                resolvedPorts.Dns = await FindNextAvailablePortAsync(requestedPorts.Dns);
+                resolvedPorts.Dns = await FindNextAvailablePortAsync(requestedPorts.Dns, taken: taken);
             }
             else
             {
@@ -205,7 +210,7 @@ public class PortConflictDetectionService : IOEliteService
             conflicts.Add($"Management HTTP port {requestedPorts.ManagementHttp}");
             if (_configuration.AutoIncrementOnConflict)
             {
-                resolvedPorts.ManagementHttp = await FindNextAvailablePortAsync(requestedPorts.ManagementHttp);
+                resolvedPorts.ManagementHttp = await FindNextAvailablePortAsync(requestedPorts.ManagementHttp, taken: taken);
             }
             else
             {
@@ -223,7 +228,7 @@ public class PortConflictDetectionService : IOEliteService
             conflicts.Add($"Management HTTPS port {requestedPorts.ManagementHttps}");
             if (_configuration.AutoIncrementOnConflict)
             {
-                resolvedPorts.ManagementHttps = await FindNextAvailablePortAsync(requestedPorts.ManagementHttps);
+                resolvedPorts.ManagementHttps = await FindNextAvailablePortAsync(requestedPorts.ManagementHttps, taken: taken);
             }
             else
             {

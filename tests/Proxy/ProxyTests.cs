@@ -65,20 +65,22 @@ public class ProxyTests(KortexFactory factory)
     [Fact]
     public async Task Busy_core_ports_move_to_the_next_free_port_only_when_the_settings_allow()
     {
-        using var busy = new TcpListener(IPAddress.Any, 0);
-        busy.Start();
-        var taken = ((IPEndPoint)busy.LocalEndpoint).Port;
-        var free = LiveHttpServer.FreePort();
         var service = factory.Get<PortConflictDetectionService>();
+        // The busy HTTP port is followed by the requested management HTTP port, which the HTTP port moves past.
+        int taken;
+        do taken = LiveHttpServer.FreePort(); while (!await service.IsPortAvailableAsync(taken + 1));
+        using var busy = new TcpListener(IPAddress.Any, taken);
+        busy.Start();
+        var free = LiveHttpServer.FreePort();
         Assert.False(await service.IsPortAvailableAsync(taken));
         Assert.True(await service.IsPortAvailableAsync(free));
 
         var requested = new CorePortsConfiguration
         {
-            Http = taken, Https = free, Dns = LiveHttpServer.FreePort(), ManagementHttp = LiveHttpServer.FreePort(), ManagementHttps = LiveHttpServer.FreePort()
+            Http = taken, Https = free, Dns = LiveHttpServer.FreePort(), ManagementHttp = taken + 1, ManagementHttps = LiveHttpServer.FreePort()
         };
         var resolved = await service.ResolveCorePortConflictsAsync(requested);
-        Assert.True(resolved.Http > taken && await service.IsPortAvailableAsync(resolved.Http));
+        Assert.True(resolved.Http > taken + 1 && await service.IsPortAvailableAsync(resolved.Http));
         Assert.Equal((free, requested.Dns, requested.ManagementHttp, requested.ManagementHttps), (resolved.Https, resolved.Dns, resolved.ManagementHttp, resolved.ManagementHttps));
 
         var keeping = new PortConflictDetectionService(Options.Create(new KortexConfiguration { EnablePortConflictDetection = true }), NullLogger<PortConflictDetectionService>.Instance);
