@@ -178,10 +178,9 @@ public class DynamicKestrelService : BackgroundService, IOEliteService
             // shared by an HTTP rule and a TCP rule is set up as an HTTP listener.
             if (hasHttpProxy || hasDnsProxy)
             {
-                // HTTP or DNS - both need Kestrel for web server
-                endpoint.IsHttps = configurations.Any(c => 
-                    c.Type == ProxyType.HttpRedirect || 
-                    (c.TlsConfig?.EnableTlsTermination ?? false));
+                // HTTP or DNS - both need Kestrel for web server. An HttpRedirect rule serves plain
+                // HTTP clients, so only TLS termination makes the port HTTPS.
+                endpoint.IsHttps = configurations.Any(c => c.TlsConfig?.EnableTlsTermination ?? false);
 
                 if (endpoint.IsHttps)
                 {
@@ -390,6 +389,8 @@ public class DynamicKestrelService : BackgroundService, IOEliteService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to configure TLS for endpoint on port {Port}", endpoint.Port);
+            // Without a certificate the port is not listened on, rather than serving plain text.
+            throw;
         }
     }
 

@@ -89,6 +89,9 @@ public sealed class ProgramListeners : IHttpApplication<HttpContext>
     public ProxyConfiguration App { get; }
     public ProxyConfiguration Down { get; }
     public ProxyConfiguration Secure { get; }
+    /// <summary>An HttpRedirect rule, and a TLS rule with no certificate in the store, each on a port of its own.</summary>
+    public ProxyConfiguration Redirect { get; }
+    public ProxyConfiguration NoCertificate { get; }
     public Backend One { get; } = new("one");
     public Backend Two { get; } = new("two");
     /// <summary>Raw-TCP ports: the SMTP, IMAP and POP3 proxies of mail.proxy.test, one port with FTP, SSH
@@ -104,6 +107,9 @@ public sealed class ProgramListeners : IHttpApplication<HttpContext>
         Down = new() { Domain = "down.proxy.test", ListenPort = shared, Backends = [new() { Host = "127.0.0.1", Port = LiveHttpServer.FreePort() }] };
         Secure = new() { Domain = "secure.proxy.test", ListenPort = LiveHttpServer.FreePort(),
             TlsConfig = new() { EnableTlsTermination = true, EnableHttp2 = true }, Backends = [new() { Host = "localhost", Port = new Backend("tls", tls: true).Port }] };
+        Redirect = new() { Domain = "redirect.proxy.test", Type = ProxyType.HttpRedirect, ListenPort = LiveHttpServer.FreePort(), Backends = [new() { Host = "127.0.0.1", Port = One.Port }] };
+        NoCertificate = new() { Domain = "nocert.proxy.test", ListenPort = LiveHttpServer.FreePort(), TlsConfig = new() { EnableTlsTermination = true },
+            Backends = [new() { Host = "127.0.0.1", Port = One.Port }] };
         var raw = new Backend("raw").Port;
         Raw.Add(MailServerProxyConfiguration.CreateSmtpProxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", raw));
         Raw.Add(MailServerProxyConfiguration.CreateImapProxy("mail.proxy.test", LiveHttpServer.FreePort(), "127.0.0.1", raw));
@@ -123,7 +129,7 @@ public sealed class ProgramListeners : IHttpApplication<HttpContext>
             if (_started != null) return _started;
             var listeners = new ProgramListeners(factory);
             var proxy = factory.Get<ProxyService>();
-            foreach (var configuration in listeners.Raw.Prepend(listeners.Secure).Prepend(listeners.Down).Prepend(listeners.App))
+            foreach (var configuration in listeners.Raw.Prepend(listeners.NoCertificate).Prepend(listeners.Redirect).Prepend(listeners.Secure).Prepend(listeners.Down).Prepend(listeners.App))
             {
                 await proxy.CreateProxyConfigurationAsync(configuration);
             }

@@ -57,6 +57,9 @@ public class ProxyTests(KortexFactory factory)
         Assert.Equal(["CN=kortex-core.kortex.local", "CN=kortex-management.kortex.local", "CN=secure.proxy.test"], presented.Select(c => c.Subject));
         var stored = await factory.Get<CertificateRepository>().GetCertificateByCommonNameAsync("secure.proxy.test");
         Assert.Equal(X509Certificate2.CreateFromPem(stored!.CertificateData).Thumbprint, presented[2].Thumbprint);
+        // An HttpRedirect rule's port serves plain HTTP; a TLS port without a certificate is not served as plain HTTP.
+        Assert.Equal("one HTTP/1.1 /", (await Get(listeners.Redirect.ListenPort, "redirect.proxy.test")).Body);
+        await Assert.ThrowsAsync<HttpRequestException>(() => Get(listeners.NoCertificate.ListenPort, "nocert.proxy.test"));
         // The DNS port is open, without HTTP.
         using var dns = new TcpClient();
         await dns.ConnectAsync(IPAddress.Loopback, Setting("dns"));
