@@ -88,10 +88,17 @@ public class DynamicPortManager : BackgroundService, IOEliteService
 
             // Determine ports to add and remove
             var portsToAdd = requiredPorts.Except(_activePorts.Keys).ToList();
-            // The diff works on port numbers only. A port that stays required keeps the
-            // configuration list captured when it was added, even if its database rows change,
-            // until it drops out of the required set and comes back.
+            // The diff works on port numbers only. A port that stays required takes the current
+            // configuration list of its port below, so changed database rows are followed.
             var portsToRemove = _activePorts.Keys.Except(requiredPorts).ToList();
+
+            foreach (var port in requiredPorts.Except(portsToAdd))
+            {
+                if (_activePorts.TryGetValue(port, out var active))
+                {
+                    active.Configurations = configurations.Where(c => c.ListenPort == port).ToList();
+                }
+            }
 
             // Add new ports
             foreach (var port in portsToAdd)

@@ -109,9 +109,15 @@ public class ProxyTests(KortexFactory factory)
         Assert.Equal(["tracked.proxy.test"], ports.GetConfigurationsForPort(port).Select(c => c.Domain));
         await LiveHttpServer.Until(() => Task.FromResult(kestrel.GetDynamicEndpoints().ContainsKey(port)), 10);
         Assert.True(kestrel.GetDynamicEndpoints()[port].IsHttps);
+        // A domain added on the active port is tracked too.
+        var added = new ProxyConfiguration { Domain = "added.proxy.test", ListenPort = port };
+        await repository.SaveAsync(added);
+        await ports.ForceRefreshAsync();
+        Assert.Equal(["added.proxy.test", "tracked.proxy.test"], ports.GetConfigurationsForPort(port).Select(c => c.Domain).Order());
 
-        configuration.Status = EntityStatus.Inactive;
+        configuration.Status = added.Status = EntityStatus.Inactive;
         await repository.SaveAsync(configuration);
+        await repository.SaveAsync(added);
         await ports.ForceRefreshAsync();
         Assert.False(ports.IsPortActive(port));
         Assert.Empty(ports.GetConfigurationsForPort(port));
