@@ -7,7 +7,10 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using TorroZo.Common.Kortex.Configuration;
@@ -263,6 +266,16 @@ public class ProxyTests(KortexFactory factory)
         var geo = await Answer(c => c.HandleErrorAsync(ErrorType.GeoBlocked), browser: true);
         Assert.Equal(451, geo.Status);
         Assert.Contains("Unavailable For Legal Reasons", geo.Body);
+
+        // The custom errors example on a served response: its first page only.
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseTestServer();
+        await using var app = builder.Build();
+        app.Run(c => { c.RequestServices = factory.Services; return new ErrorPageUsageExample(NullLogger<ErrorPageUsageExample>.Instance).HandleCustomErrorsExample(c); });
+        await app.StartAsync();
+        using var example = await app.GetTestClient().GetAsync("/");
+        Assert.Equal(451, (int)example.StatusCode);
+        Assert.DoesNotContain("teapot", await example.Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -35,7 +35,8 @@ public class ErrorPageUsageExample
             await context.HandleErrorAsync(ErrorType.Timeout,
                 "Backend server timeout");
         }
-        catch (HttpRequestException ex) when (ex.Message.Contains("connection"))
+        // "The SSL connection could not be established" names a connection too: it goes to the SSL case.
+        catch (HttpRequestException ex) when (ex.Message.Contains("connection") && !ex.Message.Contains("SSL"))
         {
             await context.HandleErrorAsync(ErrorType.ConnectionRefused,
                 "Backend server connection refused");
@@ -101,7 +102,9 @@ public class ErrorPageUsageExample
             "This content is not available in your region due to legal restrictions.",
             "Contact support if you believe this is an error.");
 
-        // Example: Custom status with detailed message
+        // Example: Custom status with detailed message. A response holds one error page: this one
+        // is written only where the one above was not.
+        if (context.Response.HasStarted) return;
         await context.HandleCustomErrorAsync(418, "I'm a teapot",
             "The server refuses to brew coffee because it is, permanently, a teapot.",
             "This is a reference to the HTTP 418 status code.");
