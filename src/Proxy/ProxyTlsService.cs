@@ -259,8 +259,8 @@ public class ProxyTlsService : IOEliteService
                 try
                 {
                     // Load the private key and combine with certificate
-                    // The key must be an RSA key in PEM. An EC key fails the import, and the
-                    // certificate is returned without a private key.
+                    // The key must be an RSA key in PEM. An EC key fails the import, and then no
+                    // certificate is returned: without its key it cannot serve TLS.
                     var rsa = RSA.Create();
                     rsa.ImportFromPem(certificate.PrivateKeyData);
                     var certWithKey = x509Cert.CopyWithPrivateKey(rsa);
@@ -268,9 +268,9 @@ public class ProxyTlsService : IOEliteService
                 }
                 catch (Exception ex)
                 {
-                    // Execution continues after this warning, so a certificate without a private
-                    // key can still be returned and cached.
+                    // A certificate without its private key is neither returned nor cached.
                     _logger.LogWarning(ex, "Failed to load private key for certificate {Id}", certificateId);
+                    return null;
                 }
             }
 
@@ -297,12 +297,15 @@ public class ProxyTlsService : IOEliteService
             using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             
-            // With validOnly set to false, expired or untrusted store certificates also match. The
-            // first match is taken with no ordering by expiry.
-            var certificates = store.Certificates.Find(X509FindType.FindBySubjectName, domain, false);
-            if (certificates.Count > 0)
+            // With validOnly set to false, untrusted store certificates also match. Of those valid
+            // now and named exactly for the domain (the subject name search matches any part of
+            // a subject), the one expiring last is taken.
+            var certificates = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            var cert = certificates.Find(X509FindType.FindBySubjectName, domain, false)
+                .Where(c => string.Equals(c.GetNameInfo(X509NameType.SimpleName, false), domain, StringComparison.OrdinalIgnoreCase))
+                .MaxBy(c => c.NotAfter);
+            if (cert != null)
             {
-                var cert = certificates[0];
                 _logger.LogInformation("Found certificate in store for domain {Domain}", domain);
                 return cert;
             }
@@ -313,10 +316,11 @@ public class ProxyTlsService : IOEliteService
             // two-label name such as "example.com" yields only its last label, giving "*.com".
             var parentDomain = domainParts.Length > 2 ? string.Join(".", domainParts.Skip(1)) : domainParts.Last();
             var wildcardDomain = "*." + parentDomain;
-            certificates = store.Certificates.Find(X509FindType.FindBySubjectName, wildcardDomain, false);
-            if (certificates.Count > 0)
+            cert = certificates.Find(X509FindType.FindBySubjectName, wildcardDomain, false)
+                .Where(c => string.Equals(c.GetNameInfo(X509NameType.SimpleName, false), wildcardDomain, StringComparison.OrdinalIgnoreCase))
+                .MaxBy(c => c.NotAfter);
+            if (cert != null)
             {
-                var cert = certificates[0];
                 _logger.LogInformation("Found wildcard certificate in store for domain {Domain}", domain);
                 return cert;
             }
@@ -452,6 +456,7 @@ public class ProxyTlsService : IOEliteService
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Failed to load private key for certificate {Id}", certificate.Id);
+                    return null;
                 }
             }
 

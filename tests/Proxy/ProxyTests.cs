@@ -21,6 +21,7 @@ using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Services.Kortex.Proxy;
 using TorroZo.Services.Kortex.Proxy.ErrorPages;
+using TorroZo.Services.Kortex.Security;
 
 namespace TorroZo.Services.Kortex.Tests.Proxy;
 
@@ -312,5 +313,16 @@ public class ProxyTests(KortexFactory factory)
         // No TLS termination, or no certificate by id, in the machine's store or issued (auto-generation is off): no options.
         Assert.Null(await tls.GetSslOptionsAsync(new ProxyConfiguration { Domain = "plain.proxy.test" }));
         Assert.Null(await tls.GetSslOptionsAsync(new ProxyConfiguration { Domain = "none.proxy.test", TlsConfig = new() { EnableTlsTermination = true, CertificateId = DbObjectId.NewId() } }));
+
+        // A stored key that does not load (an EC key): no certificate by id, nor from the domain's row when auto-generating.
+        using var ecKey = ECDsa.Create();
+        using var ec = new CertificateRequest("CN=ec.proxy.test", ecKey, HashAlgorithmName.SHA256).CreateSelfSigned(now.AddDays(-1), now.AddDays(60));
+        var ecRow = new Certificate { CommonName = "ec.proxy.test", ExpiresAt = ec.NotAfter.ToUniversalTime(), CertificateData = ec.ExportCertificatePem(), PrivateKeyData = ecKey.ExportECPrivateKeyPem() };
+        await factory.Get<CertificateRepository>().CreateAsync(ecRow);
+        Assert.Null(await tls.GetSslOptionsAsync(new ProxyConfiguration { Domain = "ec.proxy.test", TlsConfig = new() { EnableTlsTermination = true, CertificateId = ecRow.Id } }));
+        var generating = new ProxyTlsService(NullLogger<ProxyTlsService>.Instance,
+            new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["TorroZo:Kortex:Certificates:AutoGenerate"] = "true" }).Build(),
+            factory.Get<CertificateRepository>(), factory.Get<CertificateManagementService>());
+        Assert.Null(await generating.GetCertificateForDomainAsync("ec.proxy.test", new()));
     }
 }
