@@ -43,7 +43,9 @@ public class ErrorPageMiddleware
             if (!context.Response.HasStarted)
             {
                 // Every unhandled exception is reported as InternalError, which maps to 500; the
-                // exception's details are logged, never shown to the client.
+                // exception's details are logged, never shown to the client. Headers the failed
+                // handler set (length, encoding) are cleared first.
+                context.Response.Clear();
                 await HandleProxyErrorAsync(context, ErrorType.InternalError);
             }
             else

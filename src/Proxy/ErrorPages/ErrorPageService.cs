@@ -58,15 +58,14 @@ public class ErrorPageService : IOEliteService
         }
         catch (Exception ex)
         {
-            // On failure the error type is kept but the status is forced to 500, so a DdosBlocked
-            // request that hits a template error is answered with 500 while the fallback page body
-            // still shows "Error 429".
+            // On failure the error type and its status are kept, so a DdosBlocked request that
+            // hits a template error is answered with 429, as the fallback page body shows.
             _logger.LogError(ex, "Failed to generate error page for {ErrorType}", errorType);
             
             return new ErrorPageResponse
             {
                 Html = GenerateFallbackErrorPage(errorType, requestId),
-                StatusCode = 500,
+                StatusCode = GetStatusCode(errorType),
                 ContentType = "text/html; charset=utf-8",
                 ErrorType = errorType,
                 RequestId = requestId
@@ -437,8 +436,7 @@ public class ErrorPageService : IOEliteService
     
     private static string GenerateFallbackErrorPage(ErrorType errorType, string? requestId)
     {
-        // Uses the type's own status for the heading, which can differ from the 500 actually sent
-        // by the caller's catch block.
+        // Uses the type's own status for the heading, the same status the callers' catch blocks send.
         var statusCode = GetStatusCode(errorType);
         var requestIdHtml = !string.IsNullOrEmpty(requestId) 
             ? $"<p>Request ID: {requestId}</p>" 
