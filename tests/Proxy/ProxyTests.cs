@@ -7,7 +7,10 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using TorroZo.Common.Kortex.Configuration;
@@ -18,6 +21,7 @@ using TorroZo.Data.Repositories.Core.Infrastructure;
 using TorroZo.Data.Repositories.Kortex.Security;
 using TorroZo.Services.Kortex.Proxy;
 using TorroZo.Services.Kortex.Proxy.ErrorPages;
+using TorroZo.Services.Kortex.Security;
 
 namespace TorroZo.Services.Kortex.Tests.Proxy;
 
@@ -57,6 +61,9 @@ public class ProxyTests(KortexFactory factory)
         Assert.Equal(["CN=kortex-core.kortex.local", "CN=kortex-management.kortex.local", "CN=secure.proxy.test"], presented.Select(c => c.Subject));
         var stored = await factory.Get<CertificateRepository>().GetCertificateByCommonNameAsync("secure.proxy.test");
         Assert.Equal(X509Certificate2.CreateFromPem(stored!.CertificateData).Thumbprint, presented[2].Thumbprint);
+        // An HttpRedirect rule's port serves plain HTTP; a TLS port without a certificate is not served as plain HTTP.
+        Assert.Equal("one HTTP/1.1 /", (await Get(listeners.Redirect.ListenPort, "redirect.proxy.test")).Body);
+        await Assert.ThrowsAsync<HttpRequestException>(() => Get(listeners.NoCertificate.ListenPort, "nocert.proxy.test"));
         // The DNS port is open, without HTTP.
         using var dns = new TcpClient();
         await dns.ConnectAsync(IPAddress.Loopback, Setting("dns"));
@@ -65,20 +72,22 @@ public class ProxyTests(KortexFactory factory)
     [Fact]
     public async Task Busy_core_ports_move_to_the_next_free_port_only_when_the_settings_allow()
     {
-        using var busy = new TcpListener(IPAddress.Any, 0);
-        busy.Start();
-        var taken = ((IPEndPoint)busy.LocalEndpoint).Port;
-        var free = LiveHttpServer.FreePort();
         var service = factory.Get<PortConflictDetectionService>();
+        // The busy HTTP port is followed by the requested management HTTP port, which the HTTP port moves past.
+        int taken;
+        do taken = LiveHttpServer.FreePort(); while (!await service.IsPortAvailableAsync(taken + 1));
+        using var busy = new TcpListener(IPAddress.Any, taken);
+        busy.Start();
+        var free = LiveHttpServer.FreePort();
         Assert.False(await service.IsPortAvailableAsync(taken));
         Assert.True(await service.IsPortAvailableAsync(free));
 
         var requested = new CorePortsConfiguration
         {
-            Http = taken, Https = free, Dns = LiveHttpServer.FreePort(), ManagementHttp = LiveHttpServer.FreePort(), ManagementHttps = LiveHttpServer.FreePort()
+            Http = taken, Https = free, Dns = LiveHttpServer.FreePort(), ManagementHttp = taken + 1, ManagementHttps = LiveHttpServer.FreePort()
         };
         var resolved = await service.ResolveCorePortConflictsAsync(requested);
-        Assert.True(resolved.Http > taken && await service.IsPortAvailableAsync(resolved.Http));
+        Assert.True(resolved.Http > taken + 1 && await service.IsPortAvailableAsync(resolved.Http));
         Assert.Equal((free, requested.Dns, requested.ManagementHttp, requested.ManagementHttps), (resolved.Https, resolved.Dns, resolved.ManagementHttp, resolved.ManagementHttps));
 
         var keeping = new PortConflictDetectionService(Options.Create(new KortexConfiguration { EnablePortConflictDetection = true }), NullLogger<PortConflictDetectionService>.Instance);
@@ -104,9 +113,15 @@ public class ProxyTests(KortexFactory factory)
         Assert.Equal(["tracked.proxy.test"], ports.GetConfigurationsForPort(port).Select(c => c.Domain));
         await LiveHttpServer.Until(() => Task.FromResult(kestrel.GetDynamicEndpoints().ContainsKey(port)), 10);
         Assert.True(kestrel.GetDynamicEndpoints()[port].IsHttps);
+        // A domain added on the active port is tracked too.
+        var added = new ProxyConfiguration { Domain = "added.proxy.test", ListenPort = port };
+        await repository.SaveAsync(added);
+        await ports.ForceRefreshAsync();
+        Assert.Equal(["added.proxy.test", "tracked.proxy.test"], ports.GetConfigurationsForPort(port).Select(c => c.Domain).Order());
 
-        configuration.Status = EntityStatus.Inactive;
+        configuration.Status = added.Status = EntityStatus.Inactive;
         await repository.SaveAsync(configuration);
+        await repository.SaveAsync(added);
         await ports.ForceRefreshAsync();
         Assert.False(ports.IsPortActive(port));
         Assert.Empty(ports.GetConfigurationsForPort(port));
@@ -252,6 +267,16 @@ public class ProxyTests(KortexFactory factory)
         var geo = await Answer(c => c.HandleErrorAsync(ErrorType.GeoBlocked), browser: true);
         Assert.Equal(451, geo.Status);
         Assert.Contains("Unavailable For Legal Reasons", geo.Body);
+
+        // The custom errors example on a served response: its first page only.
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseTestServer();
+        await using var app = builder.Build();
+        app.Run(c => { c.RequestServices = factory.Services; return new ErrorPageUsageExample(NullLogger<ErrorPageUsageExample>.Instance).HandleCustomErrorsExample(c); });
+        await app.StartAsync();
+        using var example = await app.GetTestClient().GetAsync("/");
+        Assert.Equal(451, (int)example.StatusCode);
+        Assert.DoesNotContain("teapot", await example.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -288,5 +313,16 @@ public class ProxyTests(KortexFactory factory)
         // No TLS termination, or no certificate by id, in the machine's store or issued (auto-generation is off): no options.
         Assert.Null(await tls.GetSslOptionsAsync(new ProxyConfiguration { Domain = "plain.proxy.test" }));
         Assert.Null(await tls.GetSslOptionsAsync(new ProxyConfiguration { Domain = "none.proxy.test", TlsConfig = new() { EnableTlsTermination = true, CertificateId = DbObjectId.NewId() } }));
+
+        // A stored key that does not load (an EC key): no certificate by id, nor from the domain's row when auto-generating.
+        using var ecKey = ECDsa.Create();
+        using var ec = new CertificateRequest("CN=ec.proxy.test", ecKey, HashAlgorithmName.SHA256).CreateSelfSigned(now.AddDays(-1), now.AddDays(60));
+        var ecRow = new Certificate { CommonName = "ec.proxy.test", ExpiresAt = ec.NotAfter.ToUniversalTime(), CertificateData = ec.ExportCertificatePem(), PrivateKeyData = ecKey.ExportECPrivateKeyPem() };
+        await factory.Get<CertificateRepository>().CreateAsync(ecRow);
+        Assert.Null(await tls.GetSslOptionsAsync(new ProxyConfiguration { Domain = "ec.proxy.test", TlsConfig = new() { EnableTlsTermination = true, CertificateId = ecRow.Id } }));
+        var generating = new ProxyTlsService(NullLogger<ProxyTlsService>.Instance,
+            new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["TorroZo:Kortex:Certificates:AutoGenerate"] = "true" }).Build(),
+            factory.Get<CertificateRepository>(), factory.Get<CertificateManagementService>());
+        Assert.Null(await generating.GetCertificateForDomainAsync("ec.proxy.test", new()));
     }
 }
