@@ -109,6 +109,15 @@ public class SecurityService : IOEliteService
 
   internal IPAddress GetClientIpAddress(HttpContext context)
   {
+    // The connection's address (an IPv4 client on a dual-stack port arrives IPv4-mapped; none: the in-memory
+    // test server, taken as loopback). Forwarding headers count only from a known proxy, a loopback peer.
+    var remoteIp = context.Connection.RemoteIpAddress;
+    var connectionIp = remoteIp is { IsIPv4MappedToIPv6: true } ? remoteIp.MapToIPv4() : remoteIp ?? IPAddress.Loopback;
+    if (!IPAddress.IsLoopback(connectionIp))
+    {
+      return connectionIp;
+    }
+
     // Check for forwarded IP first (for load balancers, CDNs)
     var forwardedFor = context.Request.Headers["X-Forwarded-For"].FirstOrDefault();
     if (!string.IsNullOrEmpty(forwardedFor))
@@ -127,9 +136,8 @@ public class SecurityService : IOEliteService
       return realIpAddress;
     }
 
-    // Fallback to connection IP (an IPv4 client on a dual-stack port arrives IPv4-mapped)
-    var remoteIp = context.Connection.RemoteIpAddress;
-    return remoteIp is { IsIPv4MappedToIPv6: true } ? remoteIp.MapToIPv4() : remoteIp ?? IPAddress.Loopback;
+    // Fallback to connection IP
+    return connectionIp;
   }
 
   private async Task<bool> IsIpBlockedAsync(IPAddress ipAddress)
@@ -163,7 +171,7 @@ public class SecurityService : IOEliteService
 
   private async Task<bool> IsRateLimitExceededAsync(IPAddress ipAddress, string path)
   {
-    const int defaultRateLimit = 100; // requests per minute
+    var defaultRateLimit = _configuration.GetValue("TorroZo:Kortex:Security:DefaultRateLimit", 100); // requests per minute
 
     lock (_rateLimitLock)
     {
@@ -337,7 +345,7 @@ public class SecurityService : IOEliteService
     try
     {
       var config = _configuration.GetSection("TorroZo:Kortex:Security");
-      var rateLimit = config.GetValue<int>("DefaultRateLimit", 1000);
+      var rateLimit = config.GetValue<int>("DefaultRateLimit", 100);
       var blockDurationMinutes = config.GetValue<int>("BlockDurationMinutes", 5);
 
       _logger.LogDebug("Rate limiting configured: {RateLimit} requests, {BlockDuration}min block",
