@@ -170,6 +170,7 @@ public class RateLimitingService : IOEliteService
             if (_config.EmergencyMode.Enabled && requestCount > _config.EmergencyMode.TriggerThreshold)
             {
                 var emergencyBlockUntil = now.AddHours(_config.EmergencyMode.BlockDurationHours);
+                window.BlockedUntil = emergencyBlockUntil;
 
                 _logger.LogCritical(
                     "Emergency DDoS mode activated for {ClientKey}. Requests: {RequestCount}, Threshold: {Threshold}",
@@ -207,6 +208,7 @@ public class RateLimitingService : IOEliteService
             }
 
             var blockUntil = now.AddMinutes(blockMinutes);
+            window.BlockedUntil = blockUntil;
 
             _logger.LogWarning(
                 "DDoS pattern detected for {ClientKey}. Requests: {RequestCount}, Block duration: {BlockMinutes} minutes",
@@ -222,6 +224,17 @@ public class RateLimitingService : IOEliteService
                              = _config.ProgressiveBlocking
                                    ? $"DDoS pattern detected (severity: {requestCount}/{_config.DDoSThreshold})"
                                    : "DDoS pattern detected" };
+        }
+
+        // A client stays blocked until its block ends, even once its count is back under the threshold.
+        if (window.BlockedUntil > now)
+        {
+            return new() { IsAllowed = false
+                         , IsBlocked = true
+                         , RemainingRequests = 0
+                         , ResetTimeUtc = window.BlockedUntil
+                         , RetryAfterSeconds = (int)(window.BlockedUntil - now).TotalSeconds
+                         , BlockReason = "DDoS pattern detected" };
         }
 
         return new() { IsAllowed = true };
@@ -282,8 +295,8 @@ public class RateLimitingService : IOEliteService
     private void CleanupSlidingWindows(ConcurrentDictionary<string, SlidingWindow> storage, DateTime expiredThreshold)
     {
         // Windows are aged by the last request, not by refill time, so an active client keeps its
-        // window even if the window holds no recent requests.
-        var expiredKeys = storage.Where(kvp => kvp.Value.LastRequestTime < expiredThreshold)
+        // window even if the window holds no recent requests; a blocked client keeps it until its block ends.
+        var expiredKeys = storage.Where(kvp => kvp.Value.LastRequestTime < expiredThreshold && kvp.Value.BlockedUntil < DateTime.UtcNow)
                                  .Select(kvp => kvp.Key)
                                  .ToList();
 
@@ -333,21 +346,18 @@ public class RateLimitingService : IOEliteService
     }
 
     /// <summary>
-    /// Get current server load using garbage collection counts
+    /// Get current server load from the memory load the garbage collector last saw
     /// </summary>
     private double GetServerLoad()
     {
         try
         {
-            // These are cumulative collection counts since process start, so this load figure
-            // tends to rise with uptime and stays at 1.0 once the weighted sum reaches 1000.
-            var memoryUsage = GC.CollectionCount(0);
-            var cpuUsage = GC.CollectionCount(1);
-
-            // Higher generations carry more weight; for example 300 gen-0, 100 gen-1 and 50 gen-2
-            // collections give (300 + 200 + 200) / 1000 = 0.7.
-            return Math.Min(1.0,(memoryUsage + cpuUsage * 2 +
-                                 GC.CollectionCount(2) * 4) / 1000.0);
+            // The memory in use at the last collection against the level the collector treats as
+            // high load; for example 63% of memory in use against a 90% threshold gives 0.7.
+            var memoryInfo = GC.GetGCMemoryInfo();
+            return memoryInfo.HighMemoryLoadThresholdBytes > 0
+                ? Math.Min(1.0, (double)memoryInfo.MemoryLoadBytes / memoryInfo.HighMemoryLoadThresholdBytes)
+                : 0;
         }
         catch
         {
@@ -453,6 +463,8 @@ public class SlidingWindow
     private readonly int _windowSizeSeconds;
     private readonly Queue<DateTime> _requests;
     public DateTime LastRequestTime { get; private set; }
+    /// <summary>The end of the client's DDoS block, if any.</summary>
+    public DateTime BlockedUntil { get; set; }
     private readonly object _lock = new();
 
     public SlidingWindow(int windowSizeSeconds)
