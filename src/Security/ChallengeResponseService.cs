@@ -229,10 +229,14 @@ const timer = setInterval(() => {{
 
     if (seconds <= 0) {{
         clearInterval(timer);
-        window.location.reload();
+        document.getElementById('challengeForm').submit();
     }}
 }}, 1000);
 </script>
+<form id='challengeForm' method='post' action='/challenge/verify'>
+    <input type='hidden' name='challengeId' value='{challengeId}' />
+    <input type='hidden' name='response' value='delay_completed' />
+</form>
 </body>
 </html>";
 
