@@ -32,10 +32,10 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
     private readonly ConcurrentDictionary<string, AttackSignature> _attackSignatures;
     private readonly ConcurrentDictionary<string, ThreatFeed> _threatFeeds;
     
-    // Known malicious indicators
-    private readonly HashSet<string> _knownMalwareHashes;
-    private readonly HashSet<string> _maliciousDomains;
-    private readonly HashSet<IPAddress> _maliciousIps;
+    // Known malicious indicators (sets: the values are unused), added to and read from request threads at once
+    private readonly ConcurrentDictionary<string, byte> _knownMalwareHashes;
+    private readonly ConcurrentDictionary<string, byte> _maliciousDomains;
+    private readonly ConcurrentDictionary<IPAddress, byte> _maliciousIps;
     
     // Update timers
     private readonly Timer _updateTimer;
@@ -64,9 +64,9 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
         _threatFeeds = new ConcurrentDictionary<string, ThreatFeed>();
         
         // Initialize threat lists
-        _knownMalwareHashes = new HashSet<string>();
-        _maliciousDomains = new HashSet<string>();
-        _maliciousIps = new HashSet<IPAddress>();
+        _knownMalwareHashes = new ConcurrentDictionary<string, byte>();
+        _maliciousDomains = new ConcurrentDictionary<string, byte>();
+        _maliciousIps = new ConcurrentDictionary<IPAddress, byte>();
         
         _config = new ThreatIntelligenceConfig();
         
@@ -155,7 +155,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
             }
 
             // Check against known malicious IPs
-            if (_maliciousIps.Contains(ipAddress))
+            if (_maliciousIps.ContainsKey(ipAddress))
             {
                 return new IpReputationResult
                 {
@@ -225,7 +225,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
             }
 
             // Check against known malicious domains
-            if (_maliciousDomains.Contains(domain.ToLowerInvariant()))
+            if (_maliciousDomains.ContainsKey(domain.ToLowerInvariant()))
             {
                 return new DomainReputationResult
                 {
@@ -284,8 +284,8 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
                 {
                     // A signature that times out is skipped and logged, and the other signatures
                     // are still tried. Only signatures built with SignatureMatchTimeout carry the
-                    // 500 ms bound.
-                    isMatch = signature.Regex.IsMatch(pattern);
+                    // 500 ms bound. A signature without a regular expression (a feed rule) matches nothing.
+                    isMatch = signature.Regex?.IsMatch(pattern) == true;
                 }
                 catch (RegexMatchTimeoutException)
                 {
@@ -621,7 +621,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
                         
                         foreach (var domain in domains)
                         {
-                            _maliciousDomains.Add(domain);
+                            _maliciousDomains.TryAdd(domain, 0);
                             // The indexer overwrites. A domain listed by two sources keeps the
                             // later source and a new 24-hour expiry.
                             _domainReputationCache[domain] = new DomainReputationData
@@ -737,7 +737,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
     {
         // The address stays in the set after the 7-day cache entry expires. Lookups then still
         // return malicious with score 100 through the set check.
-        _maliciousIps.Add(ip);
+        _maliciousIps.TryAdd(ip, 0);
         
         var reputationData = new IpReputationData
         {
@@ -762,7 +762,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
     {
         // The set gets the lower-cased name, but the cache entry below uses the domain as
         // reported.
-        _maliciousDomains.Add(domain.ToLowerInvariant());
+        _maliciousDomains.TryAdd(domain.ToLowerInvariant(), 0);
         
         var reputationData = new DomainReputationData
         {
@@ -817,7 +817,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
     private async Task ProcessMalwareHashReportAsync(string hash, ThreatReport report)
     {
         // Hashes are stored upper-cased, so a lookup must upper-case its input to match.
-        _knownMalwareHashes.Add(hash.ToUpperInvariant());
+        _knownMalwareHashes.TryAdd(hash.ToUpperInvariant(), 0);
         
         _logger.LogWarning("Added malware hash {Hash} from report: {Description}", hash, report.Description);
     }
@@ -932,12 +932,12 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
             // Parse IP addresses
             if (IPAddress.TryParse(trimmedLine, out var ip))
             {
-                _maliciousIps.Add(ip);
+                _maliciousIps.TryAdd(ip, 0);
             }
             // Parse domain names
             else if (Uri.TryCreate($"http://{trimmedLine}", UriKind.Absolute, out _))
             {
-                _maliciousDomains.Add(trimmedLine);
+                _maliciousDomains.TryAdd(trimmedLine, 0);
             }
         }
     }
@@ -1022,7 +1022,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
                 var domain = parts[1];
                 if (!string.IsNullOrEmpty(domain) && domain != "localhost")
                 {
-                    _maliciousDomains.Add(domain);
+                    _maliciousDomains.TryAdd(domain, 0);
                     // Unlike the indexer used in LoadMalwareDomainListAsync, TryAdd keeps any
                     // existing cache entry for the domain.
                     _domainReputationCache.TryAdd(domain, new DomainReputationData
