@@ -104,8 +104,7 @@ public class AcmeClientService : IOEliteService
             // Complete authorization challenges
             foreach (var authUrl in order.Authorizations)
             {
-                // Every authorization is validated with the primary domain used for setup and
-                // logging, including those that belong to alternative names.
+                // Each authorization is set up for the name it holds.
                 await ProcessAuthorizationAsync(authUrl, domain);
             }
             
@@ -289,6 +288,8 @@ public class AcmeClientService : IOEliteService
         {
             throw new InvalidOperationException("Failed to parse authorization");
         }
+        // The name this authorization is for: an alternative name has its own challenge key and webroot
+        if (auth.Identifier.Value.Length > 0) domain = auth.Identifier.Value;
         
         // Find HTTP-01 challenge
         var httpChallenge = auth.Challenges.FirstOrDefault(c => c.Type == "http-01");
@@ -720,8 +721,14 @@ public class AcmeOrder
 
 public class AcmeAuthorization
 {
+    public AcmeIdentifier Identifier { get; set; } = new();
     public string Status { get; set; } = string.Empty;
     public List<AcmeChallenge> Challenges { get; set; } = new();
+}
+
+public class AcmeIdentifier
+{
+    public string Value { get; set; } = string.Empty;
 }
 
 public class AcmeChallenge
