@@ -48,6 +48,8 @@ public class CertificateTests(KortexFactory factory)
         Assert.True(x509.HasPrivateKey);
         Assert.Contains("Pebble", issued.Issuer);
         Assert.Equal(["api.acme.kortex.test", "www.acme.kortex.test"], issued.SubjectAlternativeNames!.Order());
+        // The alternative name's challenge is set up under its own name.
+        Assert.Contains(KortexFactory.Logs.Messages, m => m.StartsWith("Stored ACME challenge in configuration for api.acme.kortex.test/"));
         Assert.NotNull(await Repository.GetByIdAsync(issued.Id));
 
         var renewed = await acme.RenewCertificateAsync(issued);

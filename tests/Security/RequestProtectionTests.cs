@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -57,6 +58,14 @@ public class RequestProtectionTests(KortexFactory factory)
             c.Connection.RemoteIpAddress = IPAddress.Parse("::ffff:192.0.2.77");
         });
         Assert.Equal(403, direct.Response.StatusCode);
+        // Forwarding headers count only from a proxy on loopback: a direct client cannot name another address.
+        var forwarded = await factory.Server.SendAsync(c =>
+        {
+            c.Request.Path = "/gate-test";
+            c.Request.Headers["X-Forwarded-For"] = "198.51.100.77";
+            c.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.77");
+        });
+        Assert.Equal(403, forwarded.Response.StatusCode);
         await security.UnblockIpAddressAsync("192.0.2.77");
         Assert.DoesNotContain("192.0.2.77", await security.GetBlockedIpAddressesAsync());
         Assert.Equal(HttpStatusCode.NotFound, await Send("192.0.2.77"));
@@ -67,6 +76,14 @@ public class RequestProtectionTests(KortexFactory factory)
 
         for (var i = 0; i < 100; i++) Assert.Equal(HttpStatusCode.NotFound, await Send("10.77.0.1"));
         Assert.Equal(HttpStatusCode.Forbidden, await Send("10.77.0.1"));
+
+        // The per-minute limit is a setting.
+        var configured = ActivatorUtilities.CreateInstance<SecurityService>(factory.Services, (IConfiguration)new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["TorroZo:Kortex:Security:DefaultRateLimit"] = "2" }).Build());
+        var context = new DefaultHttpContext { Connection = { RemoteIpAddress = IPAddress.Parse("10.77.0.2") } };
+        var allowed = new List<bool>();
+        for (var i = 0; i < 3; i++) allowed.Add(await configured.IsRequestAllowedAsync(context));
+        Assert.Equal([true, true, false], allowed);
     }
 
     [Fact]
@@ -140,6 +157,26 @@ public class RequestProtectionTests(KortexFactory factory)
         Assert.Equal(1200, results[9].RetryAfterSeconds);
         Assert.Equal(2400, results[14].RetryAfterSeconds);
         Assert.Equal((true, 7200, "Emergency DDoS protection activated"), (results[20].IsBlocked, results[20].RetryAfterSeconds, results[20].BlockReason));
+
+        // A block lasts its whole duration (60 minutes by default), also once the window's count is back under the threshold.
+        var shortWindow = ActivatorUtilities.CreateInstance<RateLimitingService>(factory.Services, (IConfiguration)new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Kortex:Security:DDoSProtection:DetectionThreshold"] = "2", ["Kortex:Security:DDoSProtection:WindowSizeSeconds"] = "1"
+            }).Build(), tasks);
+        for (var i = 0; i < 3; i++) await shortWindow.CheckRateLimitAsync(IPAddress.Parse("10.79.0.2"), "ddos.kortex.test");
+        await Task.Delay(1100);
+        var later = await shortWindow.CheckRateLimitAsync(IPAddress.Parse("10.79.0.2"), "ddos.kortex.test");
+        Assert.True(later.IsBlocked && later.RetryAfterSeconds > 3500);
+
+        // Adaptive limits follow the load, not the collections the process has made since it started.
+        for (var i = 0; i < 1000; i++) GC.Collect(0);
+        var adaptive = ActivatorUtilities.CreateInstance<RateLimitingService>(factory.Services, (IConfiguration)new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Kortex:Security:RateLimit:AdaptiveRateLimiting"] = "true", ["Kortex:Security:RateLimit:BurstAllowance"] = "10"
+            }).Build(), tasks);
+        for (var i = 0; i < 4; i++) Assert.True((await adaptive.CheckRateLimitAsync(IPAddress.Parse("10.79.0.3"), "ddos.kortex.test")).IsAllowed);
     }
 
     [Fact]
@@ -181,7 +218,9 @@ public class RequestProtectionTests(KortexFactory factory)
         Assert.Equal(HttpStatusCode.Forbidden, await Answer("192.0.2.94", early, "delay_completed"));
         var countdown = await challenges.GenerateChallengeAsync("192.0.2.94", "rate limit exceeded");
         await Task.Delay(TimeSpan.FromSeconds(int.Parse(Regex.Match(countdown.Content, @"let seconds = (\d+);").Groups[1].Value) + 0.2));
-        Assert.Equal(HttpStatusCode.OK, await Answer("192.0.2.94", countdown, "delay_completed"));
+        // What the page posts when its countdown ends.
+        var fields = Regex.Matches(countdown.Content, "name='(\\w+)' value='([^']*)'").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        Assert.Equal(HttpStatusCode.OK, await Send("192.0.2.94", "/challenge/verify", new FormUrlEncodedContent(fields)));
     }
 
     [Fact]
@@ -212,6 +251,15 @@ public class RequestProtectionTests(KortexFactory factory)
         using var http = new HttpClient();
         Assert.Contains("kortex_security_events_total{event_type=\"threat_reported\",severity=\"high\",source=\"test-report\"} 1",
             await http.GetStringAsync("http://127.0.0.1:9090/metrics"));
+
+        // Reports from many request threads at once are all kept.
+        var fresh = ActivatorUtilities.CreateInstance<ThreatIntelligenceService>(factory.Services, new HttpClient());
+        await Parallel.ForAsync(0, 100000, async (i, _) => await fresh.ReportThreatAsync(new ThreatReport
+        {
+            ThreatType = "malicious_ip", Indicator = $"10.{i / 65536}.{i / 256 % 256}.{i % 256}", Source = "test-parallel", Severity = "Low"
+        }));
+        Assert.Equal(100000, fresh.GetStatistics().MaliciousIps);
+        fresh.Dispose();
     }
 
     [Fact]
@@ -276,5 +324,10 @@ public class RequestProtectionTests(KortexFactory factory)
         var reported = service.ClassifyAttackPattern("evil-pattern-42", "test");
         Assert.Equal(10, reported.Severity);
         Assert.Equal(["Custom"], reported.AttackTypes);
+
+        // A rule of the Suricata feed (loaded with a key, from outside) carries no regular expression: the others still match.
+        await (Task)typeof(ThreatIntelligenceService).GetMethod("ParseSuricataRulesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(service, ["alert ip any any -> any any (msg:\"Feed rule\"; content:\"feed\"; sid:1;)", "EmergingThreats"])!;
+        Assert.Equal(["SQL_Injection_Union"], service.ClassifyAttackPattern("id=1 UNION SELECT 1", "test").MatchedSignatures);
     }
 }
