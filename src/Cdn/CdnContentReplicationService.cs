@@ -145,8 +145,10 @@ public class CdnContentReplicationService : IOEliteService
 
     private async Task ProcessJobWithSemaphore(ReplicationJob job)
     {
-        // The wait happens outside the try, so Release runs only for a slot that was actually
-        // acquired.
+        // The job is taken off the queue before it waits for a slot, so a later sweep does not
+        // pick it again while it waits. The wait happens outside the try, so Release runs only
+        // for a slot that was actually acquired.
+        job.Status = ReplicationJobStatus.InProgress;
         await _replicationSemaphore.WaitAsync();
         try
         {

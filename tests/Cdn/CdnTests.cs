@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using TorroZo.Common.Kortex.Cdn;
@@ -77,6 +78,24 @@ public class CdnTests(KortexFactory factory)
             && KortexFactory.Logs.Messages.Count(m => m.StartsWith("SLA REPORT")) > reports, 70);
         var statistics = replication.GetReplicationStatistics();
         Assert.True(statistics.HealthyContentItems >= 1 && statistics.TotalRegionsReplicatedTo >= 2);
+    }
+
+    /// <summary>Six jobs for five slots: the sixth waits while the next sweep runs, and still runs once.</summary>
+    [Fact]
+    public async Task A_queued_job_waiting_for_a_slot_is_not_taken_again_by_the_next_sweep()
+    {
+        var replication = factory.Get<CdnContentReplicationService>();
+        using var server = new LiveHttpServer();
+        var before = KortexFactory.Logs.Messages.Count;
+        for (var i = 0; i < 6; i++)
+            await replication.ReplicateContentAsync($"http://127.0.0.1:{server.Port}/slot{i}.txt", "unconfigured.test", ["edge-region"]);
+
+        var sweep = typeof(CdnContentReplicationService).GetMethod("ProcessReplicationQueueAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await Task.WhenAll((Task)sweep.Invoke(replication, null)!, (Task)sweep.Invoke(replication, null)!);
+
+        var failed = KortexFactory.Logs.Messages.Skip(before).Where(m => m.EndsWith("failed: CDN configuration not found")).ToList();
+        Assert.True(failed.Count >= 6);
+        Assert.Equal(failed.Distinct().Count(), failed.Count);
     }
 
     [Fact]
