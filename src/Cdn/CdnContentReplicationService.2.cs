@@ -569,6 +569,22 @@ public class CdnEdgeHealthMonitorService : IOEliteService
         }
     }
 
+    /// <summary>
+    /// Ends a failover forced by <see cref="ForceFailoverAsync"/>. An unknown serverId does nothing.
+    /// </summary>
+    public async Task EndForcedFailoverAsync(string serverId)
+    {
+        lock (_statusLock)
+        {
+            if (_edgeServerStatuses.TryGetValue(serverId, out var status))
+            {
+                status.IsFailoverActive = false;
+
+                _logger.LogInformation("Forced failover ended for edge server {ServerId}", serverId);
+            }
+        }
+    }
+
     private string GenerateEdgeServerId(string domain, string region, string host)
     {
         // Dots and colons become underscores, so different inputs can map to the same id, for

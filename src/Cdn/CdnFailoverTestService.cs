@@ -75,8 +75,8 @@ public class CdnFailoverTestService : IOEliteService
             // Phase 1: Baseline performance testing
             _logger.LogInformation("Phase 1: Baseline performance testing");
             // The phases run in a fixed order. Baseline runs first, before any forced failovers.
-            // Load and recovery run after the failure phases, and nothing here restores the
-            // servers that were forced down.
+            // Load runs after the failure phases, on the servers they forced down; recovery first
+            // ends those forced failovers.
             var baselineResults = await ExecuteBaselineTestAsync(domain, testClientIps);
             testReport.BaselineResults = baselineResults;
 
@@ -184,7 +184,8 @@ public class CdnFailoverTestService : IOEliteService
     private async Task<List<FailoverTestResult>> ExecuteSingleRegionFailureTestAsync(string domain, List<string> testClientIps)
     {
         var results = new List<FailoverTestResult>();
-        var edgeServers = _healthMonitorService.GetEdgeServerStatuses();
+        // Only the tested domain's servers are forced down, never those of other domains.
+        var edgeServers = _healthMonitorService.GetEdgeServerStatuses().Where(s => s.Value.Domain == domain).ToDictionary();
         
         var regions = edgeServers.Values.Select(s => s.Region).Distinct().ToList();
         // Failing one region only makes sense if at least one other region is left to take over.
@@ -236,7 +237,8 @@ public class CdnFailoverTestService : IOEliteService
     private async Task<List<FailoverTestResult>> ExecuteMultiRegionFailureTestAsync(string domain, List<string> testClientIps)
     {
         var results = new List<FailoverTestResult>();
-        var edgeServers = _healthMonitorService.GetEdgeServerStatuses();
+        // Only the tested domain's servers are forced down, never those of other domains.
+        var edgeServers = _healthMonitorService.GetEdgeServerStatuses().Where(s => s.Value.Domain == domain).ToDictionary();
         
         // Simulate failure in 2 regions
         var regionsToFail = edgeServers.Values.Select(s => s.Region).Distinct().Take(2).ToList();
@@ -277,7 +279,8 @@ public class CdnFailoverTestService : IOEliteService
     private async Task<List<FailoverTestResult>> ExecuteCascadingFailureTestAsync(string domain, List<string> testClientIps)
     {
         var results = new List<FailoverTestResult>();
-        var edgeServers = _healthMonitorService.GetEdgeServerStatuses();
+        // Only the tested domain's servers are forced down, never those of other domains.
+        var edgeServers = _healthMonitorService.GetEdgeServerStatuses().Where(s => s.Value.Domain == domain).ToDictionary();
         var allServers = edgeServers.Values.ToList();
         
         // Simulate cascading failures with waves of failovers
@@ -357,8 +360,14 @@ public class CdnFailoverTestService : IOEliteService
     {
         var results = new List<FailoverTestResult>();
         
-        // Test performance after recovery (servers back online)
+        // Test performance after recovery (servers back online): the failovers forced on this
+        // domain's healthy servers end here; the health checks end those of servers that were down.
         _logger.LogInformation("Testing recovery scenario");
+        foreach (var server in _healthMonitorService.GetEdgeServerStatuses().Values.Where(s =>
+                     s.Domain == domain && s.IsFailoverActive && s.HealthStatus == TorroZo.Common.Kortex.Dns.HealthStatus.Healthy))
+        {
+            await _healthMonitorService.EndForcedFailoverAsync(server.ServerId);
+        }
 
         foreach (var clientIp in testClientIps.Take(3))
         {

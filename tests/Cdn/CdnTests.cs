@@ -204,6 +204,7 @@ public class CdnTests(KortexFactory factory)
         Assert.All(report.BaselineResults, r => Assert.True(r.IsSuccessful && r.ContentDelivered && r.SelectedRegion == "California"));
         Assert.NotEmpty(report.FailureScenarioResults);
         Assert.Equal(25, report.LoadTestResults.Count);
+        Assert.All(report.RecoveryResults, r => Assert.True(r.IsSuccessful && r.SelectedRegion == "California"));
         Assert.Equal(report.BaselineResults.Count + report.FailureScenarioResults.Count + 25 + report.RecoveryResults.Count, report.TotalTests);
         Assert.Equal(100, report.OverallSlaCompliance);
         Assert.NotEmpty(report.Recommendations);
