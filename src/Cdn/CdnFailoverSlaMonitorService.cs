@@ -84,7 +84,8 @@ public class CdnFailoverSlaMonitorService : IOEliteService
             ClientIp = clientIp,
             ResponseTimeMs = (int)responseTime.TotalMilliseconds,
             IsSuccessful = isSuccessful,
-            IsSlaCompliant = responseTime <= _slaThreshold,
+            // A failed failover meets no SLA, however fast it failed.
+            IsSlaCompliant = isSuccessful && responseTime <= _slaThreshold,
             Timestamp = timestamp,
             ErrorMessage = errorMessage
         };
@@ -165,11 +166,11 @@ public class CdnFailoverSlaMonitorService : IOEliteService
         lock (metrics)
         {
             metrics.TotalFailovers++;
-            metrics.TotalResponseTimeMs += failoverEvent.ResponseTimeMs;
             
             if (failoverEvent.IsSuccessful)
             {
                 metrics.SuccessfulFailovers++;
+                metrics.TotalResponseTimeMs += failoverEvent.ResponseTimeMs;
                 
                 if (failoverEvent.IsSlaCompliant)
                 {
@@ -216,12 +217,10 @@ public class CdnFailoverSlaMonitorService : IOEliteService
             // fast. For example, 3 fast successes and 1 fast failure give 75%.
             metrics.SlaComplianceRate = metrics.TotalFailovers > 0 ? 
                 (double)metrics.SlaCompliantFailovers / metrics.TotalFailovers * 100 : 0;
-            // TotalResponseTimeMs counts every event, failed ones included, but the divisor is
-            // SuccessfulFailovers only. For example, two successes at 1000 ms plus one failure at
-            // 9000 ms give 11000 / 2 = 5500 ms. The long-by-int division truncates before the
-            // result is stored as a double.
+            // Like the min and max, the average covers successful failovers only: two successes at
+            // 1000 ms and 1001 ms plus one failure at 9000 ms give 2001 / 2 = 1000.5 ms.
             metrics.AverageResponseTimeMs = metrics.SuccessfulFailovers > 0 ? 
-                metrics.TotalResponseTimeMs / metrics.SuccessfulFailovers : 0;
+                (double)metrics.TotalResponseTimeMs / metrics.SuccessfulFailovers : 0;
         }
 
         _logger.LogDebug("Updated SLA metrics for {MetricsKey}: {SuccessRate:F1}% success, {SlaRate:F1}% SLA compliance", new object[]
@@ -254,7 +253,7 @@ public class CdnFailoverSlaMonitorService : IOEliteService
             if (recentDomainEvents.Count >= 5)
             {
                 var avgResponseTime = recentDomainEvents.Average(e => e.ResponseTimeMs);
-                // Counts failures that are not compliant as violations too. For example, 6
+                // Counts failures, which are never compliant, as violations too. For example, 6
                 // violations out of 10 gives 0.6, which is above the 0.5 limit and raises the
                 // trend alert.
                 var slaViolationRate = (double)recentDomainEvents.Count(e => !e.IsSlaCompliant) / recentDomainEvents.Count;

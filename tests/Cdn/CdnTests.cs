@@ -179,6 +179,8 @@ public class CdnTests(KortexFactory factory)
         Assert.Equal((4, 3, 1, 2, 1), (path.TotalFailovers, path.SuccessfulFailovers, path.FailedFailovers, path.SlaCompliantFailovers, path.SlaViolations));
         Assert.Equal((1, 0, 1, 1), (path.ExcellentResponseCount, path.GoodResponseCount, path.AcceptableResponseCount, path.PoorResponseCount));
         Assert.Equal(50, path.SlaComplianceRate);
+        Assert.Equal(3600, path.AverageResponseTimeMs);
+        Assert.False(sla.GetRecentFailoverEvents().Single(e => e.Domain == "sla.test" && !e.IsSuccessful).IsSlaCompliant);
         Assert.Equal(100, sla.GetDomainMetrics("sla.test").Single(m => m.ToRegion == "ap").SlaComplianceRate);
         Assert.Equal(5, sla.GetRecentFailoverEvents().Count(e => e.Domain == "sla.test"));
         Assert.Contains(KortexFactory.Logs.Messages, m => m.StartsWith("SLA VIOLATION: Failover from eu to us for domain sla.test took 6000ms"));
