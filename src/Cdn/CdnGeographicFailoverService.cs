@@ -133,6 +133,12 @@ public class CdnGeographicFailoverService: IOEliteService
             
             // Cache decision for future requests from same client
             _failoverDecisions.AddOrUpdate(decisionKey, decision, (_, _) => decision);
+            // Decisions past the statistics' five-minute window are dropped here, as a client that
+            // never asks again would otherwise keep its entry for good.
+            foreach (var stale in _failoverDecisions.Where(d => DateTime.UtcNow - d.Value.DecisionMadeAt >= TimeSpan.FromMinutes(5)))
+            {
+                _failoverDecisions.TryRemove(stale.Key, out _);
+            }
             
             LogFailoverDecision(decision, clientIp, domain, clientRegion);
             
@@ -504,7 +510,8 @@ public class CdnGeographicFailoverService: IOEliteService
     {
         var decisions = _failoverDecisions.Values.ToList();
         // Statistics cover only decisions made in the last 5 minutes. Entries older than the
-        // 30-second cache window can still count if they were never read again.
+        // 30-second cache window can still count if they were never read again; older ones are
+        // dropped when the next decision is made.
         var recentDecisions = decisions.Where(d => DateTime.UtcNow - d.DecisionMadeAt < TimeSpan.FromMinutes(5)).ToList();
         
         return new FailoverStatistics

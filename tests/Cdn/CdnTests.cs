@@ -161,6 +161,9 @@ public class CdnTests(KortexFactory factory)
         Assert.Same(moved, failover.GetCachedDecision("198.51.100.7", "geo.test"));
         var statistics = failover.GetFailoverStatistics();
         Assert.Equal((3, 2, 3), (statistics.TotalDecisions, statistics.SuccessfulDecisions, statistics.FailoverActivations));
+        moved.DecisionMadeAt = DateTime.UtcNow.AddMinutes(-5);
+        await failover.MakeFailoverDecisionAsync("198.51.100.8", "geo.test", Statuses());
+        Assert.Equal(3, failover.GetFailoverStatistics().TotalDecisions);
         failover.ClearDecisionCache();
         Assert.Null(failover.GetCachedDecision("198.51.100.7", "geo.test"));
     }
