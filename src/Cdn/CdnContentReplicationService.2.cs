@@ -393,12 +393,15 @@ public class CdnEdgeHealthMonitorService : IOEliteService
 
     private async Task AnalyzeFailoverRequirementsAsync()
     {
-        // Reads the dictionary without taking _statusLock, so only values settled by the awaited
-        // checks are grouped here. Servers added by InitializeAsync at the same moment may be
-        // missed until the next tick.
-        var servers = _edgeServerStatuses.Values
-            .GroupBy(s => s.ConfigurationId)
-            .ToList();
+        // Groups the servers under _statusLock, as InitializeAsync may add servers at the same
+        // moment; those added after it are grouped on the next tick.
+        List<IGrouping<string, CdnEdgeServerStatus>> servers;
+        lock (_statusLock)
+        {
+            servers = _edgeServerStatuses.Values
+                .GroupBy(s => s.ConfigurationId)
+                .ToList();
+        }
 
         foreach (var domainGroup in servers)
         {
@@ -466,10 +469,14 @@ public class CdnEdgeHealthMonitorService : IOEliteService
     private string? FindNearestHealthyRegion(string failedRegion, string configurationId)
     {
         // Simple implementation: find any healthy region
-        var healthyRegions = _edgeServerStatuses.Values
-            .Where(s => s.ConfigurationId == configurationId && s.Region != failedRegion)
-            .GroupBy(s => s.Region)
-            .ToList();
+        List<IGrouping<string, CdnEdgeServerStatus>> healthyRegions;
+        lock (_statusLock)
+        {
+            healthyRegions = _edgeServerStatuses.Values
+                .Where(s => s.ConfigurationId == configurationId && s.Region != failedRegion)
+                .GroupBy(s => s.Region)
+                .ToList();
+        }
 
         foreach (var region in healthyRegions)
         {

@@ -47,7 +47,7 @@ public class S3Service(
     /// </summary>
     private async Task TestConnectionSpeedsAsync()
     {
-        var tasks = _endpoints.Select(async endpoint =>
+        var tasks = GetAllEndpoints().Select(async endpoint =>
         {
             try
             {
