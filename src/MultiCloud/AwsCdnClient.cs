@@ -246,7 +246,7 @@ public class AwsCdnClient
             await _cloudFrontClient.GetDistributionConfigAsync(distributionConfigRequest);
 
             // Get CloudFront distribution metrics from CloudWatch
-            var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient();
+            var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient(_accessKey, _secretKey, Amazon.RegionEndpoint.GetBySystemName(_region));
 
             var getMetricsRequest = new Amazon.CloudWatch.Model.GetMetricStatisticsRequest
             {
@@ -258,6 +258,12 @@ public class AwsCdnClient
                     {
                         Name = "DistributionId",
                         Value = distributionId
+                    },
+                    // CloudFront publishes its metrics with this dimension too; without it none match.
+                    new Amazon.CloudWatch.Model.Dimension
+                    {
+                        Name = "Region",
+                        Value = "Global"
                     }
                 },
                 StartTime = startDate,
@@ -333,7 +339,7 @@ public class AwsCdnClient
                     stopwatch.Stop();
                     isHealthy = true;
 
-                    var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient();
+                    var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient(_accessKey, _secretKey, Amazon.RegionEndpoint.GetBySystemName(_region));
                     try
                     {
                         var metricsRequest = new Amazon.CloudWatch.Model.ListMetricsRequest

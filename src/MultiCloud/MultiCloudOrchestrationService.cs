@@ -618,7 +618,10 @@ public class MultiCloudOrchestrationService : IOEliteService
     {
         try
         {
-            var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient();
+            var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient(
+                _configuration.GetValue<string>("TorroZo:Kortex:AWS:AccessKey") ?? "",
+                _configuration.GetValue<string>("TorroZo:Kortex:AWS:SecretKey") ?? "",
+                Amazon.RegionEndpoint.GetBySystemName(_configuration.GetValue<string>("TorroZo:Kortex:AWS:Region") ?? "us-east-1"));
             
             // Get CloudFront metrics for the last 15 minutes
             var endTime = DateTime.UtcNow;

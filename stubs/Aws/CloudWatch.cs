@@ -1,6 +1,9 @@
 // Stand-in for the AWS CloudWatch SDK (AWSSDK.CloudWatch is not served): only the members that
 // src/MultiCloud calls, plus PutMetricDataAsync by which metric data is recorded. Recorded data is
 // kept in memory, shared by every client of the process; statistics are computed from it per period.
+// As with the SDK, a client made without keys and a region takes them from the environment
+// (AWS_ACCESS_KEY_ID, AWS_SECRET_ACCESS_KEY, AWS_REGION; the SDK would then try a profile file and the
+// instance metadata, neither of which is here), and its calls fail when they are not there.
 using System.Collections.Concurrent;
 using Amazon.CloudWatch.Model;
 
@@ -9,9 +12,21 @@ namespace Amazon.CloudWatch
     public class AmazonCloudWatchClient
     {
         private static readonly ConcurrentBag<(string Namespace, MetricDatum Datum)> Data = new();
+        private readonly bool _configured;
+
+        public AmazonCloudWatchClient() => _configured =
+            new[] { "AWS_ACCESS_KEY_ID", "AWS_SECRET_ACCESS_KEY", "AWS_REGION" }.All(v => !string.IsNullOrEmpty(Environment.GetEnvironmentVariable(v)));
+
+        public AmazonCloudWatchClient(string awsAccessKeyId, string awsSecretAccessKey, Amazon.RegionEndpoint region) => _configured = true;
+
+        private void Check()
+        {
+            if (!_configured) throw new Amazon.Runtime.AmazonServiceException("Unable to find credentials");
+        }
 
         public Task<PutMetricDataResponse> PutMetricDataAsync(PutMetricDataRequest request, CancellationToken cancellationToken = default)
         {
+            Check();
             foreach (var datum in request.MetricData)
             {
                 Data.Add((request.Namespace, datum));
@@ -21,6 +36,7 @@ namespace Amazon.CloudWatch
 
         public Task<ListMetricsResponse> ListMetricsAsync(ListMetricsRequest request, CancellationToken cancellationToken = default)
         {
+            Check();
             var metrics = Data.Where(d => request.Namespace is null || d.Namespace == request.Namespace)
                 .GroupBy(d => (d.Namespace, d.Datum.MetricName, Key(d.Datum.Dimensions)))
                 .Select(g => new Metric { Namespace = g.Key.Namespace, MetricName = g.Key.MetricName, Dimensions = g.First().Datum.Dimensions })
@@ -30,6 +46,7 @@ namespace Amazon.CloudWatch
 
         public Task<GetMetricStatisticsResponse> GetMetricStatisticsAsync(GetMetricStatisticsRequest request, CancellationToken cancellationToken = default)
         {
+            Check();
             var start = request.StartTime.ToUniversalTime();
             var end = request.EndTime.ToUniversalTime();
             var period = TimeSpan.FromSeconds(request.Period);

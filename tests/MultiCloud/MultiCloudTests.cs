@@ -144,15 +144,16 @@ public class MultiCloudTests(KortexFactory factory)
     private Task<MultiCloudDistribution> Create(params CloudProvider[] providers) =>
         Cdn.CreateDistributionAsync("site", new MultiCloudDistributionConfig { OriginDomain = "origin.kortex.local", EnabledProviders = [.. providers] });
 
+    /// <summary>Records a metric as CloudFront does: a distribution's with its id and Region=Global.</summary>
     private static Task RecordAws(string metric, double value, string? distributionId = null) =>
-        new AmazonCloudWatchClient().PutMetricDataAsync(new PutMetricDataRequest
+        new AmazonCloudWatchClient("kortex-local", "kortex-local", Amazon.RegionEndpoint.USEast1).PutMetricDataAsync(new PutMetricDataRequest
         {
             Namespace = "AWS/CloudFront",
             MetricData = [new MetricDatum
             {
                 MetricName = metric,
                 Value = value,
-                Dimensions = distributionId is null ? [] : [new Dimension { Name = "DistributionId", Value = distributionId }],
+                Dimensions = distributionId is null ? [] : [new Dimension { Name = "DistributionId", Value = distributionId }, new Dimension { Name = "Region", Value = "Global" }],
             }],
         });
 
