@@ -277,15 +277,13 @@ public class AwsCdnClient
             if(metricsResponse.Datapoints.Count > 0)
             {
                 var totalRequests = metricsResponse.Datapoints.Sum(dp => dp.Sum);
-                // Averages are taken per datapoint without weighting, and come from the Requests
-                // metric, not a timing metric.
-                var averageResponseTime = metricsResponse.Datapoints.Average(dp => dp.Average);
 
                 return new CloudAnalytics
                 {
                     Requests = (long)totalRequests,
                     BandwidthBytes = (long)(totalRequests * 1024), // Estimate 1KB per request
-                    AverageResponseTimeMs = (int)averageResponseTime,
+                    // The Requests metric holds no timing, so no response time is reported.
+                    AverageResponseTimeMs = 0,
                     ErrorRate = 0.01, // Default 1% error rate
                     CacheHitRate = 0.85 // Default 85% cache hit rate
                 };

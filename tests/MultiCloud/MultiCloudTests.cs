@@ -69,6 +69,7 @@ public class MultiCloudTests(KortexFactory factory)
         var aws = analytics.ProviderAnalytics[CloudProvider.AWS];
         Assert.Equal(150, aws.Requests);
         Assert.Equal(150 * 1024, aws.BandwidthBytes);
+        Assert.Equal(0, aws.AverageResponseTimeMs);
         Assert.False(aws.IsEstimated);
         Assert.Equal(150 + 85000, analytics.TotalRequests);
         Assert.Equal((0.01 + 0.005) / 2, analytics.ErrorRate, 6);
