@@ -111,8 +111,9 @@ public class AwsCdnClient
                             DomainName = config.OriginDomain,
                             CustomOriginConfig = new Amazon.CloudFront.Model.CustomOriginConfig
                             {
-                                HTTPPort = config.OriginPort ?? 80,
-                                HTTPSPort = 443,
+                                // Under HTTPS only, the origin is reached on the HTTPS port.
+                                HTTPPort = 80,
+                                HTTPSPort = config.OriginPort ?? 443,
                                 OriginProtocolPolicy = Amazon.CloudFront.OriginProtocolPolicy.HttpsOnly
                             }
                         }

@@ -17,13 +17,20 @@ public class MultiCloudTests(KortexFactory factory)
     [Fact]
     public async Task Creating_a_distribution_provisions_it_on_every_enabled_provider_and_keeps_it()
     {
-        var distribution = await Create(CloudProvider.AWS, CloudProvider.Azure, CloudProvider.GoogleCloud, CloudProvider.Cloudflare);
+        var distribution = await Cdn.CreateDistributionAsync("site", new MultiCloudDistributionConfig
+        {
+            OriginDomain = "origin.kortex.local", OriginPort = 8443,
+            EnabledProviders = [CloudProvider.AWS, CloudProvider.Azure, CloudProvider.GoogleCloud, CloudProvider.Cloudflare],
+        });
 
         Assert.Equal(DistributionStatus.Active, distribution.Status);
         Assert.Equal(4, distribution.ProviderDistributions.Count);
         var aws = distribution.ProviderDistributions[CloudProvider.AWS];
         var listed = await new AmazonCloudFrontClient("", "", new()).ListDistributionsAsync(new ListDistributionsRequest());
         Assert.Contains(listed.DistributionList.Items, d => d.Id == (string)aws.ProviderSpecificData["distributionId"] && d.DomainName == aws.DomainName);
+        var origin = (await new AmazonCloudFrontClient("", "", new()).GetDistributionConfigAsync(new GetDistributionConfigRequest { Id = (string)aws.ProviderSpecificData["distributionId"] }))
+            .DistributionConfig.Origins.Items[0].CustomOriginConfig;
+        Assert.Equal((OriginProtocolPolicy.HttpsOnly, 8443), (origin.OriginProtocolPolicy, origin.HTTPSPort));
         Assert.True((await Cdn.GetOptimalCdnUrlAsync(distribution.Id, "index.html")).Success);
     }
 
