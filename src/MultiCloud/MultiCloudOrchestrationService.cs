@@ -366,9 +366,17 @@ public class MultiCloudOrchestrationService : IOEliteService
                 Description = $"Failover from {fromProvider} to {toProvider}"
             };
             
-            // This strategy is passed to the apply step but is not stored in
-            // _distributionStrategies, so the next optimization cycle still works from the
-            // strategy that was stored before.
+            // The failover strategy replaces the stored one, so the optimization cycle no longer
+            // reweights the strategy it replaced, and the provider that took over becomes the
+            // primary of the failover configuration, so the next cycles check it instead of
+            // failing over again.
+            _distributionStrategies[distributionId] = newStrategy;
+            if (_failoverConfigs.TryGetValue(distributionId, out var failoverConfig) && failoverConfig.PrimaryProvider == fromProvider)
+            {
+                failoverConfig.PrimaryProvider = toProvider;
+                failoverConfig.FallbackProvider = fromProvider;
+                failoverConfig.LastFailover = DateTime.UtcNow;
+            }
             await ApplyTrafficDistributionAsync(distributionId, newStrategy);
             
             return new FailoverResult

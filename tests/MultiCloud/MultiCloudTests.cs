@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Reflection;
 using Amazon.CloudFront;
 using Amazon.CloudFront.Model;
 using Amazon.CloudWatch;
@@ -130,7 +132,8 @@ public class MultiCloudTests(KortexFactory factory)
         var id = $"orchestrated-{Guid.NewGuid():N}";
         var strategy = new TrafficDistributionStrategy { Type = DistributionType.Intelligent };
         await Orchestration.ConfigureTrafficDistributionAsync(id, strategy);
-        await Orchestration.ConfigureFailoverAsync(id, new FailoverConfiguration { PrimaryProvider = CloudProvider.AWS, FallbackProvider = CloudProvider.Cloudflare });
+        var failover = new FailoverConfiguration { PrimaryProvider = CloudProvider.AWS, FallbackProvider = CloudProvider.Cloudflare };
+        await Orchestration.ConfigureFailoverAsync(id, failover);
 
         // 5% errors make AWS unhealthy but stay under the 10% threshold.
         await RecordAws("4xxErrorRate", 5);
@@ -141,12 +144,16 @@ public class MultiCloudTests(KortexFactory factory)
         Assert.InRange(weights.Values.Sum(), 98, 102);
         Assert.DoesNotContain(KortexFactory.Logs.Messages, m => m.Contains($"unhealthy for {id}"));
 
-        // With 25% more the average is 15%: the next cycle fails over to the fallback.
+        // With 25% more the average is 15%: the next cycle fails over to the fallback, which then
+        // serves as primary under the failover strategy, so later cycles do not fail over again.
         await RecordAws("4xxErrorRate", 25);
-        strategy.ProviderWeights = new();
-        await WaitFor(() => strategy.ProviderWeights.Count == 4);
+        await WaitFor(() => failover.PrimaryProvider == CloudProvider.Cloudflare);
+        Assert.Equal(CloudProvider.AWS, failover.FallbackProvider);
         Assert.Contains(KortexFactory.Logs.Messages, m => m.Contains($"Primary provider AWS is unhealthy for {id}"));
         Assert.Contains(KortexFactory.Logs.Messages, m => m.Contains($"strategy PrimaryFallback for {id}"));
+        var strategies = (ConcurrentDictionary<string, TrafficDistributionStrategy>)typeof(MultiCloudOrchestrationService)
+            .GetField("_distributionStrategies", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Orchestration)!;
+        Assert.Equal((DistributionType.PrimaryFallback, CloudProvider.Cloudflare), (strategies[id].Type, strategies[id].PrimaryProvider));
     }
 
     private Task<MultiCloudDistribution> Create(params CloudProvider[] providers) =>
