@@ -111,8 +111,9 @@ public class AwsCdnClient
                             DomainName = config.OriginDomain,
                             CustomOriginConfig = new Amazon.CloudFront.Model.CustomOriginConfig
                             {
-                                HTTPPort = config.OriginPort ?? 80,
-                                HTTPSPort = 443,
+                                // Under HTTPS only, the origin is reached on the HTTPS port.
+                                HTTPPort = 80,
+                                HTTPSPort = config.OriginPort ?? 443,
                                 OriginProtocolPolicy = Amazon.CloudFront.OriginProtocolPolicy.HttpsOnly
                             }
                         }
@@ -246,7 +247,7 @@ public class AwsCdnClient
             await _cloudFrontClient.GetDistributionConfigAsync(distributionConfigRequest);
 
             // Get CloudFront distribution metrics from CloudWatch
-            var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient();
+            var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient(_accessKey, _secretKey, Amazon.RegionEndpoint.GetBySystemName(_region));
 
             var getMetricsRequest = new Amazon.CloudWatch.Model.GetMetricStatisticsRequest
             {
@@ -258,6 +259,12 @@ public class AwsCdnClient
                     {
                         Name = "DistributionId",
                         Value = distributionId
+                    },
+                    // CloudFront publishes its metrics with this dimension too; without it none match.
+                    new Amazon.CloudWatch.Model.Dimension
+                    {
+                        Name = "Region",
+                        Value = "Global"
                     }
                 },
                 StartTime = startDate,
@@ -271,15 +278,13 @@ public class AwsCdnClient
             if(metricsResponse.Datapoints.Count > 0)
             {
                 var totalRequests = metricsResponse.Datapoints.Sum(dp => dp.Sum);
-                // Averages are taken per datapoint without weighting, and come from the Requests
-                // metric, not a timing metric.
-                var averageResponseTime = metricsResponse.Datapoints.Average(dp => dp.Average);
 
                 return new CloudAnalytics
                 {
                     Requests = (long)totalRequests,
                     BandwidthBytes = (long)(totalRequests * 1024), // Estimate 1KB per request
-                    AverageResponseTimeMs = (int)averageResponseTime,
+                    // The Requests metric holds no timing, so no response time is reported.
+                    AverageResponseTimeMs = 0,
                     ErrorRate = 0.01, // Default 1% error rate
                     CacheHitRate = 0.85 // Default 85% cache hit rate
                 };
@@ -333,7 +338,7 @@ public class AwsCdnClient
                     stopwatch.Stop();
                     isHealthy = true;
 
-                    var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient();
+                    var cloudWatchClient = new Amazon.CloudWatch.AmazonCloudWatchClient(_accessKey, _secretKey, Amazon.RegionEndpoint.GetBySystemName(_region));
                     try
                     {
                         var metricsRequest = new Amazon.CloudWatch.Model.ListMetricsRequest

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using TorroZo.Common.Kortex.Cdn;
@@ -79,6 +80,24 @@ public class CdnTests(KortexFactory factory)
         Assert.True(statistics.HealthyContentItems >= 1 && statistics.TotalRegionsReplicatedTo >= 2);
     }
 
+    /// <summary>Six jobs for five slots: the sixth waits while the next sweep runs, and still runs once.</summary>
+    [Fact]
+    public async Task A_queued_job_waiting_for_a_slot_is_not_taken_again_by_the_next_sweep()
+    {
+        var replication = factory.Get<CdnContentReplicationService>();
+        using var server = new LiveHttpServer();
+        var before = KortexFactory.Logs.Messages.Count;
+        for (var i = 0; i < 6; i++)
+            await replication.ReplicateContentAsync($"http://127.0.0.1:{server.Port}/slot{i}.txt", "unconfigured.test", ["edge-region"]);
+
+        var sweep = typeof(CdnContentReplicationService).GetMethod("ProcessReplicationQueueAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await Task.WhenAll((Task)sweep.Invoke(replication, null)!, (Task)sweep.Invoke(replication, null)!);
+
+        var failed = KortexFactory.Logs.Messages.Skip(before).Where(m => m.EndsWith("failed: CDN configuration not found")).ToList();
+        Assert.True(failed.Count >= 6);
+        Assert.Equal(failed.Distinct().Count(), failed.Count);
+    }
+
     [Fact]
     public async Task A_failed_store_is_no_replica_and_content_needs_two_replicas_while_critical_jobs_run_at_once()
     {
@@ -142,6 +161,9 @@ public class CdnTests(KortexFactory factory)
         Assert.Same(moved, failover.GetCachedDecision("198.51.100.7", "geo.test"));
         var statistics = failover.GetFailoverStatistics();
         Assert.Equal((3, 2, 3), (statistics.TotalDecisions, statistics.SuccessfulDecisions, statistics.FailoverActivations));
+        moved.DecisionMadeAt = DateTime.UtcNow.AddMinutes(-5);
+        await failover.MakeFailoverDecisionAsync("198.51.100.8", "geo.test", Statuses());
+        Assert.Equal(3, failover.GetFailoverStatistics().TotalDecisions);
         failover.ClearDecisionCache();
         Assert.Null(failover.GetCachedDecision("198.51.100.7", "geo.test"));
     }
@@ -160,6 +182,8 @@ public class CdnTests(KortexFactory factory)
         Assert.Equal((4, 3, 1, 2, 1), (path.TotalFailovers, path.SuccessfulFailovers, path.FailedFailovers, path.SlaCompliantFailovers, path.SlaViolations));
         Assert.Equal((1, 0, 1, 1), (path.ExcellentResponseCount, path.GoodResponseCount, path.AcceptableResponseCount, path.PoorResponseCount));
         Assert.Equal(50, path.SlaComplianceRate);
+        Assert.Equal(3600, path.AverageResponseTimeMs);
+        Assert.False(sla.GetRecentFailoverEvents().Single(e => e.Domain == "sla.test" && !e.IsSuccessful).IsSlaCompliant);
         Assert.Equal(100, sla.GetDomainMetrics("sla.test").Single(m => m.ToRegion == "ap").SlaComplianceRate);
         Assert.Equal(5, sla.GetRecentFailoverEvents().Count(e => e.Domain == "sla.test"));
         Assert.Contains(KortexFactory.Logs.Messages, m => m.StartsWith("SLA VIOLATION: Failover from eu to us for domain sla.test took 6000ms"));
@@ -185,6 +209,7 @@ public class CdnTests(KortexFactory factory)
         Assert.All(report.BaselineResults, r => Assert.True(r.IsSuccessful && r.ContentDelivered && r.SelectedRegion == "California"));
         Assert.NotEmpty(report.FailureScenarioResults);
         Assert.Equal(25, report.LoadTestResults.Count);
+        Assert.All(report.RecoveryResults, r => Assert.True(r.IsSuccessful && r.SelectedRegion == "California"));
         Assert.Equal(report.BaselineResults.Count + report.FailureScenarioResults.Count + 25 + report.RecoveryResults.Count, report.TotalTests);
         Assert.Equal(100, report.OverallSlaCompliance);
         Assert.NotEmpty(report.Recommendations);

@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Reflection;
 using Amazon.CloudFront;
 using Amazon.CloudFront.Model;
 using Amazon.CloudWatch;
@@ -17,13 +19,20 @@ public class MultiCloudTests(KortexFactory factory)
     [Fact]
     public async Task Creating_a_distribution_provisions_it_on_every_enabled_provider_and_keeps_it()
     {
-        var distribution = await Create(CloudProvider.AWS, CloudProvider.Azure, CloudProvider.GoogleCloud, CloudProvider.Cloudflare);
+        var distribution = await Cdn.CreateDistributionAsync("site", new MultiCloudDistributionConfig
+        {
+            OriginDomain = "origin.kortex.local", OriginPort = 8443,
+            EnabledProviders = [CloudProvider.AWS, CloudProvider.Azure, CloudProvider.GoogleCloud, CloudProvider.Cloudflare],
+        });
 
         Assert.Equal(DistributionStatus.Active, distribution.Status);
         Assert.Equal(4, distribution.ProviderDistributions.Count);
         var aws = distribution.ProviderDistributions[CloudProvider.AWS];
         var listed = await new AmazonCloudFrontClient("", "", new()).ListDistributionsAsync(new ListDistributionsRequest());
         Assert.Contains(listed.DistributionList.Items, d => d.Id == (string)aws.ProviderSpecificData["distributionId"] && d.DomainName == aws.DomainName);
+        var origin = (await new AmazonCloudFrontClient("", "", new()).GetDistributionConfigAsync(new GetDistributionConfigRequest { Id = (string)aws.ProviderSpecificData["distributionId"] }))
+            .DistributionConfig.Origins.Items[0].CustomOriginConfig;
+        Assert.Equal((OriginProtocolPolicy.HttpsOnly, 8443), (origin.OriginProtocolPolicy, origin.HTTPSPort));
         Assert.True((await Cdn.GetOptimalCdnUrlAsync(distribution.Id, "index.html")).Success);
     }
 
@@ -69,6 +78,7 @@ public class MultiCloudTests(KortexFactory factory)
         var aws = analytics.ProviderAnalytics[CloudProvider.AWS];
         Assert.Equal(150, aws.Requests);
         Assert.Equal(150 * 1024, aws.BandwidthBytes);
+        Assert.Equal(0, aws.AverageResponseTimeMs);
         Assert.False(aws.IsEstimated);
         Assert.Equal(150 + 85000, analytics.TotalRequests);
         Assert.Equal((0.01 + 0.005) / 2, analytics.ErrorRate, 6);
@@ -122,7 +132,8 @@ public class MultiCloudTests(KortexFactory factory)
         var id = $"orchestrated-{Guid.NewGuid():N}";
         var strategy = new TrafficDistributionStrategy { Type = DistributionType.Intelligent };
         await Orchestration.ConfigureTrafficDistributionAsync(id, strategy);
-        await Orchestration.ConfigureFailoverAsync(id, new FailoverConfiguration { PrimaryProvider = CloudProvider.AWS, FallbackProvider = CloudProvider.Cloudflare });
+        var failover = new FailoverConfiguration { PrimaryProvider = CloudProvider.AWS, FallbackProvider = CloudProvider.Cloudflare };
+        await Orchestration.ConfigureFailoverAsync(id, failover);
 
         // 5% errors make AWS unhealthy but stay under the 10% threshold.
         await RecordAws("4xxErrorRate", 5);
@@ -133,26 +144,31 @@ public class MultiCloudTests(KortexFactory factory)
         Assert.InRange(weights.Values.Sum(), 98, 102);
         Assert.DoesNotContain(KortexFactory.Logs.Messages, m => m.Contains($"unhealthy for {id}"));
 
-        // With 25% more the average is 15%: the next cycle fails over to the fallback.
+        // With 25% more the average is 15%: the next cycle fails over to the fallback, which then
+        // serves as primary under the failover strategy, so later cycles do not fail over again.
         await RecordAws("4xxErrorRate", 25);
-        strategy.ProviderWeights = new();
-        await WaitFor(() => strategy.ProviderWeights.Count == 4);
+        await WaitFor(() => failover.PrimaryProvider == CloudProvider.Cloudflare);
+        Assert.Equal(CloudProvider.AWS, failover.FallbackProvider);
         Assert.Contains(KortexFactory.Logs.Messages, m => m.Contains($"Primary provider AWS is unhealthy for {id}"));
         Assert.Contains(KortexFactory.Logs.Messages, m => m.Contains($"strategy PrimaryFallback for {id}"));
+        var strategies = (ConcurrentDictionary<string, TrafficDistributionStrategy>)typeof(MultiCloudOrchestrationService)
+            .GetField("_distributionStrategies", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Orchestration)!;
+        Assert.Equal((DistributionType.PrimaryFallback, CloudProvider.Cloudflare), (strategies[id].Type, strategies[id].PrimaryProvider));
     }
 
     private Task<MultiCloudDistribution> Create(params CloudProvider[] providers) =>
         Cdn.CreateDistributionAsync("site", new MultiCloudDistributionConfig { OriginDomain = "origin.kortex.local", EnabledProviders = [.. providers] });
 
+    /// <summary>Records a metric as CloudFront does: a distribution's with its id and Region=Global.</summary>
     private static Task RecordAws(string metric, double value, string? distributionId = null) =>
-        new AmazonCloudWatchClient().PutMetricDataAsync(new PutMetricDataRequest
+        new AmazonCloudWatchClient("kortex-local", "kortex-local", Amazon.RegionEndpoint.USEast1).PutMetricDataAsync(new PutMetricDataRequest
         {
             Namespace = "AWS/CloudFront",
             MetricData = [new MetricDatum
             {
                 MetricName = metric,
                 Value = value,
-                Dimensions = distributionId is null ? [] : [new Dimension { Name = "DistributionId", Value = distributionId }],
+                Dimensions = distributionId is null ? [] : [new Dimension { Name = "DistributionId", Value = distributionId }, new Dimension { Name = "Region", Value = "Global" }],
             }],
         });
 
