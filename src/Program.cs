@@ -234,13 +234,13 @@ static async Task<Dictionary<string, string>> SignInForm(HttpRequest request)
     => (await request.ReadFormAsync()).ToDictionary(f => f.Key, f => f.Value.ToString());
 static IResult SignInAnswer(NexusAuthResponse answer) => answer.StatusCode > 0
     ? Results.Content(answer.Body, answer.ContentType ?? "application/json", statusCode: answer.StatusCode)
-    : Results.Json(new { error = answer.ErrorCode, error_description = answer.ErrorDescription }, statusCode: 503);
+    : Results.Json(new { error = answer.ErrorCode, error_description = answer.ErrorDescription }, statusCode: StatusCodes.Status503ServiceUnavailable);
 app.MapPost("/auth/token", async (HttpRequest request, NexusProxyService nexus)
     => SignInAnswer(await nexus.ProxyTokenRequestAsync(await SignInForm(request))));
 app.MapPost("/auth/refresh", async (HttpRequest request, NexusProxyService nexus)
     => SignInAnswer(await nexus.ProxyRefreshTokenAsync(await SignInForm(request))));
 app.MapPost("/auth/validate-token", async (Dictionary<string, string> body, NexusProxyService nexus)
-    => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(503));
+    => await nexus.ValidateJwtTokenAsync(body.GetValueOrDefault("jwt") ?? "") is { } result ? Results.Json(result) : Results.StatusCode(StatusCodes.Status503ServiceUnavailable));
 // Certificates: the certificate store's host loop does not initialize it, so it is initialized here, once.
 await app.Services.GetRequiredService<UnifiedCertificateManagementService>().InitializeAsync();
 // Monitoring: the health payload at /health on the management port (the program's own URL)
