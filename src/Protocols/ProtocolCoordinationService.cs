@@ -194,7 +194,7 @@ public class ProtocolCoordinationService : IOEliteService
                     return new ProtocolProcessingResult
                     {
                         Success = true,
-                        ResponseData = System.Text.Encoding.UTF8.GetBytes(smtpResponse.ToString()),
+                        ResponseData = System.Text.Encoding.UTF8.GetBytes(smtpResponse),
                         Protocol = session.DetectedProtocol
                     };
 
@@ -209,7 +209,7 @@ public class ProtocolCoordinationService : IOEliteService
                     return new ProtocolProcessingResult
                     {
                         Success = true,
-                        ResponseData = System.Text.Encoding.UTF8.GetBytes(imapResponse.ToString()),
+                        ResponseData = System.Text.Encoding.UTF8.GetBytes(imapResponse),
                         Protocol = session.DetectedProtocol
                     };
 
