@@ -182,15 +182,14 @@ public class ProtocolConverterService : IOEliteService
             }
             
             // Handle TLS initiation for outbound connections
-            var finalResponseData = responseData;
             // This condition tests TargetProtocol, while the termination step tests
             // SourceProtocol. One config can therefore trigger either check, both, or neither.
             if (IsTlsProtocol(config.TargetProtocol) && config.TlsConfig.EnableTlsInitiation)
             {
-                finalResponseData = await HandleTlsInitiationAsync(responseData, config.TlsConfig);
+                responseData = await HandleTlsInitiationAsync(responseData, config.TlsConfig);
             }
             
-            return finalResponseData;
+            return responseData;
         }
         catch (Exception ex)
         {
