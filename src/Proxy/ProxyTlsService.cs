@@ -230,13 +230,6 @@ public class ProxyTlsService : IOEliteService
                 if (certificate.CertificateData.StartsWith("-----BEGIN CERTIFICATE-----"))
                 {
                     // PEM format
-                    var pemData = certificate.CertificateData
-                        .Replace("-----BEGIN CERTIFICATE-----", "")
-                        .Replace("-----END CERTIFICATE-----", "")
-                        .Replace("\n", "")
-                        .Replace("\r", "")
-                        .Trim();
-                    
                     // A chain (leaf first) gives its first certificate, the leaf.
                     x509Cert = X509Certificate2.CreateFromPem(certificate.CertificateData);
                 }
@@ -263,8 +256,7 @@ public class ProxyTlsService : IOEliteService
                     // certificate is returned: without its key it cannot serve TLS.
                     var rsa = RSA.Create();
                     rsa.ImportFromPem(certificate.PrivateKeyData);
-                    var certWithKey = x509Cert.CopyWithPrivateKey(rsa);
-                    x509Cert = certWithKey;
+                    x509Cert = x509Cert.CopyWithPrivateKey(rsa);
                 }
                 catch (Exception ex)
                 {
@@ -426,13 +418,6 @@ public class ProxyTlsService : IOEliteService
             if (certificate.CertificateData.StartsWith("-----BEGIN CERTIFICATE-----"))
             {
                 // PEM format
-                var pemData = certificate.CertificateData
-                    .Replace("-----BEGIN CERTIFICATE-----", "")
-                    .Replace("-----END CERTIFICATE-----", "")
-                    .Replace("\n", "")
-                    .Replace("\r", "")
-                    .Trim();
-                
                 x509Cert = X509Certificate2.CreateFromPem(certificate.CertificateData);
             }
             else
@@ -450,8 +435,7 @@ public class ProxyTlsService : IOEliteService
                     var rsa = RSA.Create();
                     rsa.ImportFromPem(certificate.PrivateKeyData);
                     
-                    var certWithKey = x509Cert.CopyWithPrivateKey(rsa);
-                    x509Cert = certWithKey;
+                    x509Cert = x509Cert.CopyWithPrivateKey(rsa);
                 }
                 catch (Exception ex)
                 {
