@@ -192,11 +192,10 @@ public static class ErrorPageExtensions
             
             await context.Response.WriteAsync(errorPageResponse.Html);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // The exception is discarded on purpose; the fallback below keeps the caller's status
             // code and description instead of turning it into a 500.
-            _ = ex;
             // Fallback to simple text response
             context.Response.StatusCode = statusCode;
             context.Response.ContentType = "text/plain";
