@@ -122,7 +122,7 @@ public class ChallengeResponseService(IMemoryCache cache, ILogger<ChallengeRespo
         var targetNumber = RandomNumberGenerator.GetInt32(1000, 9999);
         // The browser gets only the first six hex characters of this hash and must find the number
         // whose hash starts with them, which requires running the script.
-        var salt = ComputeSha256Hash($"{challengeId}{targetNumber}");
+        var targetHash = ComputeSha256Hash($"{challengeId}{targetNumber}");
         
         var jsChallenge = $@"
 <html>
@@ -133,7 +133,7 @@ public class ChallengeResponseService(IMemoryCache cache, ILogger<ChallengeRespo
 <script>
 async function findHash() {{
     const challengeId = '{challengeId}';
-    const target = '{salt.Substring(0, 6)}'; // First 6 chars
+    const target = '{targetHash.Substring(0, 6)}'; // First 6 chars
 
     for (let i = 1000; i < 10000; i++) {{
         const hash = await sha256(challengeId + i);
@@ -175,9 +175,9 @@ setTimeout(findHash, 1000);
     /// </summary>
     private async Task<ChallengeResult> GenerateCaptchaChallengeAsync(string challengeId)
     {
-        var a = RandomNumberGenerator.GetInt32(1, 20);
-        var b = RandomNumberGenerator.GetInt32(1, 20);
-        var answer = a + b;
+        var firstNumber = RandomNumberGenerator.GetInt32(1, 20);
+        var secondNumber = RandomNumberGenerator.GetInt32(1, 20);
+        var answer = firstNumber + secondNumber;
 
         var captchaHtml = $@"
 <html>
@@ -186,7 +186,7 @@ setTimeout(findHash, 1000);
 <h2>Security Verification Required</h2>
 <p>Please solve this simple math problem to continue:</p>
 <form method='post' action='/challenge/verify'>
-    <p><strong>{a} + {b} = ?</strong></p>
+    <p><strong>{firstNumber} + {secondNumber} = ?</strong></p>
     <input type='number' name='response' required />
     <input type='hidden' name='challengeId' value='{challengeId}' />
     <button type='submit'>Submit</button>
