@@ -543,9 +543,9 @@ public class AcmeClientService : IOEliteService
         // Splitting on the END marker removes it, so it is appended back and then stripped
         // together with BEGIN and line breaks, leaving plain base64. The first block is the leaf
         // certificate, which StoreCertificateAsync relies on.
-        var certificates_pem = certificateChain.Split("-----END CERTIFICATE-----", StringSplitOptions.RemoveEmptyEntries);
+        var pemBlocks = certificateChain.Split("-----END CERTIFICATE-----", StringSplitOptions.RemoveEmptyEntries);
         
-        foreach (var certPem in certificates_pem)
+        foreach (var certPem in pemBlocks)
         {
             // Trailing text after the last END marker yields a whitespace-only piece, which is
             // skipped.
