@@ -313,7 +313,7 @@ public class RateLimitingService : IOEliteService
             
         // Each setting is looked up in order from the most specific section down to the older key,
         // and the literal default applies only when none is set.
-        var config = new RateLimitConfig
+        return new RateLimitConfig
         {
             RequestsPerMinute = rateLimitSection.GetValue("RequestsPerMinute", 
                 _configuration.GetValue("TorroZo:Kortex:RateLimit:RequestsPerMinute", 100)),
@@ -341,8 +341,6 @@ public class RateLimitingService : IOEliteService
                 RestrictToEssentialOnly = ddosSection.GetValue("EmergencyMode:RestrictToEssentialOnly", true)
             }
         };
-
-        return config;
     }
 
     /// <summary>
