@@ -709,7 +709,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
             Categories = Array.Empty<string>(),
             Source = "Realtime_Lookup",
             Confidence = 50,
-            ExpiresAt = DateTime.UtcNow.AddHours(4),
+            ExpiresAt = DateTime.UtcNow.Add(_config.IpReputationCacheDuration),
             LastSeen = DateTime.UtcNow
         };
     }
@@ -726,7 +726,7 @@ public class ThreatIntelligenceService : IThreatIntelligenceService, IOEliteServ
             Categories = Array.Empty<string>(),
             Source = "Realtime_Lookup",
             Confidence = 50,
-            ExpiresAt = DateTime.UtcNow.AddHours(4)
+            ExpiresAt = DateTime.UtcNow.Add(_config.DomainReputationCacheDuration)
         };
     }
 
