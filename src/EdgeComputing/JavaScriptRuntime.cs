@@ -105,9 +105,9 @@ public class JavaScriptRuntime : EdgeRuntime
                 // Add console logging
                 engine.SetValue("console", new
                 {
-                    log = new Action<object>(obj => _logger.LogInformation("JS Console: {Message}", obj?.ToString() ?? "null")),
-                    error = new Action<object>(obj => _logger.LogError("JS Console Error: {Message}", obj?.ToString() ?? "null")),
-                    warn = new Action<object>(obj => _logger.LogWarning("JS Console Warning: {Message}", obj?.ToString() ?? "null"))
+                    log = new Action<object>(message => _logger.LogInformation("JS Console: {Message}", message?.ToString() ?? "null")),
+                    error = new Action<object>(message => _logger.LogError("JS Console Error: {Message}", message?.ToString() ?? "null")),
+                    warn = new Action<object>(message => _logger.LogWarning("JS Console Warning: {Message}", message?.ToString() ?? "null"))
                 });
 
                 // Add CloudFlare Worker-style Response object
@@ -232,9 +232,9 @@ public class JavaScriptRuntime : EdgeRuntime
         
         if (value.IsObject())
         {
-            var obj = value.AsObject();
+            var jsObject = value.AsObject();
             var result = new Dictionary<string, object>();
-            foreach (var prop in obj.GetOwnProperties())
+            foreach (var prop in jsObject.GetOwnProperties())
             {
                 var propValue = prop.Value?.Value;
                 if (propValue != null)
