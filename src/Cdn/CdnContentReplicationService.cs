@@ -356,8 +356,8 @@ public class CdnContentReplicationService : IOEliteService
 
                 // A new HttpContent is built for each server because each one is disposed after
                 // its request.
-                using var contentStream = new ByteArrayContent(content);
-                using var response = await _httpClient.PutAsync(requestUrl, contentStream);
+                using var httpContent = new ByteArrayContent(content);
+                using var response = await _httpClient.PutAsync(requestUrl, httpContent);
 
                 if (response.IsSuccessStatusCode)
                 {

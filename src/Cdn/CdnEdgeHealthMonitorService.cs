@@ -403,9 +403,9 @@ public class CdnEdgeHealthMonitorService : IOEliteService
                 .ToList();
         }
 
-        foreach (var domainGroup in servers)
+        foreach (var configurationGroup in servers)
         {
-            await AnalyzeConfigurationFailover(domainGroup.Key, domainGroup.ToList());
+            await AnalyzeConfigurationFailover(configurationGroup.Key, configurationGroup.ToList());
         }
     }
 
@@ -469,16 +469,16 @@ public class CdnEdgeHealthMonitorService : IOEliteService
     private string? FindNearestHealthyRegion(string failedRegion, string configurationId)
     {
         // Simple implementation: find any healthy region
-        List<IGrouping<string, CdnEdgeServerStatus>> healthyRegions;
+        List<IGrouping<string, CdnEdgeServerStatus>> otherRegions;
         lock (_statusLock)
         {
-            healthyRegions = _edgeServerStatuses.Values
+            otherRegions = _edgeServerStatuses.Values
                 .Where(s => s.ConfigurationId == configurationId && s.Region != failedRegion)
                 .GroupBy(s => s.Region)
                 .ToList();
         }
 
-        foreach (var region in healthyRegions)
+        foreach (var region in otherRegions)
         {
             var healthyCount = region.Count(s => s.HealthStatus == TorroZo.Common.Kortex.Dns.HealthStatus.Healthy);
             var totalCount = region.Count();
