@@ -319,10 +319,10 @@ public class CdnFailoverSlaMonitorService : IOEliteService
 
         // The window is a fixed minute matching _reportingInterval. If the interval changes,
         // change this too, or the reported numbers will not match the period named in the log.
-        var reportPeriod = DateTime.UtcNow.AddMinutes(-1);
+        var reportStart = DateTime.UtcNow.AddMinutes(-1);
         var recentEvents = _recentFailoverEvents
             .ToArray()
-            .Where(e => e.Timestamp >= reportPeriod)
+            .Where(e => e.Timestamp >= reportStart)
             .ToList();
 
         if (!recentEvents.Any())
