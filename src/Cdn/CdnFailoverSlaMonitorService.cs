@@ -105,26 +105,22 @@ public class CdnFailoverSlaMonitorService : IOEliteService
         // Log SLA violations and excellent failovers
         if (!failoverEvent.IsSlaCompliant)
         {
-            _logger.LogWarning("SLA VIOLATION: Failover from {FromRegion} to {ToRegion} for domain {Domain} took {ResponseTime}ms (threshold: {Threshold}ms). Client: {ClientIp}", new object[]
-            {
+            _logger.LogWarning("SLA VIOLATION: Failover from {FromRegion} to {ToRegion} for domain {Domain} took {ResponseTime}ms (threshold: {Threshold}ms). Client: {ClientIp}",
                 fromRegion,
                 toRegion,
                 domain,
                 failoverEvent.ResponseTimeMs,
                 _slaThreshold.TotalMilliseconds,
-                clientIp
-            });
+                clientIp);
         }
         else if (responseTime <= _excellentThreshold)
         {
-            _logger.LogDebug("EXCELLENT: Failover from {FromRegion} to {ToRegion} for domain {Domain} completed in {ResponseTime}ms. Client: {ClientIp}", new object[]
-            {
+            _logger.LogDebug("EXCELLENT: Failover from {FromRegion} to {ToRegion} for domain {Domain} completed in {ResponseTime}ms. Client: {ClientIp}",
                 fromRegion,
                 toRegion,
                 domain,
                 failoverEvent.ResponseTimeMs,
-                clientIp
-            });
+                clientIp);
         }
 
         // Analyze performance trends
@@ -223,12 +219,10 @@ public class CdnFailoverSlaMonitorService : IOEliteService
                 (double)metrics.TotalResponseTimeMs / metrics.SuccessfulFailovers : 0;
         }
 
-        _logger.LogDebug("Updated SLA metrics for {MetricsKey}: {SuccessRate:F1}% success, {SlaRate:F1}% SLA compliance", new object[]
-        {
+        _logger.LogDebug("Updated SLA metrics for {MetricsKey}: {SuccessRate:F1}% success, {SlaRate:F1}% SLA compliance",
             metricsKey,
             metrics.SuccessRate,
-            metrics.SlaComplianceRate
-        });
+            metrics.SlaComplianceRate);
     }
 
     /// <summary>
@@ -261,32 +255,25 @@ public class CdnFailoverSlaMonitorService : IOEliteService
                 // Alert if multiple consecutive violations
                 if (slaViolationRate > 0.5) // More than 50% violations
                 {
-                    _logger.LogWarning("TREND ALERT: Domain {Domain} experiencing {ViolationRate:P} SLA violations in recent failovers. Average response time: {AvgTime:F1}ms", new object[]
-                    {
+                    _logger.LogWarning("TREND ALERT: Domain {Domain} experiencing {ViolationRate:P} SLA violations in recent failovers. Average response time: {AvgTime:F1}ms",
                         domain,
                         slaViolationRate,
-                        avgResponseTime
-                    });
+                        avgResponseTime);
                 }
 
                 // Alert if average response time is trending up significantly
                 if (avgResponseTime > _slaThreshold.TotalMilliseconds * 1.5)
                 {
-                    _logger.LogWarning("PERFORMANCE ALERT: Domain {Domain} average failover time {AvgTime:F1}ms is significantly above SLA threshold of {Threshold}ms", new object[]
-                    {
+                    _logger.LogWarning("PERFORMANCE ALERT: Domain {Domain} average failover time {AvgTime:F1}ms is significantly above SLA threshold of {Threshold}ms",
                         domain,
                         avgResponseTime,
-                        _slaThreshold.TotalMilliseconds
-                    });
+                        _slaThreshold.TotalMilliseconds);
                 }
             }
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Error analyzing failover trends for domain {Domain}", new object[]
-            {
-                domain
-            });
+            _logger.LogError(ex, "Error analyzing failover trends for domain {Domain}", domain);
         }
     }
 
@@ -357,23 +344,19 @@ public class CdnFailoverSlaMonitorService : IOEliteService
         };
 
         // Log summary report
-        _logger.LogInformation("SLA REPORT ({Period}min): {TotalFailovers} failovers, {SuccessRate:F1}% success, {SlaRate:F1}% SLA compliance, avg response: {AvgTime:F1}ms", new object[]
-        {
+        _logger.LogInformation("SLA REPORT ({Period}min): {TotalFailovers} failovers, {SuccessRate:F1}% success, {SlaRate:F1}% SLA compliance, avg response: {AvgTime:F1}ms",
             _reportingInterval.TotalMinutes,
             report.TotalFailovers,
             report.SuccessRate,
             report.SlaComplianceRate,
-            report.AverageResponseTime
-        });
+            report.AverageResponseTime);
 
         // Alert on poor SLA compliance
         if (report.SlaComplianceRate < 95 && report.TotalFailovers > 5) // Less than 95% SLA compliance
         {
-            _logger.LogWarning("SLA COMPLIANCE ALERT: Only {SlaRate:F1}% of failovers met 5-second SLA in the last {Period} minutes", new object[]
-            {
+            _logger.LogWarning("SLA COMPLIANCE ALERT: Only {SlaRate:F1}% of failovers met 5-second SLA in the last {Period} minutes",
                 report.SlaComplianceRate,
-                _reportingInterval.TotalMinutes
-            });
+                _reportingInterval.TotalMinutes);
         }
 
         // Log worst performing domain-region pairs
@@ -384,14 +367,12 @@ public class CdnFailoverSlaMonitorService : IOEliteService
 
         if (worstPerforming != null && worstPerforming.SlaComplianceRate < 90)
         {
-            _logger.LogWarning("WORST PERFORMING: Domain {Domain} ({FromRegion}->{ToRegion}) has {SlaRate:F1}% SLA compliance over {Count} failovers", new object[]
-            {
+            _logger.LogWarning("WORST PERFORMING: Domain {Domain} ({FromRegion}->{ToRegion}) has {SlaRate:F1}% SLA compliance over {Count} failovers",
                 worstPerforming.Domain,
                 worstPerforming.FromRegion,
                 worstPerforming.ToRegion,
                 worstPerforming.SlaComplianceRate,
-                worstPerforming.TotalFailovers
-            });
+                worstPerforming.TotalFailovers);
         }
     }
 
@@ -427,10 +408,7 @@ public class CdnFailoverSlaMonitorService : IOEliteService
 
             if (keysToRemove.Any())
             {
-                _logger.LogDebug("Cleaned up {Count} old SLA metric entries", new object[]
-                {
-                    keysToRemove.Count
-                });
+                _logger.LogDebug("Cleaned up {Count} old SLA metric entries", keysToRemove.Count);
             }
 
             // Clean up old failover events
