@@ -636,7 +636,7 @@ public class MultiCloudOrchestrationService : IOEliteService
             // A 15-minute window with a 300-second period gives up to three datapoints per metric.
             var startTime = endTime.AddMinutes(-15);
             
-            var request = new Amazon.CloudWatch.Model.GetMetricStatisticsRequest
+            var responseTimeRequest = new Amazon.CloudWatch.Model.GetMetricStatisticsRequest
             {
                 Namespace = "AWS/CloudFront",
                 MetricName = "ResponseTime",
@@ -656,7 +656,7 @@ public class MultiCloudOrchestrationService : IOEliteService
                 Statistics = new List<string> { "Average" }
             };
             
-            var responseTimeResponse = await cloudWatchClient.GetMetricStatisticsAsync(request);
+            var responseTimeResponse = await cloudWatchClient.GetMetricStatisticsAsync(responseTimeRequest);
             var errorRateResponse = await cloudWatchClient.GetMetricStatisticsAsync(errorRateRequest);
             
             var avgResponseTime = responseTimeResponse.Datapoints.Any() ? 
