@@ -3,7 +3,7 @@ namespace TorroZo.Services.Kortex.GeoLocation;
 /// <summary>
 /// Members are in ascending order, from Low = 0 to Critical = 3.
 /// </summary>
-public enum AnomSeverity
+public enum AnomalySeverity
 {
     Low,
     Medium,

@@ -107,7 +107,7 @@ public class GeographicAnomaly
     public AnomalyType Type { get; set; }
     public string Country { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
-    public AnomSeverity Severity { get; set; }
+    public AnomalySeverity Severity { get; set; }
     public DateTime DetectedAt { get; set; }
 }
 

@@ -182,7 +182,7 @@ public class GeographicAnalyticsService : IOEliteService
                     Type = AnomalyType.TrafficSpike,
                     Country = country,
                     Description = $"Traffic spike detected: {recentCount} requests in 15 minutes (average: {averageRate:F1})",
-                    Severity = recentCount > averageRate * 5 ? AnomSeverity.High : AnomSeverity.Medium,
+                    Severity = recentCount > averageRate * 5 ? AnomalySeverity.High : AnomalySeverity.Medium,
                     DetectedAt = DateTime.UtcNow
                 });
             }
@@ -201,7 +201,7 @@ public class GeographicAnalyticsService : IOEliteService
                 Type = AnomalyType.NewCountry,
                 Country = newCountry.Country,
                 Description = $"First request detected from {newCountry.Country}",
-                Severity = AnomSeverity.Low,
+                Severity = AnomalySeverity.Low,
                 DetectedAt = DateTime.UtcNow
             });
         }
