@@ -216,7 +216,7 @@ public class LoadBalancingService: IOEliteService
         // call within one second lands on the same target. Example: weights 3 and 1 give total 4;
         // a second count ending in bucket 0, 1 or 2 picks the first target, bucket 3 picks the
         // second.
-        var randomValue = (currentTime.Ticks / TimeSpan.TicksPerSecond) % totalWeight;
+        var weightBucket = (currentTime.Ticks / TimeSpan.TicksPerSecond) % totalWeight;
         
         var accumulatedWeight = 0;
         foreach (var target in targets)
@@ -224,11 +224,11 @@ public class LoadBalancingService: IOEliteService
             accumulatedWeight += target.Weight;
             // A target with weight 0 never raises the running sum, so it is never chosen here; it
             // can only come back through the fallback below, and only if it is first in the list.
-            if (randomValue < accumulatedWeight)
+            if (weightBucket < accumulatedWeight)
                 return new List<LoadBalancingTarget> { target };
         }
 
-        // This fallback is reached only if the loop never passes randomValue, which requires
+        // This fallback is reached only if the loop never passes weightBucket, which requires
         // weights that make the running sum stay below it, such as negative weights.
         return targets.Take(1).ToList();
     }
@@ -481,13 +481,13 @@ public class LoadBalancingService: IOEliteService
         var currentTime = DateTime.UtcNow;
         // Same rule as the non-generic weighted pick: one pick per whole second, and a zero total
         // is caught above so the modulo cannot divide by zero.
-        var randomValue = (currentTime.Ticks / TimeSpan.TicksPerSecond) % totalWeight;
+        var weightBucket = (currentTime.Ticks / TimeSpan.TicksPerSecond) % totalWeight;
         
         var accumulatedWeight = 0;
         foreach (var target in targets)
         {
             accumulatedWeight += getWeight(target);
-            if (randomValue < accumulatedWeight)
+            if (weightBucket < accumulatedWeight)
                 return target;
         }
 
