@@ -364,15 +364,13 @@ public class LoadBalancingService: IOEliteService
                     healthyTargets = targets;
                 }
 
-                T? selectedTarget = strategy switch
+                return strategy switch
                 {
                     LoadBalancingStrategy.RoundRobin => SelectRoundRobin(healthyTargets),
                     LoadBalancingStrategy.WeightedRoundRobin => SelectWeightedRoundRobin(healthyTargets, getWeight),
                     LoadBalancingStrategy.Healthy => SelectHealthBased(healthyTargets, getResponseTime),
                     _ => healthyTargets.First()
                 };
-
-                return selectedTarget;
             }
             catch (Exception ex)
             {

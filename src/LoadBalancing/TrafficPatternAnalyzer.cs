@@ -228,9 +228,7 @@ public class TrafficPatternAnalyzer : IDisposable
         // Use time series analysis to predict current performance
         var predictedPerformance = analyzer.PredictNext();
         // A prediction of 1000 or more scores 0, and 0 scores 1. Example: 250 gives 0.75.
-        var normalizedScore = Math.Max(0, Math.Min(1, 1.0 - (predictedPerformance / 1000.0))); // Normalize to 0-1
-        
-        return normalizedScore;
+        return Math.Max(0, Math.Min(1, 1.0 - (predictedPerformance / 1000.0))); // Normalize to 0-1
     }
     
     private double AnalyzeLoadDistributionPattern(CdnEdgeServer server)

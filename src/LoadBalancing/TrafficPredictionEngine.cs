@@ -247,7 +247,6 @@ public class TrafficPredictionEngine : ITrafficPredictionEngine, IDisposable
         try
         {
             var serverHost = prediction.RecommendedServer?.Host ?? "unknown";
-            var server = prediction.RecommendedServer;
             
             // Get historical performance for this server
             var serverHistory = _serverHistory.GetValueOrDefault(serverHost);
