@@ -37,14 +37,14 @@ my %ranges = (
 );
 
 for my $network ( sort keys %ranges ) {
-    my ( $cc, $country, $kc, $continent, $rc, $region, $city ) = @{ $ranges{$network} };
+    my ( $country_code, $country, $continent_code, $continent, $region_code, $region, $city ) = @{ $ranges{$network} };
     $tree->insert_network(
         $network,
         {
             city         => { names => { en => $city } },
-            continent    => { code => $kc, names => { en => $continent } },
-            country      => { iso_code => $cc, names => { en => $country } },
-            subdivisions => [ { iso_code => $rc, names => { en => $region } } ],
+            continent    => { code => $continent_code, names => { en => $continent } },
+            country      => { iso_code => $country_code, names => { en => $country } },
+            subdivisions => [ { iso_code => $region_code, names => { en => $region } } ],
         }
     );
 }
