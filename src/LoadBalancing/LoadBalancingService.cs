@@ -346,7 +346,6 @@ public class LoadBalancingService: IOEliteService
         if (!targets.Any()) 
             return null;
 
-        var actualTimeout = timeout ?? TimeSpan.FromSeconds(30);
         var retryCount = 0;
 
         // Each attempt re-filters the list, but the selection is deterministic apart from
