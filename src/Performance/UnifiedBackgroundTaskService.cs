@@ -110,14 +110,14 @@ public class UnifiedBackgroundTaskService : BackgroundService
     {
         // The dictionary is enumerated three times here, so totals can disagree slightly if tasks
         // change concurrently.
-        var activeTasksEnabled = _scheduledTasks.Values.Count(t => t.IsEnabled);
-        var activeTasksDisabled = _scheduledTasks.Values.Count(t => !t.IsEnabled);
+        var enabledTasks = _scheduledTasks.Values.Count(t => t.IsEnabled);
+        var disabledTasks = _scheduledTasks.Values.Count(t => !t.IsEnabled);
 
         return new UnifiedBackgroundTaskStats
         {
             TotalTasks = _scheduledTasks.Count,
-            EnabledTasks = activeTasksEnabled,
-            DisabledTasks = activeTasksDisabled,
+            EnabledTasks = enabledTasks,
+            DisabledTasks = disabledTasks,
             TaskDetails = _scheduledTasks.Values.Select(t => new TaskDetail
             {
                 TaskId = t.TaskId,
