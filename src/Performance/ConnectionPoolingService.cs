@@ -240,8 +240,8 @@ public class ConnectionPoolingService : IOEliteService, IDisposable
         
         // Configure base address
         var protocol = useHttps ? "https" : "http";
-        var port = useHttps ? 443 : 80;
-        if (targetPort != port)
+        var defaultPort = useHttps ? 443 : 80;
+        if (targetPort != defaultPort)
         {
             client.BaseAddress = new Uri($"{protocol}://{targetHost}:{targetPort}");
         }
