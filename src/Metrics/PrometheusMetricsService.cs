@@ -402,8 +402,7 @@ public static class PrometheusMetricsExtensions
 
         try
         {
-            var result = await operation();
-            return result;
+            return await operation();
         }
         catch
         {
@@ -430,8 +429,7 @@ public static class PrometheusMetricsExtensions
 
         try
         {
-            var result = operation();
-            return result;
+            return operation();
         }
         catch
         {
