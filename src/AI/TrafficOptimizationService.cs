@@ -176,7 +176,7 @@ public class TrafficOptimizationService : ITrafficOptimizationService, IOEliteSe
 
     private async Task<RequestFeatures> ExtractRequestFeaturesAsync(TrafficRequest request)
     {
-        var features = new RequestFeatures
+        return new RequestFeatures
         {
             ClientIp = request.ClientIp.ToString(),
             UserAgent = request.UserAgent,
@@ -202,8 +202,6 @@ public class TrafficOptimizationService : ITrafficOptimizationService, IOEliteSe
             // Historical patterns
             PreviousRequests = await GetClientRequestHistoryAsync(request.ClientIp.ToString())
         };
-
-        return features;
     }
 
     private async Task<RoutingRecommendation> ApplyLearnedRulesAsync(RoutingRecommendation baseRecommendation, RequestFeatures features)
@@ -772,11 +770,9 @@ public class TrafficOptimizationService : ITrafficOptimizationService, IOEliteSe
                 if (!pathRequests.Any())
                     return new Dictionary<string, double>();
 
-                var distribution = pathRequests
+                return pathRequests
                     .GroupBy(d => d.Features.GeographicLocation.Country)
                     .ToDictionary(g => g.Key!, g => (double)g.Count() / pathRequests.Count);
-
-                return distribution;
             }
         }
         catch (Exception ex)
