@@ -74,14 +74,14 @@ public class CacheOptimizationEngine
         var pattern = new CachePatternAnalysis
         {
             AverageAccessFrequency = trainingData.GroupBy(d => d.CacheKey).Average(g => g.Sum(d => d.AccessCount)) / total,
-            PeakAccessHours = trainingData.GroupBy(d => d.AccessTime.Hour).MaxBy(g => g.Sum(d => d.AccessCount))!.Key,
+            PeakAccessHour = trainingData.GroupBy(d => d.AccessTime.Hour).MaxBy(g => g.Sum(d => d.AccessCount))!.Key,
             TopContentTypes = trainingData.Where(d => d.ContentType != "")
                 .GroupBy(d => d.ContentType, StringComparer.OrdinalIgnoreCase)
                 .OrderByDescending(g => g.Sum(d => d.AccessCount)).Take(3).Select(g => g.Key).ToList()
         };
         _pattern = pattern;
         _logger.LogInformation("Cache optimization engine retrained on {Count} accesses: average share {Average:P1} per key, peak hour {Hour}, top content types {Types}",
-            total, pattern.AverageAccessFrequency, pattern.PeakAccessHours, string.Join(",", pattern.TopContentTypes));
+            total, pattern.AverageAccessFrequency, pattern.PeakAccessHour, string.Join(",", pattern.TopContentTypes));
         return Task.CompletedTask;
     }
 

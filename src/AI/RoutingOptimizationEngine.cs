@@ -167,7 +167,7 @@ public class CacheAccessData
 public class CachePatternAnalysis
 {
     public double AverageAccessFrequency { get; set; }
-    public int PeakAccessHours { get; set; }
+    public int PeakAccessHour { get; set; }
     public List<string> TopContentTypes { get; set; } = new();
 }
 
