@@ -38,20 +38,20 @@ public class TrafficPredictionModel
 
     public Task<TrafficPrediction> PredictTrafficAsync(RequestFeatures features)
     {
-        double[] hour, all;
+        double[] hourLoads, allLoads;
         lock (_lock)
         {
-            all = _trainingData.Select(d => d.ActualLoad).ToArray();
-            hour = _trainingData.Where(d => d.Timestamp.Hour == features.TimeOfDay).Select(d => d.ActualLoad).ToArray();
+            allLoads = _trainingData.Select(d => d.ActualLoad).ToArray();
+            hourLoads = _trainingData.Where(d => d.Timestamp.Hour == features.TimeOfDay).Select(d => d.ActualLoad).ToArray();
         }
-        var samples = hour.Length > 0 ? hour : all;
+        var samples = hourLoads.Length > 0 ? hourLoads : allLoads;
         // More samples and less spread give more confidence; the all-hours fallback counts half.
         var confidence = 0.0;
         if (samples.Length > 0)
         {
             var mean = samples.Average();
             var spread = Math.Sqrt(samples.Average(v => (v - mean) * (v - mean))) / mean;
-            confidence = samples.Length / (samples.Length + 5.0) * Math.Max(0, 1 - spread) * (hour.Length > 0 ? 1 : 0.5);
+            confidence = samples.Length / (samples.Length + 5.0) * Math.Max(0, 1 - spread) * (hourLoads.Length > 0 ? 1 : 0.5);
         }
         return Task.FromResult(new TrafficPrediction
         {
