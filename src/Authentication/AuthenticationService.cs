@@ -577,11 +577,11 @@ public class AuthenticationService : IOEliteService
         try
         {
             // Try to get key from configuration first
-            var hardwareBound = _configuration.GetValue<string>("TorroZo:Kortex:JWT:SecureSigningKey");
-            if (!string.IsNullOrEmpty(hardwareBound))
+            var configuredKey = _configuration.GetValue<string>("TorroZo:Kortex:JWT:SecureSigningKey");
+            if (!string.IsNullOrEmpty(configuredKey))
             {
                 _logger.LogInformation("Using secure signing key from configuration");
-                return hardwareBound;
+                return configuredKey;
             }
 
             // Try to get from secure certificate store
@@ -742,13 +742,13 @@ public class AuthenticationService : IOEliteService
         rng.GetBytes(keyBytes);
         
         // Add time and machine-specific entropy
-        var machineEntropy = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        var machineName = BitConverter.GetBytes(Environment.MachineName.GetHashCode());
+        var timeEntropy = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var machineNameHash = BitConverter.GetBytes(Environment.MachineName.GetHashCode());
         
-        var combinedKey = new byte[keyBytes.Length + machineEntropy.Length + machineName.Length];
+        var combinedKey = new byte[keyBytes.Length + timeEntropy.Length + machineNameHash.Length];
         Array.Copy(keyBytes, 0, combinedKey, 0, keyBytes.Length);
-        Array.Copy(machineEntropy, 0, combinedKey, keyBytes.Length, machineEntropy.Length);
-        Array.Copy(machineName, 0, combinedKey, keyBytes.Length + machineEntropy.Length, machineName.Length);
+        Array.Copy(timeEntropy, 0, combinedKey, keyBytes.Length, timeEntropy.Length);
+        Array.Copy(machineNameHash, 0, combinedKey, keyBytes.Length + timeEntropy.Length, machineNameHash.Length);
         
         using var sha256 = SHA256.Create();
         return Convert.ToBase64String(sha256.ComputeHash(combinedKey));
