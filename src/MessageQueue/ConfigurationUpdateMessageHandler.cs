@@ -69,13 +69,13 @@ public class ConfigurationUpdateMessageHandler : BackgroundService, IOEliteServi
         _logger.LogInformation("Configuration Update Message Handler started");
         
         // Start both local channel processing and RabbitMQ consumer tasks
-        var pollingTask = ProcessMessagesAsync(stoppingToken);
+        var channelTask = ProcessMessagesAsync(stoppingToken);
         var rabbitMqTask = StartRabbitMqConsumerAsync(stoppingToken);
         
         // Returns as soon as either loop finishes, without awaiting the other. When the broker
         // client is null, the second task is the polling loop, so the channel reader and the
         // poller run side by side until shutdown.
-        await Task.WhenAny(pollingTask, rabbitMqTask);
+        await Task.WhenAny(channelTask, rabbitMqTask);
     }
     
     /// <summary>
