@@ -180,9 +180,7 @@ public class AuthenticatedConfigurationClientService
             // Remote configuration overrides local
             builder.AddInMemoryCollection(remoteData!);
             
-            var mergedConfig = builder.Build();
-            
-            return mergedConfig;
+            return builder.Build();
         }
         catch (Exception ex)
         {

@@ -145,12 +145,10 @@ public class ConfigurationClientService
             
             // Build configuration with proper layering
             // Order matters: later sources override earlier ones
-            var mergedConfig = new ConfigurationBuilder()
+            return new ConfigurationBuilder()
                 .AddConfiguration(_configuration)      // 1. Local config as base layer
                 .Add(memoryConfigSource)               // 2. Remote config overrides local
                 .Build();
-            
-            return mergedConfig;
         }
         catch (Exception ex)
         {
